@@ -94,7 +94,7 @@ public sealed class AgentEngine(AgentStore store)
             // changed plus the Runs used for autopilot planning.
             var (decisions, st2) = AgentPolicy.Decide(all, ctx, st, view);
 
-            var notify = decisions.Where(d => d.Has(Channel.Notify)).Select(d => d.Signal).ToList();
+            var notify = decisions.Where(d => d.Has(AgentChannels.Notify)).Select(d => d.Signal).ToList();
             // Held entries are matched by the policy's note prefix, giving lines such as "Disk
             // low: not notified …" for the surface.
             var held = decisions.Where(d => d.Note?.StartsWith("not notified", StringComparison.Ordinal) == true)
@@ -204,7 +204,7 @@ public sealed class AgentEngine(AgentStore store)
     }
 
     /// <summary>Record an autopilot action before it happens, so a crash mid-action cannot repeat it.</summary>
-    /// <remarks>Marked Applied straight away: a confirmed autopilot action has already been confirmed,
+    /// <remarks>Marked Acknowledged straight away: a confirmed autopilot action has already been confirmed,
     /// and the audit log holds what actually happened.</remarks>
     public async Task RecordAutopilotAsync(AgentSignal sig, AutopilotAction a, string summary, DateTime now)
     {
@@ -212,9 +212,9 @@ public sealed class AgentEngine(AgentStore store)
         try
         {
             var st = Store.LoadState();
-            // The id is the first 12 characters of a 32-character "N" format Guid; Effect is false
-            // and Applied is true at the time of recording.
-            Store.SaveState(st with { Runs = [.. st.Runs, new(Guid.NewGuid().ToString("N")[..12], now, a, sig.Kind, summary, Effect: false, Applied: true)] });
+            // The id is the first 12 characters of a 32-character "N" format Guid; Undone is false
+            // and Acknowledged is true at the time of recording.
+            Store.SaveState(st with { Runs = [.. st.Runs, new(Guid.NewGuid().ToString("N")[..12], now, a, sig.Kind, summary, Undone: false, Acknowledged: true)] });
             Store.Log("acted", sig.Kind, "Autopilot: " + summary);
         }
         finally { _gate.Release(); }

@@ -90,7 +90,7 @@ public static class AgentRunner
     public static async Task<Result> RunAsync(
         Func<string, string, CancellationToken, Task<string>> complete,
         IReadOnlyList<AgentSignal> signals, IReadOnlyList<(string Id, string Text)> details,
-        IReadOnlySet<string> muted, DateTime nowUtc, TimeZoneInfo zone, CancellationToken ct)
+        IReadOnlySet<string> muted, DateTime nowUtc, TimeZoneInfo? zone, CancellationToken ct)
     {
         // Ms is read after parsing and gating have finished, so it covers the model call and both
         // checks.

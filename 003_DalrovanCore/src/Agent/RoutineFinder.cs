@@ -100,7 +100,7 @@ public static class RoutineFinder
     public static List<Routine> Offers(IEnumerable<Routine> routines, AgentMemory memory, IReadOnlyList<Workflow> workflows) =>
         routines.Where(r => !memory.DeclinedRoutines.Contains(r.Key) &&
                             DraftStep(r) is { } step &&
-                            !workflows.Any(w => w.Schedule != WorkflowSchedule.Manual && w.Prompt == step)).ToList();
+                            !workflows.Any(w => w.Schedule != WorkflowSchedule.None && w.Prompt == step)).ToList();
 
     public static Workflow? Draft(Routine r, DateTime now)
     {

@@ -172,9 +172,9 @@ public static class BrowserCleaner
             // A running browser still gets a report, with what it holds, because that is
             // exactly when a user most wants to know what they are being asked to close.
             reports.Add(new BrowserReport(b,
-                running: b.ProcessNames.Any(running.Contains),
-                profiles: names,
-                items: items));
+                Running: b.ProcessNames.Any(running.Contains),
+                Profiles: names,
+                Items: items));
         }
 
         return reports;

@@ -5,7 +5,6 @@
  * offers path helpers and a Measure call that reuses an earlier size tree when it can.
  */
 using Dalrovan.Core.Models;
-using Dalrovan.Core.Util;
 namespace Dalrovan.Core.Cleanup;
 
 public static class JunkGroupExtensions

@@ -127,7 +127,7 @@ internal static class StaleProjects
                         // One item per output folder, labelled with the project folder name and
                         // the output name.
                         Rules.AddItem(ctx, c, p, ct, [d.FullName], project + " › " + d.Name,
-                            RiskLevel.Review, $"{e.Name} project untouched for {idle} days. {e.HowToRebuild}");
+                            RiskLevel.Review, $"{e.Name} project untouched for {idle} days. {e.HowToRebuild}", null);
                     }
                 }
             }

@@ -5,7 +5,6 @@
  * the overall verdict. A drive with no readings at all gets Unknown instead of a Healthy it can't
  * back up. DriveVerdicts.Title then turns a verdict into the heading a person sees.
  */
-using Dalrovan.Core.PowerShell;
 
 namespace Dalrovan.Core.Health;
 

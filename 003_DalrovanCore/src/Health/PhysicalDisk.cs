@@ -5,7 +5,6 @@
  */
 namespace Dalrovan.Core.Health;
 using System.Buffers.Binary;
-using Dalrovan.Core.Platform;
 
 /// <summary>What the operating system reports about a drive.</summary>
 public sealed record DeviceDescriptor(

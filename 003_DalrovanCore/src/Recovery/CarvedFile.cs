@@ -1,7 +1,6 @@
 /*
  * Derives a carved region's extension, category and save name purely from its Type and Offset.
  */
-using Dalrovan.Core.Forensics;
 using System.Buffers.Binary;
 
 namespace Dalrovan.Core.Recovery;

@@ -15,6 +15,13 @@ public sealed class SafetyViolationException : Exception
     public ViolationKind Kind { get; }
     public string Path { get; }
 
+    public SafetyViolationException(ViolationKind kind, string path, string? detail = null)
+        : base(Describe(kind, path, detail))
+    {
+        Kind = kind;
+        Path = path;
+    }
+
     /// <summary>
     /// Only InvalidPath uses detail, falling back to "invalid" when it is null: kind InvalidPath,
     /// detail null and path C:\a give "Rejected path (invalid): C:\a". Any unlisted kind yields

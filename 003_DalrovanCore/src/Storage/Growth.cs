@@ -10,31 +10,6 @@ using Dalrovan.Core.Models;
 
 namespace Dalrovan.Core.Storage;
 
-/// <summary>
-/// AppearedNew and Gone are true only when the missing side came out as zero rather than as an
-/// estimate; Unknown marks entries where at least one side was never measured.
-/// </summary>
-public sealed record GrowthItem(string Path, long Before, long After, bool AppearedNew, bool Gone, bool IsFile, bool Unknown = false)
-{
-    public long Change => After - Before;
-    public long Bytes => Math.Abs(Change);
-}
-
-public sealed record GrowthReport(DateTime From, DateTime To, long TotalBefore, long TotalAfter, IReadOnlyList<GrowthItem> Grew, IReadOnlyList<GrowthItem> Shrank, IReadOnlyList<VolumeChange> Volumes)
-{
-    public long TotalChange => TotalAfter - TotalBefore;
-}
-
-/// <summary>
-/// Lost and Gained are clamped at zero, so free space going from 50 GB to 40 GB gives Lost 10 GB
-/// and Gained 0.
-/// </summary>
-public sealed record VolumeChange(string Root, long AvailableBefore, long AvailableAfter, long Total)
-{
-    public long Lost => Math.Max(0, AvailableBefore - AvailableAfter);
-    public long Gained => Math.Max(0, AvailableAfter - AvailableBefore);
-}
-
 /// <summary>Compares two snapshots, reporting the deepest folders that explain most of a change.</summary>
 public static class Growth
 {

@@ -3,6 +3,6 @@
  */
 namespace Dalrovan.Core.Tech;
 
-public sealed record CustomStep(string Task, string Say);
+public sealed record CustomStep(string? Task, string? Say);
 
 public sealed record CustomWhen(string Kind, int? Value = null);

@@ -244,7 +244,7 @@ public sealed record CustomRunbook(
         s.Any(c => char.IsControl(c) || c is ((>= (char)0x202A and <= (char)0x202E)
                 or ((>= (char)0x2066 and <= (char)0x2069))
                 or (char)0x200E or (char)0x200F or (char)0x2028 or (char)0x2029)) ||
-        InjectionGuard.IsUnsafe(s) || source == RunbookSource.Shared &&
+        InjectionGuard.IsUnsafe(s, []) || source == RunbookSource.Shared &&
         InjectionGuard.SuspiciousLines([s]).Count > 0;
 
     /// <summary>How careful it has to be right now. Only the owner's own runbook,
@@ -332,7 +332,7 @@ public sealed record CustomRunbook(
     public Runbook ToRunbook(RunbookSource source) => new(
         Id, Title, PlainSteps, EffectiveLevel(Tasks, source),
         NeedsAdmin: Steps.Any(s => s.Task is { } t && (MaintenanceTasks.Find(t)?.NeedsAdmin ?? false)),
-        ConsentPath: null, Runs: r => Fires(r) ? Finding() : null,
+        MaintenanceTask: null, Diagnose: r => Fires(r) ? Finding() : null,
         Check == "again", Advice.Length > 0 ? Advice : null, false)
     {
         // The original step records are kept alongside the numbered text. "ask" sets the question

@@ -6,7 +6,6 @@
  * fixed" outcome. Each Finding ends with a tag string built from a bucketed reading, so small
  * changes in a reading give the same tag.
  */
-using Dalrovan.Core.Collection;
 using Dalrovan.Core.Models;
 
 namespace Dalrovan.Core.Tech;

@@ -30,7 +30,7 @@ public sealed record TechPolicy(
 }
 
 /// <summary>What Dalrovan did with one problem it found.</summary>
-public sealed record TechResult(TechRecord Record, string Advice);
+public sealed record TechResult(TechRecord Record, string? Advice);
 
 /// <summary>
 /// The fixer: reads this device, finds what is wrong, and works out what it is
@@ -97,11 +97,7 @@ public static class Technician
             }
             // Every condition must hold: for example, with a limit of 3 and three automatic
             // attempts already today, a harmless fix is set to Ask.
-            var canAuto = rb.Level == FixLevel.Harmless
-                          && p.AutoAllowed
-                          && (!rb.NeedsAdmin || p.CanElevateSilently)
-                          && !busy
-                          && usedToday < p.DailyAutoLimit;
+            var canAuto = MayRunUnasked(rb, p) && !busy && usedToday < p.DailyAutoLimit;
             // The slot is used up inside this loop so later runbooks see it; with two already used
             // and a limit of 3, the first eligible runbook gets Auto and the next gets Ask.
             if (canAuto) usedToday++;
@@ -117,6 +113,59 @@ public static class Technician
                         : "asks first"));
         }
         return plan;
+    }
+
+    /// <summary>Whether the policy lets this runbook run with nobody asked: harmless, Autopilot on, and
+    /// no administrator prompt that would interrupt someone.</summary>
+    static bool MayRunUnasked(Runbook rb, TechPolicy p) =>
+        rb.Level == FixLevel.Harmless && p.AutoAllowed && (!rb.NeedsAdmin || p.CanElevateSilently);
+
+    /// <summary>
+    /// Carry out one planned fix and record what it came to. Only an Auto fix the policy still allows
+    /// runs without <paramref name="approved"/>; escalations, blocked fixes and Never-level runbooks
+    /// never run. A dry run changes nothing. Otherwise the fix runs through the host and is checked:
+    /// by asking the person, or by diagnosing fresh readings after <paramref name="settle"/>.
+    /// </summary>
+    public static async Task<TechResult> ApplyAsync(PlannedFix fix, ITechHost host, TechPolicy p, bool approved,
+        TechLog log, TimeSpan settle, CancellationToken ct = default)
+    {
+        var rb = fix.Runbook;
+        var unasked = fix.Disposition == FixDisposition.Auto && MayRunUnasked(rb, p);
+        // Every path ends here, so each call leaves exactly one record. Advice is for the cases
+        // where the person may still have something to do.
+        TechResult Done(FixResultKind kind, string message)
+        {
+            var record = new TechRecord(Guid.NewGuid().ToString("N"), DateTime.UtcNow, rb.Id, unasked, kind, message);
+            log.Add(record);
+            return new TechResult(record, kind is FixResultKind.Fixed or FixResultKind.DryRun ? null : rb.Advice);
+        }
+
+        if (rb.Level == FixLevel.Never || fix.Disposition is FixDisposition.Escalate or FixDisposition.Blocked)
+            return Done(FixResultKind.Declined, $"Not run: {fix.Why}.");
+        if (!unasked && !approved)
+            return Done(FixResultKind.Declined, "Needs your approval first; nothing was changed.");
+        if (p.DryRun)
+            return Done(FixResultKind.DryRun, "Practice run, nothing was changed. It would have: " + rb.WhatItDoes);
+
+        // A guided fix changes nothing unless the restore point exists.
+        if (rb.Level == FixLevel.Guided && !await host.CreateRestorePointAsync("Dalrovan: " + rb.Title, ct))
+            return Done(FixResultKind.Failed, "Couldn't create a restore point, so nothing was changed.");
+        FixOutcome outcome;
+        try { outcome = await rb.FixAsync(host, fix.Finding, ct); }
+        catch (Exception e) when (e is not OperationCanceledException) { outcome = new FixOutcome(false, e.Message); }
+        if (!outcome.Done) return Done(FixResultKind.Failed, outcome.Message);
+
+        if (rb.AsksWhetherItWorked)
+            return await host.AskWorkedAsync(rb.Title, ct)
+                ? Done(FixResultKind.Fixed, outcome.Message + " You said it worked.")
+                : Done(FixResultKind.DidntHelp, outcome.Message + " You said it didn't help.");
+        if (!rb.VerifiesByRediagnosis)
+            return Done(FixResultKind.Applied, outcome.Message);
+        // Give the change time to show before reading again.
+        await Task.Delay(settle, ct);
+        return rb.Diagnose(host.Read()) is null
+            ? Done(FixResultKind.Fixed, outcome.Message + " Checked again: the problem is gone.")
+            : Done(FixResultKind.DidntHelp, outcome.Message + " Checked again: the problem is still there.");
     }
 
     /// <summary>Fixable findings as agent signals. Escalations say so.</summary>

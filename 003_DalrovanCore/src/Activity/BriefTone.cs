@@ -1,0 +1,3 @@
+namespace Dalrovan.Core.Activity;
+
+public enum BriefTone { Good, Info, Attention }

@@ -1,0 +1,3 @@
+namespace Dalrovan.Core.Activity;
+
+public enum LeftRunningKind { DevServer, BuildDaemon, Emulator, Container, Wsl, Notebook }

@@ -1,0 +1,3 @@
+namespace Dalrovan.Core.Audio;
+
+public enum SpeakerChannel { Both, Left, Right }

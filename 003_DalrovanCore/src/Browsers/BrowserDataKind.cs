@@ -1,0 +1,5 @@
+namespace Dalrovan.Core.Browsers;
+
+public enum BrowserDataKind { Cache, History, SiteData, Cookies }
+
+public enum BrowserEngine { Chromium, Firefox }
