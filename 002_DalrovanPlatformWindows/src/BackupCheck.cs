@@ -48,18 +48,18 @@ public static class BackupCheck
     }
 
     /// <summary>
-    /// Only a roundtrip that actually ran. "Skipped" is not a result and must not make the menu claim
+    /// Only a roundtrip that actually ran. "NotTested" is not a result and must not make the menu claim
     /// a restore was verified.
     /// </summary>
     public static void Record(DalrovanServices services, FileHistoryCheck.Outcome outcome)
     {
-        if (outcome == FileHistoryCheck.Outcome.Skipped) return;
+        if (outcome == FileHistoryCheck.Outcome.NotTested) return;
         // A failed roundtrip is recorded too, with BackupTestOK false, so a failing restore is
         // reported rather than forgotten.
         services.UpdateSettings(services.Settings with
         {
             BackupTestUtc = DateTime.UtcNow,
-            BackupTestOK = outcome == FileHistoryCheck.Outcome.Passed,
+            BackupTestOK = outcome == FileHistoryCheck.Outcome.Ok,
         });
     }
 }

@@ -19,14 +19,14 @@ public static class DailyFacts
         try
         {
             // Passing true lets this call run the restore roundtrip when one is due. A verdict
-            // lacking either its text or its tone yields no line. Any tone other than Bad or Warn
-            // maps to Good.
+            // lacking either its text or its tone yields no line. Any tone other than Attention or
+            // Info maps to Good.
             var result = BackupCheck.Assess(services, true).Result;
             if (result.Brief is not { } text || result.BriefTone is not { } tone) return null;
             var briefTone = tone switch
             {
-                BackupHealth.Tone.Bad => BriefTone.Bad,
-                BackupHealth.Tone.Warn => BriefTone.Warn,
+                BackupHealth.Tone.Attention => BriefTone.Attention,
+                BackupHealth.Tone.Info => BriefTone.Info,
                 _ => BriefTone.Good,
             };
             return (text, briefTone);

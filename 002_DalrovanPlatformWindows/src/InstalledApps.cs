@@ -140,7 +140,7 @@ public static class InstalledApps
                         Version = $"{v.Major}.{v.Minor}.{v.Build}.{v.Revision}",
                         InstallLocation = SafeLocation(p),
                         InstallDate = p.InstalledDate.LocalDateTime,
-                        Scope = AppScope.StorePackage,
+                        Scope = AppScope.Store,
                         PackageFullName = p.Id.FullName,
                         PackageFamilyName = p.Id.FamilyName,
                     });
@@ -208,7 +208,7 @@ public static class InstalledApps
         switch (plan.Kind)
         {
             // No command is run; the plan's own description is returned as the message.
-            case UninstallKind.NotPossible:
+            case UninstallKind.None:
                 return new UninstallResult(UninstallOutcome.NoUninstaller, plan.Description);
 
             case UninstallKind.StorePackage:

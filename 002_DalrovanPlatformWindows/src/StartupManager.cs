@@ -47,14 +47,14 @@ public static class StartupManager
         // entries.
         var items = new List<StartupItem>();
 
-        ReadRun(items, RegistryHive.CurrentUser, RegistryView.Default, StartupSource.CurrentUserRun, "Run", folders);
+        ReadRun(items, RegistryHive.CurrentUser, RegistryView.Default, StartupSource.UserRun, "Run", folders);
         ReadRun(items, RegistryHive.LocalMachine, RegistryView.Registry64, StartupSource.MachineRun, "Run", folders);
         // The 32-bit view reaches the redirected machine Run key on 64-bit Windows, and the Run32
         // approval key is opened through that same view.
         ReadRun(items, RegistryHive.LocalMachine, RegistryView.Registry32, StartupSource.MachineRun32, "Run32", folders);
 
         ReadFolder(items, Environment.GetFolderPath(Environment.SpecialFolder.Startup),
-            RegistryHive.CurrentUser, StartupSource.StartupFolder, folders);
+            RegistryHive.CurrentUser, StartupSource.UserStartupFolder, folders);
         ReadFolder(items, Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup),
             RegistryHive.LocalMachine, StartupSource.CommonStartupFolder, folders);
 
@@ -181,7 +181,7 @@ public static class StartupManager
                 {
                     Name = display,
                     SystemId = name,
-                    Source = StartupSource.Service,
+                    Source = StartupSource.WindowsService,
                     Command = command,
                     Executable = exe,
                     Publisher = Publisher(exe),
@@ -323,7 +323,7 @@ public static class StartupManager
 
         // Only CurrentUserRun maps to "Run"; every other changeable item is written under
         // StartupFolder, the key ReadFolder reads for the per-user folder.
-        var subkey = item.Source == StartupSource.CurrentUserRun ? "Run" : "StartupFolder";
+        var subkey = item.Source == StartupSource.UserRun ? "Run" : "StartupFolder";
 
         // CreateSubKey opens the key or creates it, so the first toggle works on an account that
         // has never had one.
@@ -335,7 +335,7 @@ public static class StartupManager
         // Reversible and low stakes, so no before-image: there is no destructive work to undo, only a switch to throw
         log.Append(new AuditEntry
         {
-            Kind = CleanupKind.Startup,
+            Kind = CleanupKind.StartupChange,
             Summary = (enabled ? "Turned on" : "Turned off") + " " + item.Name + " at sign-in"
         });
     }
@@ -362,7 +362,7 @@ public static class StartupManager
         // Scheduled tasks map to the Task Scheduler console and services to the Services console;
         // every other source falls back to Task Manager.
         var console = source == StartupSource.ScheduledTask ? "taskschd.msc"
-            : source == StartupSource.Service ? "services.msc" : null;
+            : source == StartupSource.WindowsService ? "services.msc" : null;
         if (console is null) { OpenTaskManager(); return; }
 
         var system = Environment.GetFolderPath(Environment.SpecialFolder.System);
