@@ -509,7 +509,7 @@ try
             break;
         }
 
-        case "growth" or "growth ":
+        case var _ when args_.Count >= 1 && args_[0] == "growth":
         {
             // --days is clamped to 1..120, so 400 becomes 120; a missing or unparsable value gives
             // 7.
@@ -582,10 +582,9 @@ try
                 if (toRun is null) { Console.WriteLine("That problem isn't showing right now; nothing to fix."); break; }
                 Console.WriteLine($"{toRun.Finding.Title}: {toRun.Finding.Detail}\nDalrovan will: {toRun.Runbook.WhatItDoes}");
                 var proceed = yes;
-                // Prompts unless --yes was given or the plan already marks the fix
-                // OfferPreApproved or AutoRun; only y or yes, in any case, proceed, and end of
-                // input counts as no.
-                if (!yes && toRun.Disposition is not (FixDisposition.OfferPreApproved or FixDisposition.AutoRun))
+                // Prompts unless --yes was given or the plan already lets the fix run on its own
+                // (Auto); only y or yes, in any case, proceed, and end of input counts as no.
+                if (!yes && toRun.Disposition is not FixDisposition.Auto)
                 {
                     Console.Write("Go ahead? [y/N] ");
                     var answer = Console.ReadLine()?.Trim().ToLowerInvariant();
@@ -593,15 +592,16 @@ try
                 }
                 // An explicit run from the CLI is the user's own button press,
                 // so the decision above is what acting means.
-                if (toRun.Disposition == FixDisposition.Offer) toRun = toRun with { Disposition = FixDisposition.MayRun };
+                if (toRun.Disposition == FixDisposition.Ask) toRun = toRun with { Disposition = FixDisposition.Starting };
                 // ApplyAsync gets the decision, the log and a ten-second span; the Result in its
                 // record decides the exit code.
                 var result = Technician.ApplyAsync(toRun, host, policy, proceed, log, TimeSpan.FromSeconds(10), cts.Token).GetAwaiter().GetResult();
                 Console.WriteLine($"{result.Record.Result}: {result.Record.Message}");
-                if (result.Advice is not null && result.Record.Result != FixResultKind.Succeeded)
+                if (result.Advice is not null && result.Record.Result is not (FixResultKind.Fixed or FixResultKind.Applied))
                     Console.WriteLine("Next: " + result.Advice);
-                // Succeeded and NeedsApproval exit 0; every other result exits 1.
-                return result.Record.Result is FixResultKind.Succeeded or FixResultKind.NeedsApproval ? 0 : 1;
+                // A fix that ran (Fixed, or Applied where it can't be checked) and one left for
+                // approval (Declined) exit 0; every other result exits 1.
+                return result.Record.Result is FixResultKind.Fixed or FixResultKind.Applied or FixResultKind.Declined ? 0 : 1;
             }
             if (json)
             {
@@ -897,7 +897,7 @@ try
                 // entry with a recycled path that exists, then restores it with Restore; that last
                 // check runs only when an entry came back.
                 var result = services.Removal.Remove([new RemovalRequest(file, 40)],
-                    CleanupKind.BrowserCache, "Self-test (scratch file)", CancellationToken.None, false);
+                    CleanupKind.Browser, "Self-test (scratch file)", CancellationToken.None, false);
                 Check(result.Removed.Count == 1 && !File.Exists(file), "Scratch file moved to the Recycle Bin");
                 var registered = result.Removed.FirstOrDefault();
                 Check(registered?.RecycledPath is not null && File.Exists(registered.RecycledPath), $"Located it in the bin: {registered?.RecycledPath}");

@@ -51,6 +51,14 @@ public class CoreRulesTests
     }
 
     [Fact]
+    public void HelperPipeNamesAreOnlyThoseTheAppMints()
+    {
+        Assert.True(Dalrovan.Core.Activity.Power.IsValidPipeName(Dalrovan.Core.Activity.Power.NewPipeName()));
+        Assert.False(Dalrovan.Core.Activity.Power.IsValidPipeName("dalrovan-" + new string('g', 32)));
+        Assert.False(Dalrovan.Core.Activity.Power.IsValidPipeName("other-pipe"));
+    }
+
+    [Fact]
     public void WinPathFollowsWindowsRules()
     {
         string root = Path.GetTempPath();

@@ -5,7 +5,6 @@
  */
 using Dalrovan.Core.Activity;
 using Dalrovan.Core.Models;
-using Dalrovan.Core.Performance;
 
 namespace Dalrovan.App.ViewModels;
 

@@ -11,9 +11,7 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Dalrovan.App.Services;
 using Dalrovan.Core.Assistant;
-using Dalrovan.Core.Browser;
 using Dalrovan.Core.Illustrations;
-using Dalrovan.Core.Photos;
 
 namespace Dalrovan.App.ViewModels;
 

@@ -41,7 +41,7 @@ public sealed class RunbookRow : ObservableObject
     /// other source gets an empty string.
     /// </summary>
     public string From => Stored.From
-        ?? (Stored.Source == RunbookSource.File ? "From a file" : "");
+        ?? (Stored.Source == RunbookSource.Shared ? "From a file" : "");
 
     public string StepsText => Stored.Runbook.PlainSteps;
     public string? Problem { get; }
@@ -117,7 +117,7 @@ public sealed class RunbooksViewModel : PageViewModel
         ReadyMade = [.. PerformanceRunbooks.All.Select(r => new ReadyMadeRow(r))];
 
         UpgradeCommand = new(() => _app.Plan.Allow(ProFeature.Runbooks));
-        NewCommand = new(() => Edit(new(CustomRunbooks.Blank(), RunbookSource.InstallFolder, true, null)));
+        NewCommand = new(() => Edit(new(CustomRunbooks.Blank(), RunbookSource.Own, true, null)));
         RecordCommand = new(Record);
         ImportCommand = new(Import);
         TeamCommand = new(() => RunbookWindows.Team(_app, null));
@@ -134,7 +134,7 @@ public sealed class RunbooksViewModel : PageViewModel
             // saved.
             if (p is ReadyMadeRow r) Edit(new(
                 r.Runbook with { Id = CustomRunbook.NewId() },
-                RunbookSource.InstallFolder, true, null));
+                RunbookSource.Own, true, null));
         });
 
         EditCommand = new(p => { if (p is RunbookRow r) Edit(r.Stored); });
@@ -206,7 +206,7 @@ public sealed class RunbooksViewModel : PageViewModel
         if (r is null) { Dialogs.Info("Nothing recorded", "No maintenance task finished while recording, so there's nothing to save."); return; }
         // The recorded runbook goes through the same editor as a new one, so the user can review
         // it before it is saved.
-        Edit(new(r, RunbookSource.InstallFolder, true, null));
+        Edit(new(r, RunbookSource.Own, true, null));
     }
 
     void Import()

@@ -53,8 +53,8 @@ public static class Power
     /// foreign pipe cannot be spliced in.
     /// </summary>
     public static bool IsValidPipeName(string name)
-        => name is { Length: 38 } && name.StartsWith("dalrovan-", StringComparison.Ordinal)
-            && name[6..].All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
+        => name is { Length: 41 } && name.StartsWith("dalrovan-", StringComparison.Ordinal)
+            && name[9..].All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
 
     /// <summary>
     /// A name only this app holds. Created by the app and handed to the sampler
