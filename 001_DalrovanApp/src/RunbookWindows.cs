@@ -287,7 +287,7 @@ internal static class RunbookWindows
     {
         // Here, from the Tools list, you manage your teams. From Edit, or the runbooks
         // window, you pick one for THIS runbook, and nothing is saved until you do.
-        if (!app.Plan.Allow(Dalrovan.Core.Plans.ProFeature.CloudBackup)) return;
+        if (!app.Plan.Allow(Dalrovan.Core.Plans.ProFeature.CustomRunbooks)) return;
         if (Dalrovan.Platform.Windows.PortableSession.Current is not null)
         {
             // A portable session stops here without touching the account.
@@ -404,7 +404,7 @@ internal static class RunbookWindows
                     {
                         // Validated as a shared-account runbook before upload; only the first
                         // problem is shown.
-                        List<string> why = sharing.Problems(RunbookSource.SharedAccount);
+                        List<string> why = sharing.Problems(RunbookSource.Shared);
                         if (why is { Count: >= 1 }) { message.Text = CustomRunbook.Explain(why[0]); return; }
 
                         using var ok = await Call("share", new

@@ -53,10 +53,10 @@ public sealed class TreemapView : FrameworkElement
     /// </summary>
     private static readonly Dictionary<FileCategory, Brush> CategoryBrushes = new()
     {
-        [FileCategory.Video] = Freeze(0xB9, 0x77, 0x0E), [FileCategory.Image] = Freeze(0x23, 0x86, 0x36),
-        [FileCategory.Installer] = Freeze(0xC0, 0x39, 0x2B), [FileCategory.Archive] = Freeze(0x8E, 0x44, 0xAD),
-        [FileCategory.Document] = Freeze(0xA0, 0x5A, 0x2C), [FileCategory.Audio] = Freeze(0x0E, 0x7C, 0x86),
-        [FileCategory.Code] = Freeze(0x5D, 0x6D, 0x7E), [FileCategory.Binary] = Freeze(0x56, 0x65, 0x73),
+        [FileCategory.Videos] = Freeze(0xB9, 0x77, 0x0E), [FileCategory.Images] = Freeze(0x23, 0x86, 0x36),
+        [FileCategory.Applications] = Freeze(0xC0, 0x39, 0x2B), [FileCategory.Archives] = Freeze(0x8E, 0x44, 0xAD),
+        [FileCategory.Documents] = Freeze(0xA0, 0x5A, 0x2C), [FileCategory.Audio] = Freeze(0x0E, 0x7C, 0x86),
+        [FileCategory.Developer] = Freeze(0x5D, 0x6D, 0x7E), [FileCategory.System] = Freeze(0x56, 0x65, 0x73),
         [FileCategory.Other] = Freeze(0x6C, 0x7A, 0x89),
     };
     /// <summary>

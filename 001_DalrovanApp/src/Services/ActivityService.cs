@@ -21,7 +21,7 @@ public sealed class ActivityService : IDisposable
     /// <summary>
     /// If each ingest keeps one entry, 900 entries at the two-second tick cover about 30 minutes.
     /// </summary>
-    public ActivityMonitor Monitor { get; } = new(historySize: 900);
+    public ActivityMonitor Monitor { get; } = new(historyLimit: 900);
 
     /// <summary>Temperatures from the elevated helper, present once it is running.</summary>
     public ElevatedThermal? Thermal { get; private set; }

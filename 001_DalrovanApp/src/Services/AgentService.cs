@@ -203,7 +203,7 @@ public sealed partial class AgentService : ObservableObject
 
     /// <summary>The fix policy this subscription and settings allow.</summary>
     private TechPolicy Policy() => new(
-        AllowAutoFix: Modes().Mode(AgentCategory.Technician) == AgentMode.Autopilot,
+        AutoAllowed: Modes().Mode(AgentCategory.Fixes) == AgentMode.Autopilot,
         DryRun: _app.Services.Settings.TechDryRun
     );
 
@@ -212,10 +212,10 @@ public sealed partial class AgentService : ObservableObject
     {
         // Matched against the latest app list, so a process that has already exited simply drops
         // out; if none remain, the quit counts as a success.
-        var matching = _activity.Monitor.Apps.Where(a => pids.Contains(a.Pid)).ToList();
+        var matching = _activity.Monitor.Apps.Where(a => a.Pids.Any(pids.Contains)).ToList();
         if (matching.Count == 0) return new FixOutcome(true, "It had already closed.");
         var msgs = new List<string>();
-        foreach (var a in matching) msgs.Add(await _activity.QuitAsync(a));
+        foreach (var a in matching) msgs.Add(await _activity.QuitAsync(a, force: false));
         // Counts as a success when any quit message starts with "Quit " or "Asked "; all messages
         // are joined into the outcome text.
         return new FixOutcome(msgs.Any(m => m.StartsWith("Quit ", StringComparison.Ordinal) ||
@@ -259,9 +259,9 @@ public sealed partial class AgentService : ObservableObject
     }
 
     /// <summary>
-    /// Performance routines always run under the built-in source.
+    /// Performance routines always run under the Own source, as Dalrovan ships them.
     /// </summary>
-    public Task RunPerformanceAsync(CustomRunbook r) => RunAsync(r.StartedByHand(RunbookSource.Builtin));
+    public Task RunPerformanceAsync(CustomRunbook r) => RunAsync(r.StartedByHand(RunbookSource.Own));
 
     /// <summary>Runs one fix through the Technician and records a maintenance task that ran.</summary>
     /// <param name="approved">Whether the person agreed to this fix.</param>
@@ -274,9 +274,9 @@ public sealed partial class AgentService : ObservableObject
         // changed.
         _techHost.Invalidate();
         var runbookId = pf.Runbook.MaintenanceTask;
-        // A maintenance task counts as ran only when the fix was Fixed or NeedsReview; failures
+        // A maintenance task counts as ran only when the fix was Fixed or DidntHelp; failures
         // and practice runs leave it due.
-        if (runbookId != null && result.Record.Result is FixResultKind.Fixed or FixResultKind.NeedsReview)
+        if (runbookId != null && result.Record.Result is FixResultKind.Fixed or FixResultKind.DidntHelp)
             _app.CustomRunbooks.Ran(runbookId);
         return result;
     }
@@ -295,10 +295,10 @@ public sealed partial class AgentService : ObservableObject
             var state = await ReadAsync();
             var ctx = new AttentionContext(state.NowUtc, null);
             var (_, techSignals) = await TechAsync(ctx);
-            // A refresh is treated as approved for the session and not suppressed, with no audit
-            // entries, so every eligible card can show; at most six are kept.
+            // A refresh counts as the person looking at the app (no notifications, no autopilot,
+            // nothing saved) and is not a dry run, with no audit entries; at most six cards are kept.
             var pass = await Engine.DecideAsync(state, ctx, Config(), Modes(), Array.Empty<AuditEntry>(),
-                Workflows(), approvedThisSession: true, suppressed: false, extraSignals: techSignals);
+                Workflows(), lookingAtApp: true, dryRun: false, fixes: techSignals);
             // Cleared only after the pass succeeds; an IO or access failure keeps the current
             // cards, and other exceptions propagate.
             Cards.Clear();
@@ -430,7 +430,7 @@ public sealed partial class AgentService : ObservableObject
     {
         // Escalated or held-back findings never run. The report is built before the dialog, and
         // the method returns false whether or not it is copied.
-        if (pf.Disposition is FixDisposition.Escalate or FixDisposition.HeldBack)
+        if (pf.Disposition is FixDisposition.Escalate or FixDisposition.Blocked)
         {
             var report = Report();
             if (Dialogs.Confirm(pf.Finding.Title,
@@ -443,7 +443,7 @@ public sealed partial class AgentService : ObservableObject
 
         // Each note begins with a blank line, so empty notes add nothing to the dialog text.
         var admin = pf.Runbook.NeedsAdmin ? "\n\nWindows will ask for administrator approval." : "";
-        var restore = pf.Disposition == FixDisposition.RestorePoint
+        var restore = pf.Disposition == FixDisposition.Guided
             ? "\n\nDalrovan creates a restore point first; if it can't, nothing is changed."
             : "";
         // Cautions come from a custom or performance runbook with the same id; built-in runbooks
@@ -463,12 +463,12 @@ public sealed partial class AgentService : ObservableObject
         }
 
         var result = await ApplyAsync(pf, true);
-        // Every result other than Fixed, practice or NeedsReview is shown as a failure.
+        // Every result other than Fixed, practice or DidntHelp is shown as a failure.
         var title = result.Record.Result switch
         {
             FixResultKind.Fixed => "Fixed",
             FixResultKind.DryRun => "Practice run",
-            FixResultKind.NeedsReview => "That didn't fix it",
+            FixResultKind.DidntHelp => "That didn't fix it",
             _ => "Couldn't fix it",
         };
         // Advice is shown only when the fix didn't fully succeed.

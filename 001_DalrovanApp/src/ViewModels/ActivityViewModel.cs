@@ -90,7 +90,7 @@ public sealed class ActivityViewModel : PageViewModel
         CloseSlowdownCommand = new(() => ShowSlowdown = false);
         // The result of Allow is discarded here. If the plan does change, the PlanChanged
         // subscription below reruns ShowCauses and fills in the other causes.
-        SeeAllCausesCommand = new(() => _app.Plan.Allow(ProFeature.MultipleCauses));
+        SeeAllCausesCommand = new(() => _app.Plan.Allow(ProFeature.FullSlowdownReport));
         FixCommand = new(p => FixAsync(p as SlowdownCauseRow));
         // Runs only when the row carries a runbook and the shell has supplied RunRunbook.
         // Otherwise it completes at once and does nothing.
@@ -176,7 +176,7 @@ public sealed class ActivityViewModel : PageViewModel
     {
         // An empty list does nothing. Otherwise the Pro check must pass before any app is put to
         // sleep.
-        if (keys.Count == 0 || !_app.Plan.Allow(ProFeature.BackgroundOptimizer)) return;
+        if (keys.Count == 0 || !_app.Plan.Allow(ProFeature.PerformanceOptimizer)) return;
         // The service's sentence about what was slept becomes the message, and the lists are
         // rebuilt to show the new state.
         OptimizerMessage = _activity.Sleep(keys);
@@ -407,7 +407,7 @@ public sealed class ActivityViewModel : PageViewModel
 
                 // A non-null reason from ProcessGuard stops the quit, and the reason is shown as
                 // is.
-                var reason = ProcessGuard.WhyNot(app, force: false);
+                var reason = ProcessGuard.WhyNot(app, anyCritical: false);
                 if (reason is not null)
                 {
                     Dialogs.Info("Quit", reason);
@@ -422,14 +422,14 @@ public sealed class ActivityViewModel : PageViewModel
                 await DiagnoseAsync();
                 return;
 
-            case SlowdownDiagnosis.FixKind.OpenDiskCleaner:
+            case SlowdownDiagnosis.FixKind.OpenStorage:
                 // Closes the panel, then asks the shell to open the Storage page. If Navigate
                 // wasn't set, only the panel closes.
                 ShowSlowdown = false;
                 Navigate?.Invoke("Storage");
                 return;
 
-            case SlowdownDiagnosis.FixKind.LowPowerMode:
+            case SlowdownDiagnosis.FixKind.PowerSettings:
                 // opens Windows' own battery saver settings page
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ms-settings:batterysaver") { UseShellExecute = true });
                 return;
@@ -648,7 +648,7 @@ public sealed class ActivityViewModel : PageViewModel
     private async Task QuitAsync(bool force)
     {
         if (Selected is not { } app) return;
-        if (ProcessGuard.WhyNot(app.App, force: false) is { } reason)
+        if (ProcessGuard.WhyNot(app.App, anyCritical: false) is { } reason)
         {
             Dialogs.Info("Quit", reason);
             return;

@@ -39,10 +39,12 @@ public sealed class AppModel : ObservableObject
     /// </summary>
     private int _busy;
     /// <summary>
-    /// How many of the in-flight tasks were started with canCancel false; any value above zero
+    /// How many of the in-flight tasks were started with allowCancel false; any value above zero
     /// disables Cancel.
     /// </summary>
     private int _nonCancelable;
+    /// <summary>How many in-flight tasks asked for a bar without a fraction; above zero the bar is indeterminate.</summary>
+    private int _noFraction;
     /// <summary>The model starts cancellable; a busy-but-uncancelable task disables the Cancel command.</summary>
     private CancellationTokenSource _cts = new();
     private string _status = "Ready";
@@ -157,9 +159,9 @@ public sealed class AppModel : ObservableObject
             ? snapshot.Detail
             : $"{snapshot.Files:N0} files · {Formatting.Bytes(snapshot.Bytes)}";
         Status = $"{phase} — {detail}";
-        Indeterminate = snapshot.Indeterminate;
+        Indeterminate = snapshot.Indeterminate || _noFraction > 0;
         // An indeterminate bar is held at zero so it shows no stale fraction.
-        Fraction = snapshot.Indeterminate ? 0 : snapshot.Fraction;
+        Fraction = Indeterminate ? 0 : snapshot.Fraction;
     }
 
     /// <summary>
@@ -185,7 +187,7 @@ public sealed class AppModel : ObservableObject
             // Recycling is logged as a removal event by RemoveAsync, so it is not logged here as a
             // scan.
             if (phase != "Moving to the Recycle Bin")
-                PortableSession.Current?.Note(EventKind.Scan, phase, true);
+                PortableSession.Current?.Note(EventKind.Check, phase, true);
             return result;
         }
         finally
@@ -197,36 +199,54 @@ public sealed class AppModel : ObservableObject
         }
     }
 
-    /// <summary>Runs a cancellable task. Targeted removal may finish, but must not submit duplicate requests.</summary>
+    /// <summary>
+    /// Runs a cancellable task. Targeted removal may finish, but must not submit duplicate requests.
+    /// With <paramref name="keepOnError"/> a failure stays on the status line instead of "Ready"
+    /// (the exception still reaches the caller); <paramref name="indeterminate"/> keeps the bar
+    /// without a fraction for the whole task.
+    /// </summary>
     public async Task<T> RunTaskAsync<T>(
-        string phase, Func<ScanProgress, CancellationToken, Task<T>> work, bool canCancel = true)
+        string phase, Func<ScanProgress, CancellationToken, Task<T>> work, bool allowCancel = true,
+        bool keepOnError = false, bool indeterminate = false)
     {
         if (_busy == 0) { _cts = new CancellationTokenSource(); Progress.Reset(); }
         Progress.SetPhase(phase);
         _busy++;
-        if (!canCancel) _nonCancelable++;
+        if (!allowCancel) _nonCancelable++;
+        if (indeterminate) _noFraction++;
         Tick();
         OnPropertyChanged(nameof(IsBusy));
         CommandManager.InvalidateRequerySuggested();
+        string? failure = null;
         // No Task.Run here, so work runs on the UI thread until its first await; when it cannot be
         // cancelled it gets CancellationToken.None.
-        try { return await work(Progress, canCancel ? _cts.Token : CancellationToken.None).ConfigureAwait(true); }
+        try { return await work(Progress, allowCancel ? _cts.Token : CancellationToken.None).ConfigureAwait(true); }
+        catch (Exception ex) when (keepOnError && ex is not OperationCanceledException)
+        {
+            failure = $"{phase} didn't finish — {ex.Message}";
+            throw;
+        }
         finally
         {
-            if (!canCancel) _nonCancelable--;
+            if (!allowCancel) _nonCancelable--;
+            if (indeterminate) _noFraction--;
             _busy--;
             OnPropertyChanged(nameof(IsBusy));
             CommandManager.InvalidateRequerySuggested();
-            if (_busy == 0) Status = "Ready";
+            if (_busy == 0) Status = failure ?? "Ready";
         }
     }
 
-    /// <summary>The shared scan: started on the first call, reused afterwards. Pages await the same task.</summary>
-    public Task<WalkResult> WalkAsync(bool refresh = false)
+    /// <summary>
+    /// The shared scan: started on the first call, reused afterwards. Pages await the same task.
+    /// <paramref name="refresh"/>, <paramref name="force"/> and <paramref name="reads"/> each ask to
+    /// read the disk again; <paramref name="includeCache"/> false also refuses to patch the last result.
+    /// </summary>
+    public Task<WalkResult> WalkAsync(bool refresh = false, bool force = false, bool reads = false, bool includeCache = true)
     {
-        // A new scan starts on the first call, on refresh, or when the cached task failed or was
-        // cancelled; otherwise every caller awaits the same task.
-        if (_walk == null | refresh || _walk.IsFaulted || _walk.IsCanceled)
+        // A new scan starts on the first call, on refresh, when the cache is refused, or when the
+        // cached task failed or was cancelled; otherwise every caller awaits the same task.
+        if (_walk == null || refresh || force || reads || !includeCache || _walk.IsFaulted || _walk.IsCanceled)
         {
             // Captured before the new run, so patching builds on the last successful result.
             var previous = LastWalk;
@@ -238,9 +258,9 @@ public sealed class AppModel : ObservableObject
                     AppDataRoot = Path.Combine(Services.Folders.Home, "AppData"),
                 };
                 var roots = Services.ScanRoots;
-                // Patching is tried only with a previous result and a single scan root equal to
-                // the tracker's root; any other case takes a full walk.
-                var changed = _tracker is { } tracker && previous != null && roots.Count == 1
+                // Patching is tried only when the cache is allowed, with a previous result and a
+                // single scan root equal to the tracker's root; any other case takes a full walk.
+                var changed = includeCache && _tracker is { } tracker && previous != null && roots.Count == 1
                               && string.Equals(roots[0], tracker.Root, StringComparison.OrdinalIgnoreCase)
                             ? tracker.TryTake() : null;
                 // Resets the tracker's baseline so the next scan only sees changes made after this
@@ -287,7 +307,7 @@ public sealed class AppModel : ObservableObject
         // Logged only if something was attempted; the event counts as successful only when nothing
         // failed.
         if (result.Removed.Count + result.Failures.Count > 0)
-            PortableSession.Current?.Note(EventKind.Removal,
+            PortableSession.Current?.Note(EventKind.Fix,
                 $"{what}: moved {Formatting.Count(result.Removed.Count, "item")} ({Formatting.Bytes(result.Bytes)}) to the Recycle Bin",
                 result.Failures.Count == 0);
 
@@ -380,7 +400,7 @@ public sealed class AppRow : ObservableObject
     public string Name => App.Name;
     public string Publisher => App.Publisher ?? "";
     public string Version => App.Version ?? "";
-    public string Kind => App.Scope switch { AppScope.CurrentUser => "Just you", AppScope.Store => "Store app", _ => "All users" };
+    public string Kind => App.Scope switch { AppScope.User => "Just you", AppScope.Store => "Store app", _ => "All users" };
     /// <summary>
     /// SizeText is raised only when Set reports that the value actually changed.
     /// </summary>

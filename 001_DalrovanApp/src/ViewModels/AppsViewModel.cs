@@ -119,7 +119,7 @@ public sealed class AppsViewModel : PageViewModel
     /// <summary>The registered command and how the selected app would be uninstalled.</summary>
     public UninstallPlan? Plan => Selected != null
         ? CommandLine.Plan(Selected.App,
-            windowsSystem32: Path.Combine(_app.Services.Folders.WindowsDir, "System32"))
+            system32: Path.Combine(_app.Services.Folders.WindowsDir, "System32"))
         : null;
 
     public string PlanText
@@ -163,7 +163,7 @@ public sealed class AppsViewModel : PageViewModel
         foreach (var a in _all)
             Rows.Add(new AppRow(a));
 
-        Summary = _all.Count.Count("app") + " installed";
+        Summary = Formatting.Count(_all.Count, "app") + " installed";
 
         // Measuring folders is slow, so it happens after the list is already on screen.
         // Only folders with a recorded location are measured.
@@ -197,9 +197,9 @@ public sealed class AppsViewModel : PageViewModel
             (_, ct) => InstalledApps.UninstallAsync(app, plan, progress, ct),
             allowCancel: true);
 
-        // Only Started goes on to logging and the leftover search; any other outcome shows its
+        // Only Removed goes on to logging and the leftover search; any other outcome shows its
         // message, and Verified also reloads the list.
-        if (result.Outcome != UninstallOutcome.Started)
+        if (result.Outcome != UninstallOutcome.Removed)
         {
             Dialogs.Info($"Uninstall {app.Name}", result.Message);
             if (result.Outcome == UninstallOutcome.Verified)
@@ -222,7 +222,7 @@ public sealed class AppsViewModel : PageViewModel
         // Leftovers are AppData folders that nothing points to any more.
         var validator = _app.Services.Validator;
         var leftovers = LeftoverFinder.Find(app, _app.Services.Folders, _all)
-            .Where(l => validator.IsRemovable(l.Path, skipExistenceCheck: true))
+            .Where(l => validator.IsRemovable(l.Path, allowAppDataFolder: true))
             .ToList();
 
         if (leftovers.Count == 0)
@@ -238,11 +238,11 @@ public sealed class AppsViewModel : PageViewModel
             "Measuring leftovers",
             (_, ct) => leftovers.Select(l => (l, Dalrovan.Core.Scan.DiskUsage.Measure(l.Path, ct: ct).Bytes)).ToList());
 
-        var list = string.Join("\n", sized.Select(s => $"• {s.L.Path} ({s.Bytes.Bytes()})"));
+        var list = string.Join("\n", sized.Select(s => $"• {s.L.Path} ({Formatting.Bytes(s.Bytes)})"));
         if (!Dialogs.Confirm(
                 "Leftover folders",
-                $"{app.Name} was removed. It left {sized.Count.Count("folder")} in AppData " +
-                $"({sized.Sum(s => s.Bytes).Bytes()}):\n\n{list}\n\n" +
+                $"{app.Name} was removed. It left {Formatting.Count(sized.Count, "folder")} in AppData " +
+                $"({Formatting.Bytes(sized.Sum(s => s.Bytes))}):\n\n{list}\n\n" +
                 "They usually hold its settings and caches. You can put them back from History.",
                 "Move to Recycle Bin"))
         {
@@ -252,8 +252,9 @@ public sealed class AppsViewModel : PageViewModel
         }
 
         // Each request carries the size measured above, and the batch is filed under Uninstall
-        // with the app's name as its label.
+        // with the app's name as its label. These folders sit directly in AppData, which only
+        // this leftover phase may remove.
         await _app.RemoveAsync(sized.Select(s => new Dalrovan.Core.Safety.RemovalRequest(s.L.Path, s.Bytes)).ToList(),
-            CleanupKind.Uninstall, app.Name + " leftovers");
+            CleanupKind.Uninstall, app.Name + " leftovers", allowAppDataFolders: true);
     }
 }

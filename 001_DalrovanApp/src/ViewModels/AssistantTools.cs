@@ -138,7 +138,7 @@ public sealed class AssistantTools : IAssistantHost
                     new CleanupEngine().Scan(_app.Services.CleanupContext(_app.LastWalk?.Root), p, null, c));
                 // Only items rated Confident are indexed and counted in the one-go total; the
                 // category lines also count riskier items.
-                var safe = cats.SelectMany(x => x.Items).Where(i => i.Risk == RiskLevel.Confident).ToList();
+                var safe = cats.SelectMany(x => x.Items).Where(i => i.Risk == RiskLevel.Safe).ToList();
                 Index.Add(safe.SelectMany(i => i.Paths));
                 // The reply shows the twelve largest non-empty categories, then the confident
                 // total.
@@ -218,7 +218,7 @@ public sealed class AssistantTools : IAssistantHost
                 // through DiskUsage.Measure.
                 var requests = accepted.Select(p => new RemovalRequest(p,
                     File.Exists(p) ? new FileInfo(p).Length : DiskUsage.Measure(p).Bytes)).ToList();
-                var result = await _app.RemoveAsync(requests, CleanupKind.Assistant, "Assistant");
+                var result = await _app.RemoveAsync(requests, CleanupKind.SmartClean, "Assistant");
                 // A null result is reported as the person declining the removal.
                 return result is null ? "The person chose not to remove them."
                     : $"Moved {result.Removed.Count} item(s), {Formatting.Bytes(result.Bytes)}, to the Recycle Bin." +

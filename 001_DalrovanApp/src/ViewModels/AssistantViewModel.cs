@@ -303,10 +303,10 @@ public sealed class AssistantViewModel : PageViewModel
             (s.Status switch
              {
                  PlanRun.Status.Done => "✓",
-                 PlanRun.Status.Working => "…",
+                 PlanRun.Status.Running => "…",
                  PlanRun.Status.Skipped => "✗",
                  PlanRun.Status.Failed => "!",
-                 PlanRun.Status.Cancelled => "–",
+                 PlanRun.Status.Declined => "–",
                  _ => $"{i + 1}.",
              }) + " " + s.Text + (s.Asks ? "  (asks first)" : "")) ];
 

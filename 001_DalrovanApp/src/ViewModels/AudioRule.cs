@@ -11,7 +11,7 @@ public sealed record AudioRule(
     AudioRuleAction Action,
     int Hour,
     int Minute,
-    string OutputId,
+    string? OutputId,
     string OutputName,
     int Level,
     string Preset,

@@ -62,8 +62,8 @@ public sealed class BackupViewModel : PageViewModel
     /// <summary>
     /// These states set the "!" badge.
     /// </summary>
-    public bool Bad => _result?.Status is BackupHealth.Status.Problem or BackupHealth.Status.NeverRun
-        or BackupHealth.Status.RanWithErrors;
+    public bool Bad => _result?.Status is BackupHealth.Status.Overdue or BackupHealth.Status.None
+        or BackupHealth.Status.Failed;
     public AsyncCommand RefreshCommand { get; }
     public AsyncCommand TestCommand { get; }
     public RelayCommand SettingsCommand { get; }
@@ -83,7 +83,7 @@ public sealed class BackupViewModel : PageViewModel
             // the interface thread keeps the window responsive in the meantime.
             var services = _app.Services;
             (_status, _result) =
-                await Task.Run(() => BackupCheck.Assess(services));
+                await Task.Run(() => BackupCheck.Assess(services, testIfDue: false));
             // If Assess throws, the badge is not set, but finally still clears _busy.
             Badge = Bad ? "!" : null;
         }

@@ -40,7 +40,7 @@ public sealed class BatteryViewModel : PageViewModel
         _log = new BatteryLog(Path.Combine(app.Services.DataDirectory, "battery.jsonl"));
 
         RefreshCommand = new AsyncCommand(LoadAsync);
-        UnlockCommand = new RelayCommand(() => _app.Plan.Allow(ProFeature.BatteryHealth));
+        UnlockCommand = new RelayCommand(() => _app.Plan.Allow(ProFeature.BatteryCoach));
 
         // Takes a first reading straight away, so the log starts growing as soon as the page
         // exists instead of an hour later.
@@ -109,7 +109,7 @@ public sealed class BatteryViewModel : PageViewModel
                 _log.Samples(),
                 _log.Health(),
                 b.Health is { } health ? (int)Math.Round(health * 100) : (int?)null,
-                b.CycleCount),
+                b.CycleCount, MaxCycles: null),
                 DateTime.UtcNow);
 
             return (b, r);
@@ -143,15 +143,15 @@ public sealed class BatteryViewModel : PageViewModel
                 f.Advice,
                 f.Tone switch
                 {
-                    BatteryCoach.Tone.Problem => "#D9534F",
-                    BatteryCoach.Tone.Warning => "#E69500",
+                    BatteryCoach.Tone.Attention => "#D9534F",
+                    BatteryCoach.Tone.Info => "#E69500",
                     _ => "#3BA55C",
                 }));
         }
 
         _hidden = result.Findings.Count - shown.Count;
-        // The page is badged only when some finding is a Problem; Warnings alone clear the badge.
-        Badge = result.Findings.Any(f => f.Tone == BatteryCoach.Tone.Problem) ? "!" : null;
+        // The page is badged only when some finding needs attention; Info findings alone clear the badge.
+        Badge = result.Findings.Any(f => f.Tone == BatteryCoach.Tone.Attention) ? "!" : null;
         Notify();
     }
 

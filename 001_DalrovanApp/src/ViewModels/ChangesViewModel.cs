@@ -39,18 +39,18 @@ public sealed class ChangeRowViewModel(
     public string Detail => Change.Item.Kind == "startup" ? Change.Item.Key : "";
 
     /// <summary>
-    /// Changes whose undo is Nothing get an empty title, and CanUndo lets the view hide the button
+    /// Changes whose undo is None get an empty title, and CanUndo lets the view hide the button
     /// for them.
     /// </summary>
     public string UndoTitle => Change.Undo switch
     {
-        ChangeDiff.Undo.OffInStartup => "Turn off…",
+        ChangeDiff.Undo.TurnOffStartup => "Turn off…",
         ChangeDiff.Undo.Uninstall => "Uninstall…",
-        ChangeDiff.Undo.OpenDefaults => "Change back…",
+        ChangeDiff.Undo.OpenSettings => "Change back…",
         _ => "",
     };
 
-    public bool CanUndo => Change.Undo != ChangeDiff.Undo.Nothing;
+    public bool CanUndo => Change.Undo != ChangeDiff.Undo.None;
 
     /// <summary>
     /// The command captures the constructor's change and callback, so each row undoes exactly its
@@ -109,7 +109,7 @@ public sealed class ChangesViewModel : PageViewModel
             if (value == null || ReferenceEquals(value, _selected)) return;
 
             if (!ChangeDiff.FreeCanUse(value.Snapshot, Snapshots.Select(s => s.Snapshot).ToList()) &&
-                !_app.Plan.Allow(ProFeature.UnlimitedSnapshots))
+                !_app.Plan.Allow(ProFeature.ChangeHistory))
             {
                 // Raising the change without storing the value makes a bound picker re-read the
                 // old selection and snap back.
@@ -245,13 +245,13 @@ public sealed class ChangesViewModel : PageViewModel
     {
         switch (change.Undo)
         {
-            case ChangeDiff.Undo.OffInStartup:
+            case ChangeDiff.Undo.TurnOffStartup:
                 Navigate?.Invoke("Startup Apps");
                 break;
             case ChangeDiff.Undo.Uninstall:
                 Navigate?.Invoke("Apps");
                 break;
-            case ChangeDiff.Undo.OpenDefaults:
+            case ChangeDiff.Undo.OpenSettings:
                 try
                 {
                     // Shell execution lets Windows resolve the ms-settings URI to the default-apps

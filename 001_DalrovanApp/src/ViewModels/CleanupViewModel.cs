@@ -76,7 +76,7 @@ public sealed class CleanupViewModel : PageViewModel
     public async Task ScanAsync(Dalrovan.Core.Scan.StorageNode? knownSizes)
     {
         CleanupContext ctx = _app.Services.CleanupContext(knownSizes);
-        IReadOnlyList<JunkCategory> cats = await _app.RunAsync("Looking for junk", (p, ct) => new CleanupEngine().Scan(ctx, p, ct: ct));
+        IReadOnlyList<JunkCategory> cats = await _app.RunAsync("Looking for junk", (p, ct) => new CleanupEngine().Scan(ctx, p, null, ct));
         Categories.Clear();
         // A category with no items stays only if it carries informational text. Array.IndexOf
         // gives -1 for a group missing from GroupOrder, so such groups sort before every listed
@@ -117,7 +117,7 @@ public sealed class CleanupViewModel : PageViewModel
         // division never runs.
         List<RemovalRequest> requests = chosen.SelectMany(i => i.Value.Paths.Select(p =>
             new RemovalRequest(p, i.Value.Size / i.Value.Paths.Count))).ToList();
-        RemovalResult? result = await _app.RemoveAsync(requests, CleanupKind.Trash, "Smart Cleanup", everywhere: false);
+        RemovalResult? result = await _app.RemoveAsync(requests, CleanupKind.SmartClean, "Smart Cleanup", allowAppDataFolders: false);
         // A null result leaves every row as it was.
         if (result == null) return;
 

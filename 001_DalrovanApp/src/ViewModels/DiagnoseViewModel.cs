@@ -51,7 +51,7 @@ public sealed class DiagnoseViewModel : PageViewModel
         CopyCommand = new RelayCommand(Copy, () => _result != null);
         // The return value of Allow is discarded; if the plan does change, PlanChanged calls Show,
         // which redraws the rows.
-        UnlockCommand = new RelayCommand(() => _app.Plan.Allow(ProFeature.BusinessReports));
+        UnlockCommand = new RelayCommand(() => _app.Plan.Allow(ProFeature.CustomerReport));
 
         OpenCommand = new RelayCommand(p =>
         {
@@ -213,14 +213,14 @@ public sealed class DiagnoseViewModel : PageViewModel
                 f.Area,
                 f.Severity switch
                 {
-                    FullCheckup.Severity.Warning => "#E0A030",
-                    FullCheckup.Severity.Critical => "#D9534F",
+                    FullCheckup.Severity.Warn => "#E0A030",
+                    FullCheckup.Severity.Bad => "#D9534F",
                     _ => "#808080",
                 },
                 f.Severity switch
                 {
-                    FullCheckup.Severity.Warning => "Look at this",
-                    FullCheckup.Severity.Critical => "Serious",
+                    FullCheckup.Severity.Warn => "Look at this",
+                    FullCheckup.Severity.Bad => "Serious",
                     _ => "Good to know",
                 },
                 f.Id switch
@@ -246,7 +246,7 @@ public sealed class DiagnoseViewModel : PageViewModel
     private void Copy()
     {
         // The plan is checked here as well as through the command, so a Free plan copies nothing.
-        if (_result is null || !_app.Plan.Allow(ProFeature.BusinessReports)) return;
+        if (_result is null || !_app.Plan.Allow(ProFeature.CustomerReport)) return;
 
         var text = FullCheckup.Report(
             _result,

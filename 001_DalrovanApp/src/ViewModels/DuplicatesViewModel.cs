@@ -33,7 +33,7 @@ public sealed class DuplicatesViewModel : FileListViewModel<DuplicateRow>
 
     public override string Title => "Duplicates";
     public override string Glyph => "\uE8C8";
-    protected override CleanupKind Kind => CleanupKind.Duplicate;
+    protected override CleanupKind Kind => CleanupKind.Duplicates;
 
     public DuplicatesViewModel(AppModel app) : base(app)
     {

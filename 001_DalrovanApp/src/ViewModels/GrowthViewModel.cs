@@ -54,10 +54,10 @@ public sealed class GrowthViewModel : PageViewModel
         PeriodCommand = new AsyncCommand(async p =>
         {
             // The parameter arrives as a string index into Periods, and anything unparsable is
-            // ignored. Indexes 2 and up need the plan to allow the Growth feature; otherwise the
+            // ignored. Indexes 2 and up need the plan to allow the full growth history; otherwise the
             // period stays as it was.
             if (!int.TryParse(p as string, out var p2)) return;
-            if (p2 >= 2 && !_app.Plan.Allow(ProFeature.Growth)) return;
+            if (p2 >= 2 && !_app.Plan.Allow(ProFeature.FullGrowthHistory)) return;
             Period = p2;
             await LoadAsync();
         });

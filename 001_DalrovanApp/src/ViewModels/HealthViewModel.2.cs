@@ -71,7 +71,7 @@ public sealed class HealthViewModel : PageViewModel
 		CloseDriversCommand = new RelayCommand(() => ShowDrivers = false);
 		// The result of Allow is ignored here; if the plan changes, the PlanChanged handler below
 		// redraws the rows.
-		SeeAllDriversCommand = new RelayCommand(() => _app.Plan.Allow(ProFeature.Drivers));
+		SeeAllDriversCommand = new RelayCommand(() => _app.Plan.Allow(ProFeature.DriverCheck));
 		DriverFixCommand = new AsyncCommand(parameter => DriverFixAsync(parameter as DriverRow));
 		InstallAllDriversCommand = new AsyncCommand(InstallAllDriversAsync, () => !_driversBusy);
 		// Redraws the driver rows when the plan changes, so an upgrade reveals the hidden findings
@@ -230,9 +230,9 @@ public sealed class HealthViewModel : PageViewModel
 	private async Task DriverFixAsync(DriverRow? row)
 	{
 		if (row is null) return;
-		// A manual install opens Device Manager instead of installing anything; if the launch
+		// A Device Manager fix opens it instead of installing anything; if the launch
 		// fails, the message lands in DriversMessage.
-		if (row.Finding.Fix == DriverCheck.FixKind.ManualInstall)
+		if (row.Finding.Fix == DriverCheck.FixKind.OpenDeviceManager)
 		{
 			try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("devmgmt.msc") { UseShellExecute = true }); }
 			catch (System.ComponentModel.Win32Exception ex) { DriversMessage = ex.Message; }
@@ -252,7 +252,7 @@ public sealed class HealthViewModel : PageViewModel
 		// Ids are made distinct, so two findings that share one update install it once. Plan.Allow
 		// is asked only after confirming there is something to install.
 		var ids = findings.Select(f => f.UpdateId).OfType<string>().Distinct().ToList();
-		if (ids.Count == 0 || !_app.Plan.Allow(ProFeature.Drivers)) return;
+		if (ids.Count == 0 || !_app.Plan.Allow(ProFeature.DriverCheck)) return;
 		DriversBusy = true;
 		DriversMessage = "Making a restore point and installing from Windows Update…";
 		try
@@ -261,7 +261,8 @@ public sealed class HealthViewModel : PageViewModel
 			// list of DriverInstallResult, and each becomes a "Title: Message" line.
 			var results = await ElevatedReport.RequestAsync<List<DriverInstallResult>>(
 				ElevatedReportKind.InstallDrivers, ids.SelectMany(id => new[] { "--update", id }));
-			DriversMessage = string.Join("\n", results.Select(r => $"{r.Title}: {r.Message}"));
+			DriversMessage = results is null ? "The helper ended without reporting any results."
+				: string.Join("\n", results.Select(r => $"{r.Title}: {r.Message}"));
 		}
 		catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == ElevationCancelled)
 		{ DriversMessage = "The administrator prompt was declined, so nothing was installed."; }
@@ -446,12 +447,12 @@ public sealed class HealthViewModel : PageViewModel
 		foreach (var card in cards.OrderByDescending(c => c.Verdict == DriveVerdict.Failing).ThenBy(c => c.Drive.Number))
 			Drives.Add(card);
 
-		// Unknown verdicts are ignored. If none are left, the default Healthy gives no badge;
+		// Unknown verdicts are ignored. If none are left, the default Good gives no badge;
 		// otherwise Max takes the highest-valued verdict, and the badge follows from it.
-		var worst = cards.Select(c => c.Verdict).Where(v => v != DriveVerdict.Unknown).DefaultIfEmpty(DriveVerdict.Healthy).Max();
+		var worst = cards.Select(c => c.Verdict).Where(v => v != DriveVerdict.Unknown).DefaultIfEmpty(DriveVerdict.Good).Max();
 		Badge = worst switch
 		{
-			DriveVerdict.Wearing => "Check",
+			DriveVerdict.Watch => "Check",
 			DriveVerdict.Failing => "At risk",
 			_ => null
 		};
@@ -470,7 +471,7 @@ public sealed class HealthViewModel : PageViewModel
 			var sata = await _app.RunTaskAsync("Reading SATA counters", (_, ct) =>
 				ElevatedReport.RequestAsync<List<SataReading>>(ElevatedReportKind.ReadSata, [], ct), keepOnError: true);
 			// Stored before reloading, because LoadAsync reads _sata to attach the counters.
-			_sata = sata;
+			_sata = sata ?? [];
 			await LoadAsync();
 			// Shown when the read succeeded but no counter matched any drive's number and serial.
 			if (Drives.All(d => d.Drive.Sata is null))

@@ -34,9 +34,9 @@ public sealed class DriveCard(DriveReport drive, double? yearsLeft)
     /// <summary>The verdict's risk level, for the card's dot, so it agrees with what the text above says.</summary>
     public RiskLevel VerdictRisk => Verdict switch
     {
-        DriveVerdict.Healthy => RiskLevel.Safe,
-        DriveVerdict.Aging or DriveVerdict.Inconclusive => RiskLevel.Caution,
-        _ => RiskLevel.Large,
+        DriveVerdict.Good => RiskLevel.Safe,
+        DriveVerdict.Watch or DriveVerdict.Unknown => RiskLevel.Review,
+        _ => RiskLevel.Advanced,
     };
 
     /// <summary>A NVMe drive's own counters as one line, omitted when absent.</summary>
@@ -69,10 +69,10 @@ public sealed class DriverRow(DriverCheck.Finding f)
     /// Only these two fix kinds get a button; every other kind shows the label as a note, since
     /// HasNote is the exact opposite.
     /// </summary>
-    public bool HasButton => Finding.Fix is DriverCheck.FixKind.UpdateApp or DriverCheck.FixKind.OpenSettings;
+    public bool HasButton => Finding.Fix is DriverCheck.FixKind.InstallUpdate or DriverCheck.FixKind.OpenSettings;
     public bool HasNote => !HasButton;
     /// <summary>
-    /// Bad and Warn each get their own color string; any other severity falls back to the third.
+    /// High and Medium each get their own color string; any other severity falls back to the third.
     /// </summary>
-    public string Dot => Finding.Severity switch { DriverCheck.Severity.Bad => "#D13438", DriverCheck.Severity.Warn => "#CA5010", _ => "#8A8A8A" };
+    public string Dot => Finding.Severity switch { DriverCheck.Severity.High => "#D13438", DriverCheck.Severity.Medium => "#CA5010", _ => "#8A8A8A" };
 }

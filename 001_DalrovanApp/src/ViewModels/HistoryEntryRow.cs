@@ -26,10 +26,11 @@ public sealed class HistoryEntryRow(AuditEntry entry)
 
 	/// <summary>Startup cleanups list no items.</summary>
 	public List<RemovedItem> Items =>
-		Entry.Items.Where(_ => Entry.Kind != CleanupKind.Startup).ToList();
+		Entry.Items.Where(_ => Entry.Kind != CleanupKind.StartupChange).ToList();
 
 	/// <summary>
-	/// Built from Items, so startup entries never offer to put items back.
+	/// Built from Items, so startup entries never offer to put items back; nor do Put Back
+	/// entries, whose items are already back.
 	/// </summary>
-	public bool CanPutBack => Items.Any(i => i.RecycledPath is not null);
+	public bool CanPutBack => Entry.Kind != CleanupKind.Restore && Items.Any(i => i.RecycledPath is not null);
 }

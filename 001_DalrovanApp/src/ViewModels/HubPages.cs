@@ -75,8 +75,8 @@ public sealed class SimilarPhotosViewModel : PageViewModel
 
     private async System.Threading.Tasks.Task RemoveAsync()
     {
-        // Without the SmartCleanup entitlement the method returns with nothing removed.
-        if (!_app.Plan.Allow(ProFeature.SmartCleanup))
+        // Without the SimilarPhotoRemoval entitlement the method returns with nothing removed.
+        if (!_app.Plan.Allow(ProFeature.SimilarPhotoRemoval))
             return;
 
         // A fully-ticked group is treated as a mistake and keeps its recommended shot.
@@ -85,7 +85,7 @@ public sealed class SimilarPhotosViewModel : PageViewModel
             .Select(p => new RemovalRequest(p.Path, p.File.Size))
             .ToList();
 
-        var result = await _app.RemoveAsync(requests, CleanupKind.SimilarPhoto, "Similar photos");
+        var result = await _app.RemoveAsync(requests, CleanupKind.Duplicates, "Similar photos");
         // Searching again only after something was removed rebuilds the groups so removed files
         // disappear from the list.
         if (result is { Removed.Count: > 0 })
@@ -117,9 +117,9 @@ public sealed class DiskRow : ObservableObject
         : "Grows but never shrinks by itself: compact it to get deleted space back.";
 
     /// <summary>
-    /// Only VHDX disks that have a Distro and are not yet sparse can be offered this.
+    /// Only WSL disks that have a Distro and are not yet sparse can be offered this.
     /// </summary>
-    public bool CanMakeSparse => Disk.Distro is not null && !Disk.IsSparse && Disk.Kind == VirtualDiskKind.Vhdx;
+    public bool CanMakeSparse => Disk.Distro is not null && !Disk.IsSparse && Disk.Kind == VirtualDiskKind.Wsl;
 
     public void Update(VirtualDisk d)
     {

@@ -140,7 +140,7 @@ public sealed class LargeFilesViewModel : FileListViewModel<FileRecord>
 
     public override string Title => "Large Files";
     public override string Glyph => "\uE8B7";
-    protected override CleanupKind Kind => CleanupKind.LargeFile;
+    protected override CleanupKind Kind => CleanupKind.LargeFiles;
 
     public LargeFilesViewModel(AppModel app) : base(app)
     {

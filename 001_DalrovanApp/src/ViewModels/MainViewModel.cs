@@ -36,7 +36,7 @@ public sealed class MainViewModel : ObservableObject
         // Agent gets cleanup's safe total only after a scan has run, and null before that. It also
         // gets a delegate that starts that scan.
         Agent = new AgentService(app, activity, () => cleanup.HasScanned ? cleanup.SafeTotal : null,
-            () => cleanup.ScanAsync(), Navigate, Assistant, Workflows);
+            () => cleanup.ScanAsync(app.LastWalk?.Root), Navigate, Assistant, Workflows);
         Visit = new VisitViewModel(app, Agent.CustomerReportInputAsync);
         Pages =
         [

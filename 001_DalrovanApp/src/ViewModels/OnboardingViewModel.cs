@@ -66,7 +66,7 @@ public sealed class OnboardingViewModel : ObservableObject
         {
             Everyday = existing.UseCases.HasFlag(UseCase.Everyday);
             Developer = existing.UseCases.HasFlag(UseCase.Developer);
-            Photos = existing.UseCases.HasFlag(UseCase.Photos);
+            Photos = existing.UseCases.HasFlag(UseCase.PhotosAndVideo);
         }
 
         foreach (var folder in Onboarding.FoundProjectFolders(app.Services.Folders))
@@ -178,7 +178,7 @@ public sealed class OnboardingViewModel : ObservableObject
     /// </summary>
     private UseCase Use =>
         (Everyday ? UseCase.Everyday : 0) | (Developer ? UseCase.Developer : 0) |
-        (Photos ? UseCase.Photos : 0);
+        (Photos ? UseCase.PhotosAndVideo : 0);
 
     /// <summary>
     /// Only folders the user added are returned; the found project folders are not included.

@@ -30,7 +30,7 @@ public sealed class WorkflowRow : ObservableObject
         WorkflowSchedule.Daily => "Every day",
         WorkflowSchedule.Weekly => "Every week",
         _ => "On demand",
-    }) + (Workflow.Schedule != WorkflowSchedule.Manual
+    }) + (Workflow.Schedule != WorkflowSchedule.None
             ? Workflow.AskBeforeRunning ? " · asks first" : " · runs by itself, never removes anything"
             : "")
         + (Workflow.LastRunUtc is { } last ? $" · last run {last.ToLocalTime():g}" : "");

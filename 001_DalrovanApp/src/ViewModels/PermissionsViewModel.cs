@@ -90,7 +90,7 @@ public sealed class PermissionsViewModel : PageViewModel
 		get => _app.Plan.IsPro && _app.Services.Settings.PermissionAlerts;
 		set
 		{
-			if (value && !_app.Plan.Allow(ProFeature.PermissionManager))
+			if (value && !_app.Plan.Allow(ProFeature.PermissionControl))
 			{
 				// The change is refused, but the notice still fires so a bound toggle rereads the
 				// getter and flips back off.
@@ -182,7 +182,7 @@ public sealed class PermissionsViewModel : PageViewModel
 		if (fresh.Count == 0 || !AlertsOn) return;
 
 		// One notice per scan, however many things were granted at once.
-		Alert?.Invoke(fresh.Count == 1 ? fresh[0].Sentence : $"{fresh[0].Sentence} And {fresh.Count - 1} more new permission{(fresh.Count == 2 ? "" : "s")}.");
+		Alert?.Invoke(fresh.Count == 1 ? fresh[0].Text : $"{fresh[0].Text} And {fresh.Count - 1} more new permission{(fresh.Count == 2 ? "" : "s")}.");
 	}
 
 	/// <summary>Takes a permission away. For the few apps whose permissions Windows records as allow/deny,
@@ -191,7 +191,7 @@ public sealed class PermissionsViewModel : PageViewModel
 	private void Remove(PermissionAudit.Row row, string permission)
 	{
 		// Without the Pro feature a chip click stops here and changes nothing.
-		if (!_app.Plan.Allow(ProFeature.PermissionManager)) return;
+		if (!_app.Plan.Allow(ProFeature.PermissionControl)) return;
 
 		var words = PermissionAudit.Label(permission);
 

@@ -224,7 +224,7 @@ public sealed class PlanViewModel : ObservableObject
         {
             // A recovery over the allowance shows the offer's own explanation in place of the
             // generic feature text. Opening the paywall with no feature gives null.
-            if (_feature == ProFeature.RestoreOverflow && _offer is { } o) return o.Detail(Formatting.Bytes);
+            if (_feature == ProFeature.UnlimitedRecovery && _offer is { } o) return o.Detail(Formatting.Bytes);
             if (_feature is not { } f) return null;
             return $"{PlanLimits.Title(f)} is part of Pro. {PlanLimits.Detail(f)}";
         }
@@ -233,7 +233,7 @@ public sealed class PlanViewModel : ObservableObject
     /// <summary>
     /// Only the recovery paywall has a headline. It is null when no offer is held.
     /// </summary>
-    public string? OfferHeadline => _feature == ProFeature.RestoreOverflow ? _offer?.Headline(Formatting.Bytes) : null;
+    public string? OfferHeadline => _feature == ProFeature.UnlimitedRecovery ? _offer?.Headline(Formatting.Bytes) : null;
 
     public bool ShowPaywall
     {
@@ -311,7 +311,7 @@ public sealed class PlanViewModel : ObservableObject
         _feature = feature;
         // The offer is kept only for the recovery paywall, so an old offer never appears under
         // another feature.
-        if (feature != ProFeature.RestoreOverflow) _offer = null;
+        if (feature != ProFeature.UnlimitedRecovery) _offer = null;
         OnPropertyChanged(nameof(CanBuy));
         OnPropertyChanged(nameof(Reason));
         OnPropertyChanged(nameof(OfferHeadline));
@@ -339,7 +339,7 @@ public sealed class PlanViewModel : ObservableObject
             OnPropertyChanged(nameof(PlanDetail));
             return true;
         }
-        Open(ProFeature.AssistantMessages);
+        Open(ProFeature.UnlimitedAssistant);
         return false;
     }
 
@@ -372,7 +372,7 @@ public sealed class PlanViewModel : ObservableObject
         if (IsPro) return;
         // With no recovery meter, the remaining allowance counts as zero.
         _offer = new RecoveryOffer(wanted, items, _foundBytes, _foundItems, _plan.Recovery?.Remaining ?? 0);
-        Open(ProFeature.RestoreOverflow);
+        Open(ProFeature.UnlimitedRecovery);
     }
 
     public void RecordRecovery(long bytes) => _plan.RecordRecovery(bytes);

@@ -188,10 +188,10 @@ public sealed class RecoveryViewModel : PageViewModel
 
         var found = await _app.RunAsync("Searching", (_, ct) =>
             LostFileFinder.Search(query,
-                recycleBinItems: services.RecycleBin.ListItems(),
-                ourLog:          services.Log.Entries(),
-                journal:         services.Journal.Entries(DateTime.UtcNow),
-                fileHistoryPath: fileHistoryTarget,
+                bin:               services.RecycleBin.ListItems(),
+                history:           services.Log.Entries(),
+                journal:           services.Journal.Entries(DateTime.UtcNow),
+                fileHistoryTarget: fileHistoryTarget,
                 ct: ct));
 
         Results.Clear();

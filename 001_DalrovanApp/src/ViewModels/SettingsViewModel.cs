@@ -149,12 +149,12 @@ public sealed class SettingsViewModel : PageViewModel
         _agentPluggedInOnly = s.AgentPluggedInOnly;
         _agentPauseDuringQuietHours = s.AgentPauseDuringQuietHours;
         // Every AgentCategory value gets a row, including categories absent from the stored
-        // string, which take whatever modes.Mode returns. The AutoFix check is passed as a
+        // string, which take whatever modes.Mode returns. The AgentAutopilot check is passed as a
         // callback, so it runs only when a row is switched to Autopilot.
         var modes = Dalrovan.Core.Agent.AgentModes.Decode(s.AgentModes);
         AgentModeRows.Clear();
         foreach (var c in Enum.GetValues<Dalrovan.Core.Agent.AgentCategory>())
-            AgentModeRows.Add(new AgentModeRow(c, modes.Mode(c), () => _app.Plan.Allow(Dalrovan.Core.Plans.ProFeature.AutoFix)));
+            AgentModeRows.Add(new AgentModeRow(c, modes.Mode(c), () => _app.Plan.Allow(Dalrovan.Core.Plans.ProFeature.AgentAutopilot)));
         foreach (var e in s.Exclusions) Exclusions.Add(e);
         foreach (var r in s.ExtraScanRoots) ScanRoots.Add(r);
         foreach (var r in s.ProjectRoots) ProjectRoots.Add(r);
@@ -274,10 +274,10 @@ public sealed class SettingsViewModel : PageViewModel
         get => _agentUsesModel && _app.Plan.IsPro;
         set
         {
-            // Turning the option off never asks. Turning it on needs Allow for Ollama. On refusal
+            // Turning the option off never asks. Turning it on needs Allow for AgentThinking. On refusal
             // the field is left as it was and a change event is raised, so the bound toggle reads
             // back the old value.
-            if (value && !_app.Plan.Allow(Dalrovan.Core.Plans.ProFeature.Ollama)) { OnPropertyChanged(nameof(AgentUsesModel)); return; }
+            if (value && !_app.Plan.Allow(Dalrovan.Core.Plans.ProFeature.AgentThinking)) { OnPropertyChanged(nameof(AgentUsesModel)); return; }
             Set(ref _agentUsesModel, value);
         }
     }

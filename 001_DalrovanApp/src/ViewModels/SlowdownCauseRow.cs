@@ -26,21 +26,21 @@ public sealed class SlowdownCauseRow
     public string Title  => Cause.Title;
     public string Detail => Cause.Detail;
     /// <summary>
-    /// This is the enum member's name, such as "Critical".
+    /// This is the enum member's name, such as "High".
     /// </summary>
     public string Severity => Cause.Severity.ToString();
 
     /// <summary>The coloured marker, keyed off severity (grey / amber / red) in the hex form the card's palette uses.</summary>
     public string Dot => Cause.Severity switch
     {
-        SlowdownDiagnosis.Severity.Critical => "#D13438",
-        SlowdownDiagnosis.Severity.Warn     => "#CA5010",
+        SlowdownDiagnosis.Severity.High     => "#D13438",
+        SlowdownDiagnosis.Severity.Medium   => "#CA5010",
         _                                   => "#8A8A8A"
     };
 
-    /// <summary>True when the fix is a button (never / snooze / change setting) rather than a text note or nothing.</summary>
-    public bool HasButton => Cause.Fix.Kind is SlowdownDiagnosis.FixKind.Hide or SlowdownDiagnosis.FixKind.Snooze
-        or SlowdownDiagnosis.FixKind.ChangeSetting;
+    /// <summary>True when the fix is a button (wait / change setting) rather than a text note or nothing.</summary>
+    public bool HasButton => Cause.Fix.Kind is SlowdownDiagnosis.FixKind.Wait
+        or SlowdownDiagnosis.FixKind.PowerSettings;
 
     /// <summary>True when the fix is plain text (a trust note or an on-device suggestion).</summary>
     public bool HasNote => !HasButton && Cause.Fix.Label.Length > 0;

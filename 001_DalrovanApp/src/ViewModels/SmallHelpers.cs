@@ -10,6 +10,7 @@
 using System.IO;
 using System.Windows.Media.Imaging;
 using Dalrovan.Core;
+using Illustrations = Dalrovan.Core.Illustrations;
 
 namespace Dalrovan.App.ViewModels;
 

@@ -126,7 +126,7 @@ public sealed class SpaceSaversViewModel : PageViewModel
     private async Task CompactAsync()
     {
         var chosen = Disks.Where(d => d.IsSelected).ToList();
-        if (chosen.Count == 0 || !_app.Plan.Allow(Dalrovan.Core.Plans.ProFeature.Compaction))
+        if (chosen.Count == 0 || !_app.Plan.Allow(Dalrovan.Core.Plans.ProFeature.SpaceSaverActions))
             return;
 
         if (!Dialogs.Confirm("Compact Linux and Docker disks",
@@ -140,10 +140,10 @@ public sealed class SpaceSaversViewModel : PageViewModel
 
         var result = await _app.RunTaskAsync("Compacting Linux disks", async (p, ct) =>
         {
-            // Only dynamic disks that belong to a distribution are trimmed. Distinct trims each
+            // Only WSL disks that belong to a distribution are trimmed. Distinct trims each
             // distribution once even when several chosen disks share it. Trimming has to happen
             // before the shutdown because it runs inside the live distribution.
-            foreach (var distro in chosen.Where(d => d.Disk.Kind == VirtualDiskKind.Dynamic && d.Disk.Distro is not null)
+            foreach (var distro in chosen.Where(d => d.Disk.Kind == VirtualDiskKind.Wsl && d.Disk.Distro is not null)
                                          .Select(d => d.Disk.Distro!).Distinct())
             {
                 p.SetDetail($"Marking free space in {distro}", -1);
@@ -201,7 +201,7 @@ public sealed class SpaceSaversViewModel : PageViewModel
     {
         // Rows without a distribution, and a null row, return quietly.
         var distro = row?.Disk.Distro;
-        if (distro is null || !_app.Plan.Allow(Dalrovan.Core.Plans.ProFeature.Compaction))
+        if (distro is null || !_app.Plan.Allow(Dalrovan.Core.Plans.ProFeature.SpaceSaverActions))
             return;
 
         if (!Dialogs.Confirm("Give space back automatically",
@@ -253,7 +253,7 @@ public sealed class SpaceSaversViewModel : PageViewModel
             var already = services.Compression.Entries().Select(e => e.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
             return CompressionAdvisor.Find(walk.Root, walk.Records, services.WhyNotCompress, DateTime.UtcNow, days,
-                    notRecentlyUsedPrograms: apps)
+                    unusedApps: apps)
                 .Where(c => !already.Contains(c.Path))
                 .ToList();
         });
@@ -287,7 +287,7 @@ public sealed class SpaceSaversViewModel : PageViewModel
 
     private async Task CompressAsync(IReadOnlyList<string> folders)
     {
-        if (folders.Count == 0 || !_app.Plan.Allow(Dalrovan.Core.Plans.ProFeature.Compaction))
+        if (folders.Count == 0 || !_app.Plan.Allow(Dalrovan.Core.Plans.ProFeature.SpaceSaverActions))
             return;
 
         if (!Dialogs.Confirm("Compress folders",
@@ -310,7 +310,7 @@ public sealed class SpaceSaversViewModel : PageViewModel
                 // Logged only when at least one file was compressed, so the decompress list only
                 // gets folders that actually changed.
                 if (outcome.Compressed > 0)
-                    services.Compression.Add(new CompressionEntry(DateTime.UtcNow, folder, outcome.OnDiskBefore, outcome.OnDiskAfter, outcome.Compressed, OriginalKept: false));
+                    services.Compression.Add(new CompressionEntry(DateTime.UtcNow, folder, outcome.OnDiskBefore, outcome.OnDiskAfter, outcome.Compressed, Undone: false));
                 all.Add(outcome);
             }
             return all;

@@ -398,7 +398,7 @@ public sealed class StartupRow : ObservableObject
     public string Note => Item.Source switch
     {
         StartupSource.ScheduledTask => "Manage in Task Scheduler",
-        StartupSource.Service => "Manage in Services",
+        StartupSource.WindowsService => "Manage in Services",
         _ => Item.IsWindowsComponent ? "Part of Windows" : Item.CanChange ? "" : "Manage in Task Manager"
     };
 
@@ -428,7 +428,7 @@ public sealed class StartupViewModel : PageViewModel
         RefreshCommand = new(LoadAsync, () => !_app.IsBusy);
         TaskManagerCommand = new(StartupManager.OpenTaskManager);
         OpenTaskSchedulerCommand = new(() => StartupManager.OpenSystemConsole(StartupSource.ScheduledTask));
-        OpenServicesCommand = new(() => StartupManager.OpenSystemConsole(StartupSource.Service));
+        OpenServicesCommand = new(() => StartupManager.OpenSystemConsole(StartupSource.WindowsService));
     }
 
     public override string Title => "Startup Apps";

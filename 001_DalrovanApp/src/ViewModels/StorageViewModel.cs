@@ -174,7 +174,7 @@ public sealed class StorageViewModel : PageViewModel
     {
         var node = Selected?.Node;
         if (node is null || _current is null) return;
-        var result = await _app.RemoveAsync([new RemovalRequest(node.Path, node.Size)], CleanupKind.FileCleaner, "Storage Analyzer");
+        var result = await _app.RemoveAsync([new RemovalRequest(node.Path, node.Size)], CleanupKind.Storage, "Storage Analyzer");
         // Nothing changes unless at least one item was actually removed.
         if (result is not { Removed.Count: > 0 }) return;
         _current.Children.Remove(node);

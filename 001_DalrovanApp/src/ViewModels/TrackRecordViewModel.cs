@@ -149,7 +149,7 @@ public sealed class TrackRecordViewModel : PageViewModel
             Path.Combine(s.DataDirectory, "self-check")));
         var result = manager.Remove(
             new[] { new RemovalRequest(path, bytes.LongLength) },
-            CleanupKind.TemporaryFiles, "Self-check");
+            CleanupKind.SmartClean, "Self-check");
 
         // The first failure's reason is reported when there is one; otherwise a generic message is
         // used.

@@ -116,7 +116,7 @@ public sealed class VisitViewModel : PageViewModel
     private IEnumerable<PortableVisit.Event> Fixes(PortableKit.Session s)
         => _log.All()
                .Where(r => r.AtUtc >= s.State.StartedUtc
-                        && r.Result is not FixResultKind.Undone and not FixResultKind.NothingDone)
+                        && r.Result is not FixResultKind.Undone and not FixResultKind.Declined)
                .Select(r => new PortableVisit.Event(
                    PortableVisit.EventKind.Fix,
                    CustomRunbookStore.Title(r.RunbookId, _app.CustomRunbooks.All), r.Result == FixResultKind.Applied, r.AtUtc));
@@ -125,7 +125,7 @@ public sealed class VisitViewModel : PageViewModel
     private IReadOnlyList<string> Summary(PortableKit.Session s, IReadOnlyList<string> left)
     {
         var minutes = s.Minutes;
-        // Fixes keeps log records from StartedUtc on, drops Undone and NothingDone, and marks only
+        // Fixes keeps log records from StartedUtc on, drops Undone and Declined, and marks only
         // Applied as Ok. Session events at 10:05 and 10:20 plus a fix at 10:12 therefore come out
         // in the order 10:05, fix, 10:20.
         IReadOnlyList<PortableVisit.Event> events = [.. s.Events.Concat(Fixes(s)).OrderBy(e => e.AtUtc)];

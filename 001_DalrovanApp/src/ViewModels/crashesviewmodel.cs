@@ -41,7 +41,7 @@ public sealed class CrashesViewModel : PageViewModel
     {
         _app = app;
         RefreshCommand = new AsyncCommand(LoadAsync, () => !_loading);
-        UnlockCommand = new RelayCommand(() => _app.Plan.Allow(ProFeature.CrashExplanations));
+        UnlockCommand = new RelayCommand(() => _app.Plan.Allow(ProFeature.CrashExplainer));
         AskCommand = new RelayCommand(Ask);
         // Does nothing when no Agent was supplied.
         CheckSystemCommand = new AsyncCommand(async () =>
@@ -139,7 +139,7 @@ public sealed class CrashesViewModel : PageViewModel
         CrashGroups.Result? result = _result;
         // Works from a local copy of _result. Allow is checked only when at least one group
         // exists, because || stops early.
-        if (result is not { Groups.Count: > 0 } || !_app.Plan.Allow(ProFeature.CrashExplanations))
+        if (result is not { Groups.Count: > 0 } || !_app.Plan.Allow(ProFeature.CrashExplainer))
             return;
         Navigate?.Invoke("Assistant");
         Assistant?.AskCommand.Execute(CrashGroups.AssistantPrompt(result));

@@ -72,18 +72,18 @@ public sealed class LeftRunningViewModel : PageViewModel
         (string warning, string action) = item.Kind switch
         {
             LeftRunningKind.Container => ("The container stops and keeps its data; `docker start` brings it back.", "Stop"),
-            LeftRunningKind.Distro => ("Every Linux distribution and Docker Desktop's engine stop, and their memory goes back to Windows. Save your work in Linux first.", "Shut Down WSL"),
+            LeftRunningKind.Wsl => ("Every Linux distribution and Docker Desktop's engine stop, and their memory goes back to Windows. Save your work in Linux first.", "Shut Down WSL"),
             _ => ("It ends straight away, as Ctrl+C in its terminal would. Unsaved work in it may be lost.", "End"),
         };
         // Declining leaves the item running and the list unchanged.
         if (!Dialogs.Confirm($"{action} {item.Title}?", warning, action))
             return;
 
-        // A Distro item shuts down all of WSL, not just that one distribution.
+        // A Wsl item shuts down all of WSL, not just that one distribution.
         string message = item.Kind switch
         {
             LeftRunningKind.Container => await Task.Run(() => LeftRunningReader.StopContainer(item)),
-            LeftRunningKind.Distro => (await WslDisks.ShutdownAsync(CancellationToken.None)).Ok ? "WSL has shut down." : "WSL didn't shut down.",
+            LeftRunningKind.Wsl => (await WslDisks.ShutdownAsync(CancellationToken.None)).Ok ? "WSL has shut down." : "WSL didn't shut down.",
             _ => await Task.Run(() => LeftRunningReader.End(item)),
         };
         // The list is re-read after an 800 ms pause, before the outcome dialog is shown.

@@ -30,6 +30,16 @@ public sealed record ReadyMadeRow(CustomRunbook Runbook)
 
 public sealed class RunbookRow : ObservableObject
 {
+    /// <summary>
+    /// Problem holds the first reason the runbook can't run from its source, explained, or null.
+    /// </summary>
+    public RunbookRow(StoredRunbook stored, Action<string, bool> set)
+    {
+        Stored = stored;
+        _set = set;
+        Problem = stored.Runbook.Problems(stored.Source) is [var first, ..] ? CustomRunbook.Explain(first) : null;
+    }
+
     public StoredRunbook Stored { get; }
 
     public string Title => Stored.Runbook.Title;
@@ -95,7 +105,7 @@ public sealed class RunbooksViewModel : PageViewModel
         "Recording. Run tasks on the Maintenance page as usual; Dalrovan notes each " +
         "one that works (" + _app.CustomRunbooks.Recorded + " so far). Then come back and stop.";
 
-    public string Pitch => PlanLimits.Detail(ProFeature.Runbooks);
+    public string Pitch => PlanLimits.Detail(ProFeature.CustomRunbooks);
 
     public RelayCommand UpgradeCommand { get; }
     public RelayCommand NewCommand { get; }
@@ -116,7 +126,7 @@ public sealed class RunbooksViewModel : PageViewModel
 
         ReadyMade = [.. PerformanceRunbooks.All.Select(r => new ReadyMadeRow(r))];
 
-        UpgradeCommand = new(() => _app.Plan.Allow(ProFeature.Runbooks));
+        UpgradeCommand = new(() => _app.Plan.Allow(ProFeature.CustomRunbooks));
         NewCommand = new(() => Edit(new(CustomRunbooks.Blank(), RunbookSource.Own, true, null)));
         RecordCommand = new(Record);
         ImportCommand = new(Import);
@@ -191,13 +201,13 @@ public sealed class RunbooksViewModel : PageViewModel
     {
         // The plan check runs before the editor opens, so a disallowed user never sees it. A null
         // result from the editor means nothing is saved.
-        if (!_app.Plan.Allow(ProFeature.Runbooks) || RunbookWindows.Edit(s) is not { } saved) return;
+        if (!_app.Plan.Allow(ProFeature.CustomRunbooks) || RunbookWindows.Edit(s) is not { } saved) return;
         Try(() => _app.CustomRunbooks.Save(saved));
     }
 
     void Record()
     {
-        if (!_app.Plan.Allow(ProFeature.Runbooks)) return;
+        if (!_app.Plan.Allow(ProFeature.CustomRunbooks)) return;
         // The command toggles. The first press starts recording and returns; the next press stops
         // recording and collects what was recorded.
         if (!IsRecording) { _app.CustomRunbooks.StartRecording(); return; }
@@ -211,7 +221,7 @@ public sealed class RunbooksViewModel : PageViewModel
 
     void Import()
     {
-        if (!_app.Plan.Allow(ProFeature.Runbooks)) return;
+        if (!_app.Plan.Allow(ProFeature.CustomRunbooks)) return;
         var dialog = new OpenFileDialog { Title = "Import a runbook", Filter = "Runbook (*.json)|*.json" };
         if (dialog.ShowDialog() != true) return;
 

@@ -1,3 +1,3 @@
 namespace Dalrovan.Core.Downloads;
 
-public enum DownloadKind { Installer, DiskImage, Archive, Incomplete, Document, Media, Folder, Other }
+public enum DownloadKind { Installer, DiskImage, Archive, Incomplete, Document, Media, Folder, ChecksumFile, Other }
