@@ -116,7 +116,7 @@ public static class WslDisks
     /// </summary>
     public static async Task<int?> CompactElevatedAsync(IReadOnlyList<string> paths, CancellationToken ct)
     {
-        var cli = Path.Combine(AppContext.BaseDirectory, "dalrovan-cli.exe");
+        var cli = ElevatedReport.CliPath;
         if (!File.Exists(cli))
             throw new FileNotFoundException("dalrovan-cli.exe is missing next to Dalrovan.", cli);
         var psi = new ProcessStartInfo(cli) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden };
