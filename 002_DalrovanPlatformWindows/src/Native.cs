@@ -86,11 +86,13 @@ internal static class Native
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern int SHFileOperationW(ref ShFileOpStruct op);
 
-    /// <summary>Moves one file or folder to its drive's Recycle Bin without any dialog; 0 means done.</summary>
+    /// <summary>Moves one file or folder to its drive's Recycle Bin; 0 means done. The only dialog is
+    /// Windows' warning for an item the bin can't hold; declining it gives 1223 (cancelled).</summary>
     public static int Recycle(string path)
     {
-        // FO_DELETE with FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_SILENT | FOF_NOERRORUI | FOF_NOCONFIRMMKDIR.
-        var op = new ShFileOpStruct { Func = 3, From = path + "\0\0", Flags = 0x0040 | 0x0010 | 0x0004 | 0x0400 | 0x0200 };
-        return SHFileOperationW(ref op);
+        // FO_DELETE with FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_SILENT | FOF_NOERRORUI | FOF_NOCONFIRMMKDIR | FOF_WANTNUKEWARNING.
+        var op = new ShFileOpStruct { Func = 3, From = path + "\0\0", Flags = 0x0040 | 0x0010 | 0x0004 | 0x0400 | 0x0200 | 0x4000 };
+        var code = SHFileOperationW(ref op);
+        return code == 0 && op.AnyOperationsAborted ? 1223 : code;
     }
 }

@@ -105,10 +105,10 @@ public static class WindowsDrivers
     {
         var wanted = ids.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         var results = new List<DriverInstallResult>();
-        if (!OperatingSystem.IsWindows() || Session() is not { } session)
-            return wanted.Select(id => new DriverInstallResult(id, id, false, "Windows Update isn't available.")).ToList();
         try
         {
+            if (!OperatingSystem.IsWindows() || Session() is not { } session)
+                return wanted.Select(id => new DriverInstallResult(id, id, false, "Windows Update isn't available.")).ToList();
             dynamic offered = session.CreateUpdateSearcher().Search(DriverSearch).Updates;
             var chosen = new List<(string Id, string Title, dynamic Update)>();
             for (var i = 0; i < (int)offered.Count; i++)

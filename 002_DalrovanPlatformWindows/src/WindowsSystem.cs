@@ -111,7 +111,7 @@ public static class WindowsSystem
     private struct ByHandleFileInformation
     {
         public uint Attributes;
-        public long Created, Accessed, Written;
+        public System.Runtime.InteropServices.ComTypes.FILETIME Created, Accessed, Written;
         public uint VolumeSerial, SizeHigh, SizeLow, Links, IndexHigh, IndexLow;
     }
 

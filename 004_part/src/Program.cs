@@ -634,7 +634,10 @@ try
             }
             // Without the install role, searches for updates, reads installed drivers and checks
             // them against today's date as yyyy-MM-dd.
-            var found = WindowsDrivers.SearchUpdates();
+            List<WuDriver> found;
+            // Offline, or Windows Update busy: the drivers are still checked, without offers.
+            try { found = WindowsDrivers.SearchUpdates(); }
+            catch (System.Runtime.InteropServices.COMException e) { Console.Error.WriteLine("Windows Update didn't answer: " + e.Message); found = []; }
             var installed = WindowsDrivers.Read(found);
             var check = DriverCheck.Check(installed, DateTime.Now.ToString("yyyy-MM-dd"));
             Console.WriteLine($"{check.Headline} ({check.Checked} checked)");

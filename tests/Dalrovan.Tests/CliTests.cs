@@ -123,6 +123,9 @@ public sealed class CliTests : IDisposable
         Assert.Equal(0, code);
         var chrome = Json(text).EnumerateArray().Single(b => b.GetProperty("Name").GetString() == "Google Chrome");
         Assert.Contains(chrome.GetProperty("Items").EnumerateArray(), i => i.GetProperty("Kind").GetString() == "Cache" && i.GetProperty("Size").GetInt64() >= 4096);
+        // One size line per kind: each browser's block names cookies and site data once, as it names its cache.
+        var lines = Run("scan", "browsers").Out.Split('\n').Select(l => l.TrimStart()).ToList();
+        Assert.Equal(lines.Count(l => l.StartsWith("Cache ")), lines.Count(l => l.StartsWith("Cookies & site data")));
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
+using Dalrovan.Core.Activity;
 using Dalrovan.Core.Plans;
 using Dalrovan.Core.Safety;
 using Dalrovan.Core.Storage;
@@ -77,6 +78,22 @@ public class CoreRulesTests
         Assert.NotNull(reason);
         Assert.False(WinPath.TryNormalize(@"\\?\C:\x", out _, out _));
         Assert.False(WinPath.TryNormalize("", out _, out _));
+    }
+
+    [Fact]
+    public void DailyBriefListsWhatIsWorthALookFirst()
+    {
+        var facts = new BriefFacts { FreeNow = 400L << 30, Capacity = 500L << 30, RecycleBinBytes = 3L << 30, DriveWarning = "Drive C is wearing out." };
+        var brief = DailyBriefBuilder.Build(facts, new DateTime(2026, 1, 1, 9, 0, 0));
+        Assert.Equal(["drive", "bin", "space"], brief.Items.Select(i => i.Id));
+    }
+
+    [Fact]
+    public void VdiskCompactionTakesAnExtendedLengthPath()
+    {
+        var disk = Path.Combine(Path.GetTempPath(), "wsl", "ext4.vhdx");
+        Assert.Null(VirtualDisks.WhyNot(@"\\?\" + disk));
+        Assert.NotNull(VirtualDisks.WhyNot(@"\\?\UNC\server\share\ext4.vhdx"));
     }
 
     [Fact]

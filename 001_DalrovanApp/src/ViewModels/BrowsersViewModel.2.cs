@@ -130,7 +130,7 @@ public sealed class BrowsersViewModel : PageViewModel
 
         // Only a ticked cookies row triggers this second confirmation, and declining it leaves
         // everything untouched.
-        if (ticked.Any(s => s.Row.Kind == BrowserDataKind.Cookies) &&
+        if (ticked.Any(s => s.Row.Kind == BrowserDataKind.SiteData) &&
             !Dialogs.ConfirmDanger("Cookies & site data",
                 "Removing cookies signs you out of websites, and sites lose data " +
                 "they stored on this PC. Continue?"))

@@ -1,3 +1,3 @@
 namespace Dalrovan.Core.Activity;
 
-public enum BriefTone { Good, Info, Attention }
+public enum BriefTone { Attention, Info, Good }

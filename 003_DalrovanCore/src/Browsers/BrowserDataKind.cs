@@ -1,5 +1,5 @@
 namespace Dalrovan.Core.Browsers;
 
-public enum BrowserDataKind { Cache, History, SiteData, Cookies }
+public enum BrowserDataKind { Cache, History, SiteData }
 
 public enum BrowserEngine { Chromium, Firefox }

@@ -20,8 +20,11 @@ public static class WinPath
         normalized = "";
         reason = null;
         if (string.IsNullOrWhiteSpace(path)) { reason = "empty"; return false; }
+        // The extended-length prefix only lifts the length limit: \\?\C:\x is C:\x.
+        if (path.StartsWith(@"\\?\", StringComparison.Ordinal) && !path.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase))
+            path = path[4..];
         if (path.IndexOfAny(['\0', '"', '<', '>', '|', '*', '?']) >= 0) { reason = "invalid characters"; return false; }
-        // Device and extended-length prefixes reach past the checks that paths get.
+        // Device paths (\\.\, \\?\UNC\ and the like) reach past the checks that paths get.
         if (path.StartsWith(@"\\?\", StringComparison.Ordinal) || path.StartsWith(@"\\.\", StringComparison.Ordinal))
         {
             reason = "device path";
