@@ -6,7 +6,8 @@
  * Store package or starts the recorded uninstaller command. In both cases it decides the outcome
  * by calling StillInstalled rather than trusting what the removal itself reported, and for classic
  * programs it keeps polling the registry and the process list after the uninstaller exits.
- * MeasureInstall reports the bytes used by an install folder.
+ * MeasureInstall reports the bytes used by an install folder. Each app's last launch comes from
+ * Explorer's UserAssist records, merged with those kept in launch-history.json and written back.
  */
 using System.Diagnostics;
 using System.Text.Json;
@@ -20,6 +21,7 @@ namespace Dalrovan.Platform.Windows;
 public static class InstalledApps
 {
     private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+    private const string UserAssistKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\UserAssist";
 
     public static List<InstalledApp> Read(UserFolders folders)
     {
@@ -68,8 +70,8 @@ public static class InstalledApps
         // Store packages are appended after de-duplication, so a program that has both a registry
         // entry and a package appears twice.
         unique.AddRange(StoreApps());
-        // WithLaunchHistory is a lazy iterator, so its file read only happens when ToList
-        // enumerates it here.
+        // WithLaunchHistory is a lazy iterator, so its file and registry reads only happen when
+        // ToList enumerates it here.
         return WithLaunchHistory(unique, folders).OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
     }
 
@@ -342,7 +344,45 @@ public static class InstalledApps
             ? JsonSerializer.Deserialize<List<LaunchRecord>>(File.ReadAllText(f.LaunchHistory))
               ?? new List<LaunchRecord>()
             : new List<LaunchRecord>();
-        // The apps are yielded unchanged and in their given order.
-        foreach (var a in apps) yield return a;
+        var map = UserAssist.KnownFolderMap(f.ProgramFiles, f.ProgramFilesX86, f.WindowsDir, Path.Combine(f.WindowsDir, "System32"));
+        var read = new List<LaunchRecord>();
+        try
+        {
+            // Each {GUID}\Count key holds one value per program Explorer started: the name ROT13'd,
+            // the data the binary record Decode reads.
+            using var userAssist = Registry.CurrentUser.OpenSubKey(UserAssistKey);
+            foreach (var guid in userAssist?.GetSubKeyNames() ?? [])
+            {
+                using var count = userAssist!.OpenSubKey(guid + @"\Count");
+                if (count is null) continue;
+                foreach (var name in count.GetValueNames())
+                    if (UserAssist.Decode(name, count.GetValue(name) as byte[], map) is { } r) read.Add(r);
+            }
+        }
+        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+        {
+            // An unreadable UserAssist leaves only the records kept before.
+        }
+        // What is read now joins what was kept, newest per target (what was read now wins a tie), and
+        // the file is written back, so launches outlast a cleared UserAssist.
+        records = read.Concat(records).GroupBy(r => r.Target, StringComparer.OrdinalIgnoreCase)
+            .Select(g => g.MaxBy(r => r.LastRunUtc)!).ToList();
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(f.LaunchHistory)!);
+            File.WriteAllText(f.LaunchHistory + ".tmp", JsonSerializer.Serialize(records));
+            File.Move(f.LaunchHistory + ".tmp", f.LaunchHistory, overwrite: true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // The list is still dated from the records in hand; the next read writes the file.
+        }
+        // The apps keep their given order; each takes the newest launch and total count of the
+        // records naming its executable or lying in its install folder.
+        foreach (var a in apps)
+        {
+            var (last, launches) = UserAssist.LastLaunch(records, a.InstallLocation, a.MainExecutable);
+            yield return a with { LastOpenedUtc = last, LaunchCount = launches };
+        }
     }
 }
