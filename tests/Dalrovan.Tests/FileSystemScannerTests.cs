@@ -2,7 +2,8 @@
  * Builds small FAT32, exFAT and NTFS images byte by byte in a temporary folder and checks that
  * FileSystemScanner names the file system, finds the deleted file by name with its size, and
  * copies it back out byte for byte - and that a deleted FAT file whose clusters were reused is
- * reported as Overwritten.
+ * reported as Overwritten, a deleted FAT file keeps its long name, and an NTFS file resident in
+ * its record comes back without the update sequence.
  */
 using System.Buffers.Binary;
 using System.Text;
@@ -76,6 +77,27 @@ public sealed class FileSystemScannerTests : IDisposable
         Assert.Equal(data, Extracted(gone, img, "secret notes.txt"));
     }
 
+    [Fact]
+    public void FatDeletedFileComesBackUnderItsLongName()
+    {
+        string img = Write(Fat32(Pattern(700, 3), reused: false, "Quarterly Report 2024.txt"));
+
+        var gone = Assert.Single(FileSystemScanner.Scan(img).Files, f => f.IsDeleted);
+
+        Assert.Equal(@"\Quarterly Report 2024.txt", gone.Path);
+    }
+
+    [Fact]
+    public void NtfsResidentFileAcrossAStrideEndExtractsExactly()
+    {
+        byte[] small = Pattern(400, 9);
+        string img = Write(Ntfs(Pattern(3000, 5), small));
+
+        var gone = Assert.Single(FileSystemScanner.Scan(img).Files, f => f.Path == @"\small.txt");
+
+        Assert.Equal(small, Extracted(gone, img, "small.txt"));
+    }
+
     private string Write(byte[] image)
     {
         string path = Path.Combine(work.FullName, "disk.img");
@@ -102,8 +124,9 @@ public sealed class FileSystemScannerTests : IDisposable
     /// <summary>512-byte sectors and clusters, 32 reserved sectors and one 516-sector FAT, so
     /// cluster n sits at sector 546 + n; 66,000 clusters make it FAT32. The root (cluster 2)
     /// holds LIVE.TXT at cluster 3 and the deleted ONE.BIN at clusters 4-5, which
-    /// <paramref name="reused"/> hands to another file in the FAT.</summary>
-    private static byte[] Fat32(byte[] deleted, bool reused)
+    /// <paramref name="reused"/> hands to another file in the FAT. A <paramref name="longName"/>
+    /// goes before ONE.BIN as deleted long-name pieces.</summary>
+    private static byte[] Fat32(byte[] deleted, bool reused, string? longName = null)
     {
         var img = new byte[552 * 512];
         static int Cluster(int n) => (546 + n) * 512;
@@ -127,7 +150,17 @@ public sealed class FileSystemScannerTests : IDisposable
         }
 
         Entry(Cluster(2), "LIVE    TXT", 3, 5);
-        Entry(Cluster(2) + 32, "\u00E5ONE    BIN", 4, deleted.Length);   // 0xE5: deleted
+        int at = Cluster(2) + 32;
+        int[] slots = [1, 3, 5, 7, 9, 14, 16, 18, 20, 22, 24, 28, 30];
+        // Last piece first, each with 0xE5 for its order byte and at 13 the checksum 0x41 of "ONE     BIN".
+        for (int p = longName is null ? -1 : (longName.Length - 1) / 13; p >= 0; p--, at += 32)
+        {
+            img[at] = 0xE5; img[at + 11] = 0x0F; img[at + 13] = 0x41;
+            for (int c = 0, k = 13 * p; c < 13; c++, k++)
+                W16(img, at + slots[c], k < longName!.Length ? longName[k] : k == longName.Length ? 0 : 0xFFFF);
+        }
+
+        Entry(at, "\u00E5ONE    BIN", 4, deleted.Length);   // 0xE5: deleted
         "hello"u8.CopyTo(img.AsSpan(Cluster(3)));
         deleted.CopyTo(img, Cluster(4));
         return img;
@@ -178,8 +211,9 @@ public sealed class FileSystemScannerTests : IDisposable
 
     /// <summary>1 KiB clusters (two sectors) and 1 KiB MFT records, the MFT at cluster 16 with
     /// eight records: $MFT, the root (5), Docs (6) and the deleted file (7) under Docs, whose
-    /// data runs are 2 clusters at LCN 40 and 1 at LCN 30.</summary>
-    private static byte[] Ntfs(byte[] deleted)
+    /// data runs are 2 clusters at LCN 40 and 1 at LCN 30; a <paramref name="resident"/> file
+    /// goes in record 4, its data inside the record from offset 192.</summary>
+    private static byte[] Ntfs(byte[] deleted, byte[]? resident = null)
     {
         var img = new byte[64 * 1024];
         img[0] = 0xEB;
@@ -192,13 +226,15 @@ public sealed class FileSystemScannerTests : IDisposable
         // Not in use: flags 0. The DOS short name comes first and must give way to the long one.
         Record(img, 7, flags: 0, seq: 2, 6, 1, [("SECRET~1.TXT", 2), ("secret notes.txt", 1)],
                [0x11, 0x02, 0x28, 0x11, 0x01, 0xF6], deleted.Length);
+        if (resident is not null)
+            Record(img, 4, flags: 0, seq: 1, 5, 5, [("small.txt", 1)], null, 0, resident);
         deleted.AsSpan(0, 2048).CopyTo(img.AsSpan(40 * 1024));
         deleted.AsSpan(2048).CopyTo(img.AsSpan(30 * 1024));
         return img;
     }
 
     private static void Record(byte[] img, int index, int flags, int seq, long parent, int parentSeq,
-        (string Name, int Space)[] names, byte[]? runs, long size)
+        (string Name, int Space)[] names, byte[]? runs, long size, byte[]? data = null)
     {
         var r = new byte[1024];
         "FILE"u8.CopyTo(r);
@@ -218,6 +254,14 @@ public sealed class FileSystemScannerTests : IDisposable
             int length = (0x40 + runs.Length + 1 + 7) & ~7;
             W32(r, a, 0x80); W32(r, a + 4, length); r[a + 8] = 1; W16(r, a + 0x20, 0x40); W64(r, a + 0x30, size);
             runs.CopyTo(r, a + 0x40);
+            a += length;
+        }
+
+        if (data is not null)
+        {
+            int length = (0x18 + data.Length + 7) & ~7;
+            W32(r, a, 0x80); W32(r, a + 4, length); W32(r, a + 0x10, data.Length); W16(r, a + 0x14, 0x18);
+            data.CopyTo(r, a + 0x18);
             a += length;
         }
 

@@ -232,14 +232,17 @@ public static class FileSystemScanner
                 {
                     // Long-name pieces are stored last piece first, that one flagged 0x40, each with
                     // the 8.3 name's checksum at 13. A deleted piece has lost its order byte to
-                    // 0xE5, so deleted files keep their 8.3 names.
-                    if (first == 0xE5 || (first & 0x40) != 0) (lfnSum, lfn.Length) = (dir[i + 13], 0);
-                    if (first != 0xE5) lfn.Insert(0, LfnPiece(dir, i));
+                    // 0xE5, so among deleted pieces a new name starts where the checksum changes.
+                    if (first == 0xE5 ? dir[i + 13] != lfnSum : (first & 0x40) != 0)
+                        (lfnSum, lfn.Length) = (dir[i + 13], 0);
+                    lfn.Insert(0, LfnPiece(dir, i));
                     continue;
                 }
 
                 // The long name belongs to this entry only when its checksum matches the 8.3 name.
-                string? longName = lfn.Length > 0 && lfnSum == ShortSum(dir, i) ? lfn.ToString() : null;
+                // A deleted entry has lost the first byte the checksum was taken over, and some
+                // byte there always matches, so it takes the pieces just before it.
+                string? longName = lfn.Length > 0 && (first == 0xE5 || lfnSum == ShortSum(dir, i)) ? lfn.ToString() : null;
                 lfn.Clear();
                 if ((attr & 0x08) != 0 || first == '.') continue;       // Volume label, "." and "..".
                 bool deleted = gone || first == 0xE5;
@@ -464,7 +467,8 @@ public static class FileSystemScanner
             // A stride not ending in the number was torn.
             int usa = U16(r, 4), n = U16(r, 6);
             if (n < 2 || usa + 2 * n > r.Length || r.Length % (n - 1) != 0) return null;
-            for (int k = 1, stride = r.Length / (n - 1); k < n; k++)
+            int stride = r.Length / (n - 1);
+            for (int k = 1; k < n; k++)
             {
                 int end = k * stride - 2;
                 if (r[end] != r[usa] || r[end + 1] != r[usa + 1]) return null;
@@ -493,14 +497,24 @@ public static class FileSystemScanner
                     space = r[content + 0x41];
                     (parent, parentSeq) = (U64(r, content) & 0xFFFFFFFFFFFF, U16(r, content + 6));
                 }
-                // Unnamed $DATA. Resident content sits in the record itself and is copied from
-                // the image as stored, so where it crosses a stride end two bytes come back as the
-                // sequence number. Non-resident: run list offset at 0x20, real size at 0x30; only
-                // the piece from VCN 0 is in the base record.
+                // Unnamed $DATA. Resident content sits in the record itself, except that the last
+                // two bytes of a stride are read from the update sequence array, where the image
+                // keeps them. Non-resident: run list offset at 0x20, real size at 0x30; only the
+                // piece from VCN 0 is in the base record.
                 else if (type == 0x80 && r[a + 9] == 0 && inRecord)
                 {
                     (size, resident) = (U32(r, a + 0x10), true);
-                    runs = size == 0 ? [] : content + size <= r.Length ? [new(at + content, size)] : null;
+                    runs = size == 0 || content + size <= r.Length ? [] : null;
+                    for (int j = content; runs is not null && j < content + size; j++)
+                    {
+                        // Byte s of stride k's last two is kept at usa + 2k + s.
+                        int s = j % stride - (stride - 2);
+                        long from = at + (s >= 0 ? usa + 2 * (j / stride + 1) + s : j);
+                        if (runs is [.., var last] && last.Offset + last.Length == from)
+                            runs[^1] = last with { Length = last.Length + 1 };
+                        else
+                            runs.Add(new(from, 1));
+                    }
                 }
                 else if (type == 0x80 && r[a + 9] == 0 && length >= 0x40 && U64(r, a + 0x10) == 0)
                 {
