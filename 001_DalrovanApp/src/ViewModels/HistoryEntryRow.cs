@@ -30,7 +30,8 @@ public sealed class HistoryEntryRow(AuditEntry entry)
 
 	/// <summary>
 	/// Built from Items, so startup entries never offer to put items back; nor do Put Back
-	/// entries, whose items are already back.
+	/// entries, whose items are already back, nor runs none of whose items is still in the bin
+	/// (put back already, or emptied).
 	/// </summary>
-	public bool CanPutBack => Entry.Kind != CleanupKind.Restore && Items.Any(i => i.RecycledPath is not null);
+	public bool CanPutBack => Entry.Kind != CleanupKind.Restore && Items.Any(i => i.RecycledPath is not null && Path.Exists(i.RecycledPath));
 }

@@ -1,9 +1,10 @@
 /*
  * The Recycle Bin & History page: every cleanup run from the audit log, newest first, as
- * HistoryEntryRow, and what this user's Recycle Bin holds now. Put Back restores a run's items or
- * a single bin item through RemovalManager, logs what came back as a Put Back entry and reports
- * the outcome in the result banner, with RemovalManager's reason for anything that stayed. Both
- * lists are read again off the UI thread each time the page is shown and after every put-back.
+ * HistoryEntryRow, and what this user's Recycle Bin holds now. Put Back restores a run's items, or
+ * a single item of a run or of the bin, through RemovalManager, logs what came back as a Put Back
+ * entry and reports the outcome in the result banner, with RemovalManager's reason for anything
+ * that stayed. Both lists are read again off the UI thread each time the page is shown and after
+ * every put-back.
  */
 using System.Collections.ObjectModel;
 using Dalrovan.Core.Illustrations;
@@ -23,7 +24,7 @@ public sealed class HistoryViewModel : PageViewModel
         _app = app;
         RefreshCommand = new AsyncCommand(RefreshAsync, () => !_app.IsBusy);
         PutBackCommand = new AsyncCommand(p => PutBackAsync(p as HistoryEntryRow), p => !_app.IsBusy && p is HistoryEntryRow { CanPutBack: true });
-        RestoreItemCommand = new AsyncCommand(p => RestoreItemAsync(p as RecycleBinItem), p => !_app.IsBusy && p is RecycleBinItem);
+        RestoreItemCommand = new AsyncCommand(RestoreItemAsync, p => !_app.IsBusy && p is RecycleBinItem or RemovedItem);
     }
 
     public override string Title => "Recycle Bin & History";
@@ -37,7 +38,7 @@ public sealed class HistoryViewModel : PageViewModel
     public AsyncCommand RefreshCommand { get; }
     /// <summary>Takes the HistoryEntryRow whose items go back.</summary>
     public AsyncCommand PutBackCommand { get; }
-    /// <summary>Takes the RecycleBinItem that goes back.</summary>
+    /// <summary>Takes the RecycleBinItem, or the single item of a run, that goes back.</summary>
     public AsyncCommand RestoreItemCommand { get; }
 
     public override void OnShown()
@@ -63,8 +64,12 @@ public sealed class HistoryViewModel : PageViewModel
             ? RestoreAsync(row.Summary, row.Items.Where(i => i.RecycledPath is not null).ToList())
             : Task.CompletedTask;
 
-    private Task RestoreItemAsync(RecycleBinItem? item) =>
-        item is null ? Task.CompletedTask : RestoreAsync(item.Name, [new RemovedItem(item.OriginalPath, item.DataPath, item.Size)]);
+    private Task RestoreItemAsync(object? item) => item switch
+    {
+        RecycleBinItem bin => RestoreAsync(bin.Name, [new RemovedItem(bin.OriginalPath, bin.DataPath, bin.Size)]),
+        RemovedItem removed => RestoreAsync(Path.GetFileName(removed.OriginalPath), [removed]),
+        _ => Task.CompletedTask,
+    };
 
     /// <summary>
     /// Restores each item, logs the ones that came back as one Put Back entry and shows the outcome;

@@ -4,8 +4,9 @@
  * selecting one sets Current. Above the page sit the app model's result banner and its busy bar
  * (status, progress and Cancel). The page itself is one PageView built from the current page,
  * rebuilt whenever Current changes; while onboarding runs, its model is shown instead and the
- * navigation is off. The Visit page of a portable run not yet unlocked also hosts the visit's own
- * start panel. The first page is told it is shown once the window has loaded.
+ * navigation is off. While the plan's ShowPaywall is set, its offer covers the page. The Visit
+ * page of a portable run not yet unlocked also hosts the visit's own start panel. The first page
+ * is told it is shown once the window has loaded.
  */
 using System.ComponentModel;
 using System.Windows;
@@ -53,7 +54,26 @@ public sealed class MainWindow : Window
             Padding = new Thickness(0, 0, 8, 18),
             Focusable = false
         };
-        right.Children.Add(_page);
+        // A refused Pro check opens the plan's offer, with its Buy and Activate, over the page until
+        // the plan closes it; the check itself stays where it is.
+        Border offer = new Border
+        {
+            MaxWidth = 640,
+            Padding = new Thickness(24),
+            CornerRadius = new CornerRadius(8),
+            VerticalAlignment = VerticalAlignment.Center,
+            Child = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = new PageView(nested: true) { DataContext = main.App.Plan } }
+        };
+        offer.SetResourceReference(Border.BackgroundProperty, "ApplicationBackgroundBrush");
+        Border paywall = new Border { Padding = new Thickness(24), Child = offer };
+        paywall.SetResourceReference(Border.BackgroundProperty, "SmokeFillColorDefaultBrush");
+        paywall.SetBinding(VisibilityProperty, new Binding(nameof(PlanViewModel.ShowPaywall)) { Source = main.App.Plan, Mode = BindingMode.OneWay, Converter = Shown.Instance });
+        Grid area = new Grid();
+        area.Children.Add(_page);
+        area.Children.Add(paywall);
+        // Every page view in it reads whether the app is busy, for its lists' loading state.
+        area.SetBinding(PageView.BusyProperty, new Binding(nameof(AppModel.IsBusy)) { Source = main.App, Mode = BindingMode.OneWay });
+        right.Children.Add(area);
         root.Children.Add(right);
         Content = root;
 

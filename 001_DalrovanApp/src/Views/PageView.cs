@@ -2,11 +2,15 @@
  * The one view every page is shown with, built by reflection over the public properties of its
  * DataContext instead of a hand-made view per page. PageView lays a page out: its commands as a
  * row of buttons, its text and numbers as captioned labels, settable text, numbers, flags and
- * choices as editors bound two-way, its collections as lists of RowView items, and a nested view
- * model (a plan, the daily brief, the agent) as an expander holding another PageView. A page
- * button passes the item last selected in any of the page's lists as its parameter, and a list
- * whose items fit a settable property of the page binds its selection to it. RowView shows one
- * list item: its tick boxes, its text, its own commands and, one level down, its own lists.
+ * choices as editors bound two-way, its collections as lists of RowView items (a series of numbers
+ * as a sparkline, storage entries also as a treemap) with an empty state, or a skeleton while the
+ * page loads, in their place, and a nested view model (a plan, the daily brief, the agent) as an
+ * expander holding another PageView. A page button passes the item last picked in any of the
+ * page's lists as its parameter, or, for a command that reads a value no list holds, the values
+ * in Values, one button each; a list whose items fit a settable property of the page binds its
+ * selection to it. RowView shows one list item: its tick boxes and editors, its text and flags
+ * (its own and two levels into its parts), its own commands, a Reveal passing its path where the
+ * page's Reveal takes one, and, one level down, its own lists, selectable like the page's.
  * Bindings keep everything live; a view is rebuilt only when its DataContext changes type.
  */
 using System.Collections;
@@ -21,6 +25,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Media;
+using Dalrovan.App.Controls;
 using Dalrovan.App.ViewModels;
 
 namespace Dalrovan.App.Views;
@@ -45,8 +51,9 @@ internal static class Reflect
     {
         if (Cache.TryGetValue(type, out var known)) return known;
         var members = type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-            .Where(p => p.GetMethod is { IsPublic: true } && p.GetIndexParameters().Length == 0
-                        && p.DeclaringType != typeof(PageViewModel) && p.DeclaringType != typeof(ObservableObject))
+            // An override (a page's Title and Glyph) is declared where it overrides, so its base decides.
+            .Where(p => p.GetMethod is { IsPublic: true } get && p.GetIndexParameters().Length == 0
+                        && get.GetBaseDefinition().DeclaringType is var d && d != typeof(PageViewModel) && d != typeof(ObservableObject))
             .DistinctBy(p => p.Name)
             .Select(p => Shape(p) is { } shape ? new Member(p, shape) : null)
             .OfType<Member>().ToList();
@@ -86,6 +93,81 @@ internal static class Reflect
         ?? t.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>))
             ?.GetGenericArguments()[0];
 
+    /// <summary>A type's members, then those one and two levels into its parts (a Selectable's
+    /// Value, a row's record, that record's file), each with its binding path.</summary>
+    public static IEnumerable<(string Path, Member Member)> Deep(Type type, string prefix = "", int depth = 2) =>
+        Of(type).Select(m => (prefix + m.Name, m)).Concat(depth == 0 ? [] : Of(type)
+            .Where(m => m.Shape is MemberShape.Part or MemberShape.Selection or MemberShape.Nested)
+            .SelectMany(m => Deep(Nullable.GetUnderlyingType(m.Property.PropertyType) ?? m.Property.PropertyType, prefix + m.Name + ".", depth - 1)));
+
+    /// <summary>The texts a row shows, at most eight: its own, then its parts', its title first.
+    /// Ids and glyphs are left out, and so are the values it edits itself.</summary>
+    public static List<(string Path, Member Member)> Texts(Type type) => Deep(type)
+        .Where(x => x.Member.Name is not ("Id" or "Glyph") && (x.Member.Shape == MemberShape.Text
+                    || x.Member.Shape is MemberShape.Edit or MemberShape.Choice && x.Path.Contains('.')))
+        .OrderBy(x => x.Member.Name == "Title" ? 0 : 1).Take(8).ToList();
+
+    /// <summary>A settable property whose type the list's items have takes the list's selection.
+    /// Lists of text or numbers never drive a text or number field; lists of an enum may.</summary>
+    public static Member? SelectionFor(IReadOnlyList<Member> members, Member list)
+    {
+        if (ElementOf(list.Property.PropertyType) is not { } element || IsScalar(element) && !element.IsEnum) return null;
+        return members.FirstOrDefault(m => m.Shape is MemberShape.Selection or MemberShape.Choice
+            && (Nullable.GetUnderlyingType(m.Property.PropertyType) ?? m.Property.PropertyType).IsAssignableFrom(element));
+    }
+
+    public static Member? ListFor(IReadOnlyList<Member> members, Member selection) =>
+        members.FirstOrDefault(m => m.Shape == MemberShape.List && SelectionFor(members, m) == selection);
+
+    /// <summary>An editor bound two-way: a box for text and numbers, or a drop-down offering a
+    /// choice the values of its list, or without one every value of its enum.</summary>
+    public static Control Editor(Member m, Member? list)
+    {
+        if (m.Shape == MemberShape.Edit)
+        {
+            var box = new TextBox { Padding = new Thickness(6, 4, 6, 4), TextWrapping = TextWrapping.Wrap, MaxWidth = 560, HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 240 };
+            // Text updates as it is typed, so commands that check it follow at once; numbers and
+            // dates wait until the box is left, so a half-typed value isn't refused on each key.
+            box.SetBinding(TextBox.TextProperty, new Binding(m.Name)
+            {
+                Mode = BindingMode.TwoWay,
+                UpdateSourceTrigger = m.Property.PropertyType == typeof(string) ? UpdateSourceTrigger.PropertyChanged : UpdateSourceTrigger.LostFocus,
+            });
+            AutomationProperties.SetName(box, m.Label);
+            return box;
+        }
+        var kind = Nullable.GetUnderlyingType(m.Property.PropertyType) ?? m.Property.PropertyType;
+        var combo = new ComboBox { ItemsSource = list is null ? Enum.GetValues(kind) : null, MinWidth = 240, HorizontalAlignment = HorizontalAlignment.Left };
+        if (list is not null) combo.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(list.Name) { Mode = BindingMode.OneWay });
+        combo.SetBinding(Selector.SelectedItemProperty, new Binding(m.Name) { Mode = BindingMode.TwoWay });
+        AutomationProperties.SetName(combo, m.Label);
+        return combo;
+    }
+
+    /// <summary>A selectable list of rows. Its selection binds to the property its items fit; a
+    /// pick, also of the row already selected, becomes the parameter of the buttons of the page view
+    /// around it, and a pick in a list of text sets the field named for one item (Models sets Model).</summary>
+    public static ListBox List(IReadOnlyList<Member> members, Member m, bool leaf, bool grouped = false)
+    {
+        var list = new ListBox { ItemTemplate = RowTemplate(leaf, grouped), HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
+        AutomationProperties.SetName(list, m.Label);
+        list.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(m.Name) { Mode = BindingMode.OneWay });
+        if (SelectionFor(members, m) is { } selected)
+            list.SetBinding(Selector.SelectedItemProperty, new Binding(selected.Name) { Mode = BindingMode.TwoWay });
+        var field = members.FirstOrDefault(f => f.Shape == MemberShape.Edit && f.Name + "s" == m.Name && f.Property.PropertyType == ElementOf(m.Property.PropertyType));
+        void Pick()
+        {
+            if (list.SelectedItem is not { } item) return;
+            field?.Property.SetValue(list.DataContext, item);
+            for (DependencyObject? d = list; d is not null; d = VisualTreeHelper.GetParent(d))
+                if (d is PageView page) { page.Selection = item; return; }
+        }
+        list.SelectionChanged += (_, _) => Pick();
+        list.PreviewMouseLeftButtonUp += (_, _) => Pick();
+        return list;
+    }
+
     /// <summary>"FindVersionsCommand" gives "Find Versions", "OpenSpeakerCare" gives "Open Speaker Care".</summary>
     public static string Words(string name)
     {
@@ -103,10 +185,11 @@ internal static class Reflect
     }
 
     /// <summary>A template whose every item is a RowView; leaf rows show no lists of their own.</summary>
-    public static DataTemplate RowTemplate(bool leaf)
+    public static DataTemplate RowTemplate(bool leaf, bool grouped = false)
     {
         var f = new FrameworkElementFactory(typeof(RowView));
         f.SetValue(RowView.LeafProperty, leaf);
+        f.SetValue(RowView.GroupedProperty, grouped);
         return new DataTemplate { VisualTree = f };
     }
 
@@ -157,10 +240,39 @@ public sealed class PageView : ContentControl
     public static readonly DependencyProperty SelectionProperty =
         DependencyProperty.Register(nameof(Selection), typeof(object), typeof(PageView));
 
+    /// <summary>The page's command that each row's Reveal passes the row's path to, on the pages in RowPaths.</summary>
+    public static readonly DependencyProperty RowCommandProperty =
+        DependencyProperty.Register(nameof(RowCommand), typeof(ICommand), typeof(PageView));
+
+    /// <summary>Whether the app is busy: bound once on the window's page area and inherited by the
+    /// views in it, so the lists of a page without a Loading flag of its own show a skeleton meanwhile.</summary>
+    public static readonly DependencyProperty BusyProperty = DependencyProperty.RegisterAttached(
+        "Busy", typeof(bool), typeof(PageView), new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.Inherits));
+
+    /// <summary>Pages whose RevealCommand takes a path, which no list selection gives: it is on each row with a Path instead.</summary>
+    private static readonly HashSet<Type> RowPaths = [typeof(LargeFilesViewModel), typeof(DownloadsViewModel), typeof(DuplicatesViewModel),
+        typeof(GrowthViewModel), typeof(SpaceSaversViewModel), typeof(SimilarPhotosViewModel), typeof(HealthViewModel)];
+
+    /// <summary>Values a command reads that no list of its page holds, by page and command: each gets
+    /// a button of its own in place of the one passing the selection. A type is a control the user
+    /// fills in, shown before its button and passed itself (the password box the sign-in reads).</summary>
+    private static readonly Dictionary<(Type, string), (string Label, object? Value)[]> Values = new()
+    {
+        [(typeof(GrowthViewModel), nameof(GrowthViewModel.PeriodCommand))] = [("Since Yesterday", "0"), ("This Week", "1"), ("This Month", "2")],
+        [(typeof(AudioRulesViewModel), nameof(AudioRulesViewModel.TemplateCommand))] = [("Bedtime", "bedtime"), ("Headphones", "headphones"), ("Desk Speakers", "desk"), ("Blank", null)],
+        [(typeof(SpeakerCareViewModel), nameof(SpeakerCareViewModel.TestCommand))] = [("Test Both", "Both"), ("Test Left", "Left"), ("Test Right", "Right")],
+        [(typeof(PlanViewModel), nameof(PlanViewModel.BuyCommand))] = [("Buy Monthly", "monthly"), ("Buy Yearly", "yearly")],
+        [(typeof(PlanViewModel), nameof(PlanViewModel.SignInCommand))] = [("Sign In", typeof(PasswordBox))],
+        [(typeof(OnboardingViewModel), nameof(OnboardingViewModel.FinishCommand))] = [("Finish", null), ("Finish and Scan Now", "scan")],
+    };
+
+    private static readonly ListStateConverter States = new();
+
     private readonly bool _nested;
     private Type? _built;
 
     public object? Selection { get => GetValue(SelectionProperty); set => SetValue(SelectionProperty, value); }
+    public ICommand? RowCommand { get => (ICommand?)GetValue(RowCommandProperty); set => SetValue(RowCommandProperty, value); }
 
     /// <param name="nested">A nested view shows its own nested view models' commands and text
     /// but opens no further level.</param>
@@ -193,8 +305,31 @@ public sealed class PageView : ContentControl
 
         var commands = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
         var selection = new Binding { Source = this, Path = new PropertyPath(SelectionProperty) };
-        foreach (var m in members.Where(m => m.Shape == MemberShape.Command))
-            commands.Children.Add(Reflect.Button(m, selection));
+        var reveal = RowPaths.Contains(type) ? members.First(m => m.Name == "RevealCommand") : null;
+        RowCommand = reveal?.Property.GetValue(DataContext) as ICommand;
+        foreach (var m in members.Where(m => m.Shape == MemberShape.Command && m != reveal))
+        {
+            if (!Values.TryGetValue((type, m.Name), out var values))
+            {
+                commands.Children.Add(Reflect.Button(m, selection));
+                continue;
+            }
+            foreach (var (label, value) in values)
+            {
+                var parameter = value is Type control ? Activator.CreateInstance(control) : value;
+                if (parameter is FrameworkElement field)
+                {
+                    field.MinWidth = 200;
+                    field.Margin = new Thickness(0, 0, 8, 8);
+                    AutomationProperties.SetName(field, Reflect.Words(field.GetType().Name));
+                    commands.Children.Add(field);
+                }
+                var b = Reflect.Button(m);
+                b.Content = label;
+                b.CommandParameter = parameter;
+                commands.Children.Add(b);
+            }
+        }
         if (commands.Children.Count > 0) root.Children.Add(commands);
 
         foreach (var m in members)
@@ -207,37 +342,21 @@ public sealed class PageView : ContentControl
                     root.Children.Add(Captioned(m, text, m.Name));
                     break;
                 case MemberShape.Edit:
-                    var box = new TextBox { Padding = new Thickness(6, 4, 6, 4), TextWrapping = TextWrapping.Wrap, MaxWidth = 560, HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 240 };
-                    // Text updates as it is typed, so commands that check it follow at once;
-                    // numbers and dates wait until the box is left, so a half-typed value isn't
-                    // refused on each key.
-                    box.SetBinding(TextBox.TextProperty, new Binding(m.Name)
-                    {
-                        Mode = BindingMode.TwoWay,
-                        UpdateSourceTrigger = m.Property.PropertyType == typeof(string) ? UpdateSourceTrigger.PropertyChanged : UpdateSourceTrigger.LostFocus,
-                    });
-                    AutomationProperties.SetName(box, m.Label);
-                    root.Children.Add(Captioned(m, box, null));
+                case MemberShape.Choice when Reflect.ListFor(members, m) is null:
+                    // An enum choice without a list of its values offers every value.
+                    root.Children.Add(Captioned(m, Reflect.Editor(m, null), null));
                     break;
                 case MemberShape.Toggle:
                     var check = new CheckBox { Content = m.Label, Margin = new Thickness(0, 0, 0, 10) };
                     check.SetBinding(ToggleButton.IsCheckedProperty, new Binding(m.Name) { Mode = BindingMode.TwoWay });
                     root.Children.Add(check);
                     break;
-                case MemberShape.Choice when ListFor(members, m) is null:
-                    // An enum choice without a list of its values offers every value.
-                    var kind = Nullable.GetUnderlyingType(m.Property.PropertyType) ?? m.Property.PropertyType;
-                    var combo = new ComboBox { ItemsSource = Enum.GetValues(kind), MinWidth = 240, HorizontalAlignment = HorizontalAlignment.Left };
-                    combo.SetBinding(Selector.SelectedItemProperty, new Binding(m.Name) { Mode = BindingMode.TwoWay });
-                    AutomationProperties.SetName(combo, m.Label);
-                    root.Children.Add(Captioned(m, combo, null));
-                    break;
                 case MemberShape.List:
                     root.Children.Add(List(members, m));
                     break;
                 case MemberShape.Part when !_nested:
-                    // A record the page holds (a plan, a summary) shows its own text like a row.
-                    var part = new RowView { Leaf = true };
+                    // A record the page holds (a plan, a summary) shows like a row, with its lists.
+                    var part = new RowView();
                     part.SetBinding(DataContextProperty, new Binding(m.Name) { Mode = BindingMode.OneWay });
                     root.Children.Add(Captioned(m, part, m.Name));
                     break;
@@ -253,36 +372,66 @@ public sealed class PageView : ContentControl
         return root;
     }
 
-    /// <summary>A settable property whose type the list's items have takes the list's selection.
-    /// Lists of text or numbers never drive a text or number field; lists of an enum may.</summary>
-    private static Member? SelectionFor(IReadOnlyList<Member> members, Member list)
-    {
-        if (Reflect.ElementOf(list.Property.PropertyType) is not { } element || Reflect.IsScalar(element) && !element.IsEnum) return null;
-        return members.FirstOrDefault(m => m.Shape is MemberShape.Selection or MemberShape.Choice
-            && (Nullable.GetUnderlyingType(m.Property.PropertyType) ?? m.Property.PropertyType).IsAssignableFrom(element));
-    }
-
-    private static Member? ListFor(IReadOnlyList<Member> members, Member selection) =>
-        members.FirstOrDefault(m => m.Shape == MemberShape.List && SelectionFor(members, m) == selection);
-
     private FrameworkElement List(IReadOnlyList<Member> members, Member m)
     {
-        var list = new ListBox
+        var element = Reflect.ElementOf(m.Property.PropertyType);
+        // A series of numbers (Activity's history, Growth's timeline) is drawn as a line.
+        if (element == typeof(double))
         {
-            MaxHeight = 380,
-            ItemTemplate = Reflect.RowTemplate(leaf: false),
-            HorizontalContentAlignment = HorizontalAlignment.Stretch,
-        };
-        ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
-        AutomationProperties.SetName(list, m.Label);
-        list.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(m.Name) { Mode = BindingMode.OneWay });
-        if (SelectionFor(members, m) is { } selected)
-            list.SetBinding(Selector.SelectedItemProperty, new Binding(selected.Name) { Mode = BindingMode.TwoWay });
-        list.SelectionChanged += (_, _) => { if (list.SelectedItem is not null) Selection = list.SelectedItem; };
+            var line = new SparklineView { Height = 48 };
+            line.SetBinding(SparklineView.ValuesProperty, new Binding(m.Name) { Mode = BindingMode.OneWay });
+            return Captioned(m, line, null);
+        }
+        // Rows the view model groups (duplicates, by content) sit under a header with the text they
+        // share, which their own line then leaves out.
+        var grouped = element is not null && CollectionViewSource.GetDefaultView(m.Property.GetValue(DataContext)) is { GroupDescriptions.Count: > 0 };
+        var list = Reflect.List(members, m, leaf: false, grouped);
+        list.MaxHeight = 380;
+        if (grouped)
+        {
+            var header = new FrameworkElementFactory(typeof(TextBlock));
+            header.SetBinding(TextBlock.TextProperty, new Binding("Items[0]." + Reflect.Texts(element!).FirstOrDefault().Path) { Mode = BindingMode.OneWay });
+            header.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
+            header.SetValue(MarginProperty, new Thickness(4, 10, 0, 2));
+            list.GroupStyle.Add(new GroupStyle { HeaderTemplate = new DataTemplate { VisualTree = header } });
+        }
         var panel = Captioned(m, list, null);
-        // An empty list shows nothing, not even its caption.
-        panel.SetBinding(VisibilityProperty, new Binding(nameof(ListBox.HasItems))
-        { Source = list, Converter = Shown.Instance });
+        var shown = new List<(FrameworkElement View, string State)> { (list, "list") };
+        // Storage's entries are drawn as a map too, sharing the page's selection and opening a folder on a double-click.
+        if (element == typeof(StorageEntry))
+        {
+            var map = new TreemapView { Height = 260, Margin = new Thickness(0, 0, 0, 8) };
+            map.SetBinding(TreemapView.ItemsSourceProperty, new Binding(m.Name) { Mode = BindingMode.OneWay });
+            if (Reflect.SelectionFor(members, m) is { } selected) map.SetBinding(TreemapView.SelectedItemProperty, new Binding(selected.Name));
+            map.SetBinding(TreemapView.OpenCommandProperty, new Binding(nameof(StorageViewModel.OpenCommand)) { Mode = BindingMode.OneWay });
+            panel.Children.Insert(1, map);
+            shown.Add((map, "list"));
+        }
+        var empty = new EmptyState { Compact = true, Title = "Nothing here yet" };
+        // A page's own empty state (App Updates, Recover Files) is that of its first list.
+        if (members.Any(x => x.Name == "EmptyTitle") && members.First(x => x.Shape == MemberShape.List) == m)
+        {
+            empty.SetBinding(EmptyState.TitleProperty, new Binding("EmptyTitle") { Mode = BindingMode.OneWay });
+            empty.SetBinding(EmptyState.MessageProperty, new Binding("EmptyMessage") { Mode = BindingMode.OneWay });
+            empty.SetBinding(EmptyState.KindProperty, new Binding("EmptyKind") { Mode = BindingMode.OneWay });
+        }
+        var skeleton = new SkeletonList { Rows = 3 };
+        panel.Children.Add(empty);
+        panel.Children.Add(skeleton);
+        shown.Add((empty, "empty"));
+        shown.Add((skeleton, "loading"));
+        // One of the list, its empty state and, while the page (without a Loading flag of its own,
+        // the app) is loading, a skeleton shows.
+        var count = new Binding("Items.Count") { Source = list };
+        var loading = members.Any(x => x.Name == "Loading" && x.Shape == MemberShape.Flag)
+            ? new Binding("Loading") : new Binding { Source = this, Path = new PropertyPath(BusyProperty) };
+        foreach (var (view, state) in shown)
+        {
+            var show = new MultiBinding { Converter = States, ConverterParameter = state };
+            show.Bindings.Add(count);
+            show.Bindings.Add(loading);
+            view.SetBinding(VisibilityProperty, show);
+        }
         return panel;
     }
 
@@ -299,18 +448,21 @@ public sealed class PageView : ContentControl
     }
 }
 
-/// <summary>One item of a list: its tick boxes, its text, its commands and its own lists.</summary>
+/// <summary>One item of a list: its tick boxes, editors, text, commands and its own lists.</summary>
 public sealed class RowView : ContentControl
 {
     /// <summary>A leaf row leaves out the lists inside it, so rows nest one level only.</summary>
     public static readonly DependencyProperty LeafProperty =
         DependencyProperty.Register(nameof(Leaf), typeof(bool), typeof(RowView));
 
-    /// <summary>At most this many texts per row: its own first, then those of its parts.</summary>
-    private const int Texts = 8;
+    /// <summary>A row under a group header leaves out its first text, which the header shows.</summary>
+    public static readonly DependencyProperty GroupedProperty =
+        DependencyProperty.Register(nameof(Grouped), typeof(bool), typeof(RowView));
+
     private Type? _built;
 
     public bool Leaf { get => (bool)GetValue(LeafProperty); set => SetValue(LeafProperty, value); }
+    public bool Grouped { get => (bool)GetValue(GroupedProperty); set => SetValue(GroupedProperty, value); }
 
     public RowView()
     {
@@ -343,61 +495,78 @@ public sealed class RowView : ContentControl
             line.Children.Add(check);
         }
 
-        // Its own text, then one level into its parts (a Selectable's Value, a row's record).
-        var texts = members.Where(m => m.Shape is MemberShape.Text or MemberShape.Edit or MemberShape.Choice)
-            .Select(m => (Path: m.Name, m.Property.PropertyType, m.Label))
-            .Concat(members.Where(m => m.Shape is MemberShape.Part or MemberShape.Selection or MemberShape.Nested)
-                .SelectMany(part => Reflect.Of(Nullable.GetUnderlyingType(part.Property.PropertyType) ?? part.Property.PropertyType)
-                    .Where(m => m.Shape is MemberShape.Text or MemberShape.Edit or MemberShape.Choice)
-                    .Select(m => (Path: part.Name + "." + m.Name, m.Property.PropertyType, m.Label))))
-            .Take(Texts).ToList();
+        var texts = Reflect.Texts(type).Skip(Grouped ? 1 : 0).ToList();
         for (var i = 0; i < texts.Count; i++)
         {
-            var (path, valueType, label) = texts[i];
-            var t = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center, ToolTip = label };
+            var (path, member) = texts[i];
+            var t = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center, ToolTip = member.Label };
             // The first text names the row; the rest are its details.
             if (i == 0) t.FontWeight = FontWeights.SemiBold;
             else t.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
-            t.SetBinding(TextBlock.TextProperty, Reflect.Value(path, valueType, i == 0 ? null : label));
+            t.SetBinding(TextBlock.TextProperty, Reflect.Value(path, member.Property.PropertyType, i == 0 ? null : member.Label));
             t.SetBinding(VisibilityProperty, Reflect.ShownWhen(path));
             line.Children.Add(t);
         }
-        if (texts.Count == 0 && members.All(m => m.Shape != MemberShape.Toggle))
+        var lists = Leaf ? new List<Member>() : members.Where(m => m.Shape == MemberShape.List && Reflect.SelectionFor(members, m)?.Shape != MemberShape.Choice).ToList();
+        if (texts.Count == 0 && lists.Count == 0 && members.All(m => m.Shape is not (MemberShape.Toggle or MemberShape.Edit or MemberShape.Choice)))
         {
             var whole = new TextBlock { TextWrapping = TextWrapping.Wrap };
             whole.SetBinding(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneWay });
             line.Children.Add(whole);
         }
-        // A read-only flag shows its name only while it is true, like a tag: "Keep", "Unused".
-        foreach (var m in members.Where(m => m.Shape == MemberShape.Flag))
+        // Its own settable values are edited in place; a choice offers the row's list that fits it
+        // (Settings' agent mode its modes), which is then not listed as well.
+        foreach (var m in members.Where(m => m.Shape is MemberShape.Edit or MemberShape.Choice))
+        {
+            var editor = Reflect.Editor(m, Reflect.ListFor(members, m));
+            editor.MinWidth = 160;
+            editor.Margin = new Thickness(0, 0, 14, 0);
+            line.Children.Add(editor);
+        }
+        // A read-only flag, its own or its part's, shows its name only while it is true, like a
+        // tag: "Keep", "Needs Admin".
+        foreach (var (path, m) in Reflect.Deep(type).Where(x => x.Member.Shape == MemberShape.Flag))
         {
             var tag = Reflect.Secondary(m.Name.StartsWith("Is", StringComparison.Ordinal) && m.Name.Length > 2 && char.IsUpper(m.Name[2]) ? m.Label[3..] : m.Label);
             tag.Margin = new Thickness(0, 0, 14, 0);
             tag.FontStyle = FontStyles.Italic;
             tag.VerticalAlignment = VerticalAlignment.Center;
-            tag.SetBinding(VisibilityProperty, Reflect.ShownWhen(m.Name));
+            tag.SetBinding(VisibilityProperty, Reflect.ShownWhen(path));
             line.Children.Add(tag);
         }
         // The row's own commands run on it.
         foreach (var m in members.Where(m => m.Shape == MemberShape.Command))
+            line.Children.Add(Small(Reflect.Button(m, new Binding { Mode = BindingMode.OneWay })));
+        // Where the page's Reveal takes a path (Large Files, Growth, Drive Health…), each row with
+        // one, its own or its part's, passes it.
+        if (Reflect.Deep(type).FirstOrDefault(x => x.Member.Name == "Path" && x.Member.Property.PropertyType == typeof(string)).Path is { } file)
         {
-            var b = Reflect.Button(m, new Binding { Mode = BindingMode.OneWay });
-            b.Margin = new Thickness(0, 0, 8, 0);
-            b.Padding = new Thickness(8, 2, 8, 2);
-            line.Children.Add(b);
+            var page = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(PageView), 1);
+            var reveal = Small(new Button { Content = "Reveal" });
+            reveal.SetBinding(ButtonBase.CommandProperty, new Binding(nameof(PageView.RowCommand)) { RelativeSource = page });
+            reveal.SetBinding(ButtonBase.CommandParameterProperty, new Binding(file) { Mode = BindingMode.OneWay });
+            reveal.SetBinding(VisibilityProperty, new Binding(nameof(PageView.RowCommand)) { RelativeSource = page, Converter = Shown.Instance });
+            line.Children.Add(reveal);
         }
 
-        var lists = Leaf ? new List<Member>() : members.Where(m => m.Shape == MemberShape.List).ToList();
         if (lists.Count == 0) { Content = line; return; }
         var stack = new StackPanel();
         stack.Children.Add(line);
         foreach (var m in lists)
         {
-            var items = new ItemsControl { ItemTemplate = Reflect.RowTemplate(leaf: true), Margin = new Thickness(24, 0, 0, 4), Focusable = false };
-            items.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(m.Name) { Mode = BindingMode.OneWay });
-            AutomationProperties.SetName(items, m.Label);
+            // Selectable like the page's own lists, so a run's single items reach the page's commands.
+            var items = Reflect.List(members, m, leaf: true);
+            items.Margin = new Thickness(24, 0, 0, 4);
+            items.SetBinding(VisibilityProperty, new Binding(nameof(ListBox.HasItems)) { RelativeSource = RelativeSource.Self, Converter = Shown.Instance });
             stack.Children.Add(items);
         }
         Content = stack;
+    }
+
+    private static Button Small(Button b)
+    {
+        b.Margin = new Thickness(0, 0, 8, 0);
+        b.Padding = new Thickness(8, 2, 8, 2);
+        return b;
     }
 }
