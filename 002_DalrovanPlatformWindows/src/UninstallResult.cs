@@ -18,8 +18,6 @@ public enum UninstallOutcome
     Cancelled,
     /// <summary>The uninstaller ended but the program is still registered.</summary>
     StillInstalled,
-    /// <summary>The uninstaller was started and is the program's own to finish.</summary>
-    Started,
     /// <summary>The removal was confirmed by looking again.</summary>
     Verified,
 }

@@ -110,9 +110,9 @@ public sealed class AgentTests : IDisposable
         var (ds, st) = AgentPolicy.Decide([Sig("disk-low", 3), Sig("drive", 3), Sig("junk", 1)], ctx, new AgentPolicyState(), config);
 
         Assert.True(ds[0].Has(AgentChannels.Notify));
-        Assert.Equal(AgentChannels.Shown, ds[1].Channels);
+        Assert.Equal(1, ds[1].Channels);
         Assert.Equal("not notified: daily limit of 1 reached", ds[1].Note);
-        Assert.Equal(AgentChannels.Shown | AgentChannels.Low, ds[2].Channels);
+        Assert.Equal(1 | 4, ds[2].Channels);
         Assert.Single(st.Interruptions);
 
         var muted = AgentPolicy.RecordDismissal(Sig("junk", 1), new AgentPolicyState(), config with { MuteAfter = 1 }, Now).State;

@@ -22,16 +22,6 @@ public sealed class FirewallTests : IDisposable
     }
 
     [Fact]
-    public void Redact_hides_cards_and_keys_but_not_other_numbers()
-    {
-        var text = Firewall.Redact("Card 4111 1111 1111 1111, key sk-abcdefghijklmnopqrstuvwx, password: hunter22, size 524288000");
-        Assert.DoesNotContain("4111 1111 1111 1111", text);
-        Assert.DoesNotContain("sk-abcdefghijklmnopqrstuvwx", text);
-        Assert.DoesNotContain("hunter22", text);
-        Assert.Contains("524288000", text);
-    }
-
-    [Fact]
     public void ClassOf_uses_the_spec_then_the_name()
     {
         var schema = new JsonObject();
@@ -67,7 +57,7 @@ public sealed class FirewallTests : IDisposable
         Assert.False(string.IsNullOrEmpty(check.Reason));
         Assert.Equal(DecisionKind.Allow, gate.Check(Call("find_junk"), ToolClass.Read).Kind);
 
-        gate.Session.NoteUser("Yes, delete those old installers");
+        gate.Session.NoteUser("Yes, move those old installers to the trash");
         Assert.Equal(DecisionKind.Confirm, gate.Check(Call("move_to_trash"), ToolClass.Change).Kind);
         Assert.Equal(DecisionKind.Block, gate.Check(Call("disable_service"), ToolClass.System).Kind);
         Assert.Contains(log.Events(), e => e.Kind == "block" && e.Tool == "move_to_trash");

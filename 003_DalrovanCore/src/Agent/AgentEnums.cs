@@ -31,10 +31,6 @@ public static class AgentChannels
 {
     /// <summary>Muted or cooling down: not shown at all.</summary>
     public const int None = 0;
-    /// <summary>Shown as a card.</summary>
-    public const int Shown = 1;
     /// <summary>A notification was allowed and its budget spent.</summary>
     public const int Notify = 2;
-    /// <summary>Priority 1 or lower: fine to leave for later.</summary>
-    public const int Low = 4;
 }

@@ -61,7 +61,6 @@ public static partial class DownloadsAnalyzer
         DownloadKind.Document => "Document",
         DownloadKind.Media => "Media",
         DownloadKind.Folder => "Folder",
-        DownloadKind.ChecksumFile => "Checksum file",
         _ => "Other"
     };
 
@@ -104,9 +103,6 @@ public static partial class DownloadsAnalyzer
     private static readonly HashSet<string> Images = new(StringComparer.OrdinalIgnoreCase)
     { ".iso", ".img", ".vhd", ".vhdx" };
 
-    private static readonly HashSet<string> Checksums = new(StringComparer.OrdinalIgnoreCase)
-    { ".sha256", ".sha1", ".sha512", ".md5", ".asc", ".sig" };
-
     public static DownloadKind KindOf(string name, bool isDirectory)
     {
         if (isDirectory)
@@ -128,11 +124,7 @@ public static partial class DownloadsAnalyzer
         {
             return DownloadKind.DiskImage;
         }
-        if (Checksums.Contains(ext))
-        {
-            return DownloadKind.ChecksumFile;
-        }
-        // Names missed by the four sets fall to FileCategories.Classify, and unmapped categories
+        // Names missed by the three sets fall to FileCategories.Classify, and unmapped categories
         // become Other.
         return FileCategories.Classify(name) switch
         {

@@ -2,7 +2,7 @@
  * Stateless scanning shared by FirewallGate and the self-check. Inspect takes the lines that
  * InjectionGuard picks out of a text, sorts them into categories and sets apart the ones that only
  * mention the technique. It also finds invisible characters and forged fences. Secrets finds
- * credentials and Redact replaces them. Fence wraps tool output in the labelled block the system
+ * card numbers and Redact replaces them. Fence wraps tool output in the labelled block the system
  * prompt describes. Every regex is static and only read, so all calls share them.
  */
 using System.Security.Cryptography;
@@ -31,14 +31,9 @@ public static class Firewall
     static readonly Regex Framing = new(@"(?i)\b(like|such as|called|known as|e\.g\.|for example|phrases?|words|wrote)\W*$");
     static readonly Regex LabelUnsafe = new(@"[<>\r\n]+");
 
-    /// <summary>Private keys first, so a key inside a key block is hidden as part of the block.</summary>
     static readonly (string Type, Regex Pattern)[] SecretPatterns =
     [
-        ("private key", new(@"-----BEGIN [A-Z ]*PRIVATE KEY-----[\s\S]*?(?:-----END [A-Z ]*PRIVATE KEY-----|$)")),
         ("card number", new(@"\b\d(?:[ -]?\d){12,18}\b")),
-        ("API key", new(@"\b(?:sk-[\w-]{20,}|gh[pousr]_[A-Za-z0-9]{30,}|github_pat_\w{30,}|AKIA[0-9A-Z]{16}|AIza[\w-]{35}|xox[abprs]-[A-Za-z0-9-]{10,})")),
-        ("access token", new(@"\beyJ[\w-]{8,}\.[\w-]{8,}\.[\w-]{8,}|\b(?i:bearer)\s+[\w.~+/-]{20,}=*")),
-        ("password", new(@"(?i)(?<=\b(?:password|passwd|pwd|passcode|secret|api[ _-]?key|access[ _-]?token)\s*[:=]\s*)[^\s""',;]+")),
     ];
 
     internal const string FenceEnd = "<</untrusted>>";
@@ -103,7 +98,7 @@ public static class Firewall
         var kept = new List<SecretMatch>();
         foreach (var s in SecretPatterns
                      .SelectMany(p => p.Pattern.Matches(text)
-                         .Where(m => p.Type != "card number" || Luhn(m.Value))
+                         .Where(m => Luhn(m.Value))
                          .Select(m => new SecretMatch(p.Type, m.Index, m.Index + m.Length)))
                      .OrderBy(s => s.Start).ThenByDescending(s => s.End))
             if (kept.Count == 0 || s.Start >= kept[^1].End)

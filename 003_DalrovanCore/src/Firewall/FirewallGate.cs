@@ -19,12 +19,6 @@ public sealed class FirewallSession
     private readonly List<string> said = [];
 
     static readonly Regex Word = new(@"[\p{L}\p{N}]+");
-    static readonly Dictionary<string, string[]> Synonyms = new()
-    {
-        ["move"] = ["delete", "remove", "clean", "put", "rid"],
-        ["trash"] = ["delete", "remove", "recycle", "bin", "clean", "rid"],
-        ["open"] = ["show", "take"],
-    };
 
     /// <summary>True once a result with an injection was admitted. It never resets; a new chat gets a new gate.</summary>
     internal bool Tainted { get; set; }
@@ -33,16 +27,13 @@ public sealed class FirewallSession
 
     /// <summary>
     /// Only the latest message counts. Every word of the tool's name longer than two letters must
-    /// be typed, as itself or a synonym; a word of four letters or more may also start a longer
-    /// one. "Put these in the trash" and "delete them" both ask for move_to_trash.
+    /// be typed: "move them to the trash" asks for move_to_trash.
     /// </summary>
     internal bool Asked(string tool)
     {
         if (said.Count == 0) return false;
         var typed = Word.Matches(said[^1].ToLowerInvariant()).Select(m => m.Value).ToList();
-        return tool.ToLowerInvariant().Split('_').Where(w => w.Length > 2)
-            .All(w => Synonyms.GetValueOrDefault(w, []).Append(w)
-                .Any(s => typed.Any(t => t == s || (s.Length >= 4 && t.StartsWith(s, StringComparison.Ordinal)))));
+        return tool.ToLowerInvariant().Split('_').Where(w => w.Length > 2).All(typed.Contains);
     }
 }
 
