@@ -25,6 +25,8 @@ public static class ElevatedReport
     /// <summary>The user declined the administrator prompt.</summary>
     private const int ElevationCancelled = 1223;
 
+    private const string NoReport = "The helper ended without reporting any results.";
+
     /// <summary>The CLI the app starts elevated, beside the app's own files.</summary>
     internal static string CliPath => Path.Combine(AppContext.BaseDirectory, "dalrovan-cli.exe");
 
@@ -51,12 +53,11 @@ public static class ElevatedReport
     }
 
     /// <summary>
-    /// The app's side: runs the matching CLI command elevated and reads its result back. Default
-    /// when the helper ended without sending anything. The declined prompt surfaces as a
-    /// <see cref="Win32Exception"/> with code 1223; a missing CLI or a foreign program on the pipe
-    /// as an <see cref="IOException"/>.
+    /// The app's side: runs the matching CLI command elevated and reads its result back. The declined
+    /// prompt surfaces as a <see cref="Win32Exception"/> with code 1223; a missing CLI, a foreign
+    /// program on the pipe or a helper that ended without sending anything as an <see cref="IOException"/>.
     /// </summary>
-    public static async Task<T?> RequestAsync<T>(ElevatedReportKind kind, IEnumerable<string> args, CancellationToken ct = default)
+    public static async Task<T> RequestAsync<T>(ElevatedReportKind kind, IEnumerable<string> args, CancellationToken ct = default)
     {
         var command = kind switch
         {
@@ -74,12 +75,12 @@ public static class ElevatedReport
             case ElevatedThermal.StartResult.Refused:
                 throw new Win32Exception(ElevationCancelled);
         }
-        if (pipe is null) return default;
+        if (pipe is null) throw new IOException(NoReport);
         using (pipe)
         {
             using var reader = new StreamReader(pipe, Encoding.UTF8);
             var text = await reader.ReadToEndAsync(ct);
-            return string.IsNullOrWhiteSpace(text) ? default : JsonSerializer.Deserialize<T>(text);
+            return (string.IsNullOrWhiteSpace(text) ? default : JsonSerializer.Deserialize<T>(text)) ?? throw new IOException(NoReport);
         }
     }
 

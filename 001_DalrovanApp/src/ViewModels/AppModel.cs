@@ -39,7 +39,7 @@ public sealed class AppModel : ObservableObject
     /// </summary>
     private int _busy;
     /// <summary>
-    /// How many of the in-flight tasks were started with allowCancel false; any value above zero
+    /// How many of the in-flight tasks were started with canCancel false; any value above zero
     /// disables Cancel.
     /// </summary>
     private int _nonCancelable;
@@ -206,13 +206,13 @@ public sealed class AppModel : ObservableObject
     /// without a fraction for the whole task.
     /// </summary>
     public async Task<T> RunTaskAsync<T>(
-        string phase, Func<ScanProgress, CancellationToken, Task<T>> work, bool allowCancel = true,
+        string phase, Func<ScanProgress, CancellationToken, Task<T>> work, bool canCancel = true,
         bool keepOnError = false, bool indeterminate = false)
     {
         if (_busy == 0) { _cts = new CancellationTokenSource(); Progress.Reset(); }
         Progress.SetPhase(phase);
         _busy++;
-        if (!allowCancel) _nonCancelable++;
+        if (!canCancel) _nonCancelable++;
         if (indeterminate) _noFraction++;
         Tick();
         OnPropertyChanged(nameof(IsBusy));
@@ -220,7 +220,7 @@ public sealed class AppModel : ObservableObject
         string? failure = null;
         // No Task.Run here, so work runs on the UI thread until its first await; when it cannot be
         // cancelled it gets CancellationToken.None.
-        try { return await work(Progress, allowCancel ? _cts.Token : CancellationToken.None).ConfigureAwait(true); }
+        try { return await work(Progress, canCancel ? _cts.Token : CancellationToken.None).ConfigureAwait(true); }
         catch (Exception ex) when (keepOnError && ex is not OperationCanceledException)
         {
             failure = $"{phase} didn't finish — {ex.Message}";
@@ -228,7 +228,7 @@ public sealed class AppModel : ObservableObject
         }
         finally
         {
-            if (!allowCancel) _nonCancelable--;
+            if (!canCancel) _nonCancelable--;
             if (indeterminate) _noFraction--;
             _busy--;
             OnPropertyChanged(nameof(IsBusy));
@@ -237,16 +237,12 @@ public sealed class AppModel : ObservableObject
         }
     }
 
-    /// <summary>
-    /// The shared scan: started on the first call, reused afterwards. Pages await the same task.
-    /// <paramref name="refresh"/>, <paramref name="force"/> and <paramref name="reads"/> each ask to
-    /// read the disk again; <paramref name="includeCache"/> false also refuses to patch the last result.
-    /// </summary>
-    public Task<WalkResult> WalkAsync(bool refresh = false, bool force = false, bool reads = false, bool includeCache = true)
+    /// <summary>The shared scan: started on the first call, reused afterwards. Pages await the same task.</summary>
+    public Task<WalkResult> WalkAsync(bool refresh = false)
     {
-        // A new scan starts on the first call, on refresh, when the cache is refused, or when the
-        // cached task failed or was cancelled; otherwise every caller awaits the same task.
-        if (_walk == null || refresh || force || reads || !includeCache || _walk.IsFaulted || _walk.IsCanceled)
+        // A new scan starts on the first call, on refresh, or when the cached task failed or was
+        // cancelled; otherwise every caller awaits the same task.
+        if (_walk == null | refresh || _walk.IsFaulted || _walk.IsCanceled)
         {
             // Captured before the new run, so patching builds on the last successful result.
             var previous = LastWalk;
@@ -258,9 +254,9 @@ public sealed class AppModel : ObservableObject
                     AppDataRoot = Path.Combine(Services.Folders.Home, "AppData"),
                 };
                 var roots = Services.ScanRoots;
-                // Patching is tried only when the cache is allowed, with a previous result and a
-                // single scan root equal to the tracker's root; any other case takes a full walk.
-                var changed = includeCache && _tracker is { } tracker && previous != null && roots.Count == 1
+                // Patching is tried only with a previous result and a single scan root equal to
+                // the tracker's root; any other case takes a full walk.
+                var changed = _tracker is { } tracker && previous != null && roots.Count == 1
                               && string.Equals(roots[0], tracker.Root, StringComparison.OrdinalIgnoreCase)
                             ? tracker.TryTake() : null;
                 // Resets the tracker's baseline so the next scan only sees changes made after this

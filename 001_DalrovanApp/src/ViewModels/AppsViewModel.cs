@@ -195,7 +195,7 @@ public sealed class AppsViewModel : PageViewModel
         var result = await _app.RunTaskAsync<UninstallResult>(
             "Uninstalling",
             (_, ct) => InstalledApps.UninstallAsync(app, plan, progress, ct),
-            allowCancel: true);
+            canCancel: true);
 
         // Only Removed goes on to logging and the leftover search; any other outcome shows its
         // message, and Verified also reloads the list.

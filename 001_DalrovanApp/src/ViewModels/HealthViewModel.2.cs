@@ -261,8 +261,7 @@ public sealed class HealthViewModel : PageViewModel
 			// list of DriverInstallResult, and each becomes a "Title: Message" line.
 			var results = await ElevatedReport.RequestAsync<List<DriverInstallResult>>(
 				ElevatedReportKind.InstallDrivers, ids.SelectMany(id => new[] { "--update", id }));
-			DriversMessage = results is null ? "The helper ended without reporting any results."
-				: string.Join("\n", results.Select(r => $"{r.Title}: {r.Message}"));
+			DriversMessage = string.Join("\n", results.Select(r => $"{r.Title}: {r.Message}"));
 		}
 		catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == ElevationCancelled)
 		{ DriversMessage = "The administrator prompt was declined, so nothing was installed."; }
@@ -471,7 +470,7 @@ public sealed class HealthViewModel : PageViewModel
 			var sata = await _app.RunTaskAsync("Reading SATA counters", (_, ct) =>
 				ElevatedReport.RequestAsync<List<SataReading>>(ElevatedReportKind.ReadSata, [], ct), keepOnError: true);
 			// Stored before reloading, because LoadAsync reads _sata to attach the counters.
-			_sata = sata ?? [];
+			_sata = sata;
 			await LoadAsync();
 			// Shown when the read succeeded but no counter matched any drive's number and serial.
 			if (Drives.All(d => d.Drive.Sata is null))
@@ -483,7 +482,7 @@ public sealed class HealthViewModel : PageViewModel
 	private async Task IntegrityAsync()
 	{
 		// The walk is reused from Review when there is one; reading a profile can take minutes.
-		var walk = await _app.WalkAsync(force: _app.LastWalk is null);
+		var walk = await _app.WalkAsync(refresh: _app.LastWalk is null);
 		var problems = await _app.RunAsync("Checking files", (p, ct) => IntegrityChecker.Scan(walk.Records, p, ct));
 		Problems.Clear();
 		foreach (var problem in problems) Problems.Add(problem);

@@ -51,7 +51,7 @@ public sealed class SimilarPhotosViewModel : PageViewModel
 
     private async System.Threading.Tasks.Task FindAsync()
     {
-        var walk = await _app.WalkAsync(reads: false);
+        var walk = await _app.WalkAsync(refresh: false);
         var folders = _app.Services.Folders;
 
         var groups = await _app.RunAsync("Looking at photos",

@@ -36,7 +36,7 @@ public sealed class StorageViewModel : PageViewModel
         _app = app;
         // The profile scan goes through the app's own walk, which may include cached results,
         // unlike a chosen folder.
-        ScanProfileCommand = new AsyncCommand(() => AnalyzeAsync(() => _app.WalkAsync(includeCache: true)), () => CanChangeAnalysis);
+        ScanProfileCommand = new AsyncCommand(() => AnalyzeAsync(() => _app.WalkAsync(refresh: false)), () => CanChangeAnalysis);
         ChooseFolderCommand = new AsyncCommand(ChooseFolderAsync, () => CanChangeAnalysis);
         // Takes the entry passed by the view and falls back to the selection when there is none.
         OpenCommand = new AsyncCommand(p => OpenAsync(p as StorageEntry ?? Selected), _ => CanChangeAnalysis);

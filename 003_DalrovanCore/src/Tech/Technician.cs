@@ -97,7 +97,11 @@ public static class Technician
             }
             // Every condition must hold: for example, with a limit of 3 and three automatic
             // attempts already today, a harmless fix is set to Ask.
-            var canAuto = MayRunUnasked(rb, p) && !busy && usedToday < p.DailyAutoLimit;
+            var canAuto = rb.Level == FixLevel.Harmless
+                          && p.AutoAllowed
+                          && (!rb.NeedsAdmin || p.CanElevateSilently)
+                          && !busy
+                          && usedToday < p.DailyAutoLimit;
             // The slot is used up inside this loop so later runbooks see it; with two already used
             // and a limit of 3, the first eligible runbook gets Auto and the next gets Ask.
             if (canAuto) usedToday++;
@@ -115,11 +119,6 @@ public static class Technician
         return plan;
     }
 
-    /// <summary>Whether the policy lets this runbook run with nobody asked: harmless, Autopilot on, and
-    /// no administrator prompt that would interrupt someone.</summary>
-    static bool MayRunUnasked(Runbook rb, TechPolicy p) =>
-        rb.Level == FixLevel.Harmless && p.AutoAllowed && (!rb.NeedsAdmin || p.CanElevateSilently);
-
     /// <summary>
     /// Carry out one planned fix and record what it came to. Only an Auto fix the policy still allows
     /// runs without <paramref name="approved"/>; escalations, blocked fixes and Never-level runbooks
@@ -130,7 +129,8 @@ public static class Technician
         TechLog log, TimeSpan settle, CancellationToken ct = default)
     {
         var rb = fix.Runbook;
-        var unasked = fix.Disposition == FixDisposition.Auto && MayRunUnasked(rb, p);
+        var unasked = fix.Disposition == FixDisposition.Auto && rb.Level == FixLevel.Harmless && p.AutoAllowed
+                      && (!rb.NeedsAdmin || p.CanElevateSilently);
         // Every path ends here, so each call leaves exactly one record. Advice is for the cases
         // where the person may still have something to do.
         TechResult Done(FixResultKind kind, string message)
