@@ -599,9 +599,10 @@ try
                 Console.WriteLine($"{result.Record.Result}: {result.Record.Message}");
                 if (result.Advice is not null && result.Record.Result is not (FixResultKind.Fixed or FixResultKind.Applied))
                     Console.WriteLine("Next: " + result.Advice);
-                // A fix that ran (Fixed, or Applied where it can't be checked) and one left for
-                // approval (Declined) exit 0; every other result exits 1.
-                return result.Record.Result is FixResultKind.Fixed or FixResultKind.Applied or FixResultKind.Declined ? 0 : 1;
+                // A fix that ran (Fixed, or Applied where it can't be checked) and one waiting for
+                // approval (Declined, unless escalated or blocked) exit 0; every other result exits 1.
+                return result.Record.Result is FixResultKind.Fixed or FixResultKind.Applied
+                    || result.Record.Result == FixResultKind.Declined && toRun.Disposition is not (FixDisposition.Escalate or FixDisposition.Blocked) ? 0 : 1;
             }
             if (json)
             {

@@ -136,11 +136,11 @@ public sealed class AssistantTools : IAssistantHost
                 // The walk root is passed as given, so it is null if no walk has run yet.
                 var cats = await _app.RunAsync("Looking for junk", (p, c) =>
                     new CleanupEngine().Scan(_app.Services.CleanupContext(_app.LastWalk?.Root), p, null, c));
-                // Only items rated Confident are indexed and counted in the one-go total; the
+                // Only items rated Safe are indexed and counted in the one-go total; the
                 // category lines also count riskier items.
                 var safe = cats.SelectMany(x => x.Items).Where(i => i.Risk == RiskLevel.Safe).ToList();
                 Index.Add(safe.SelectMany(i => i.Paths));
-                // The reply shows the twelve largest non-empty categories, then the confident
+                // The reply shows the twelve largest non-empty categories, then the safe
                 // total.
                 return string.Join("\n", cats.Where(x => x.TotalSize > 0).OrderByDescending(x => x.TotalSize).Take(12)
                            .Select(x => $"{x.Title}: {Formatting.Bytes(x.TotalSize)} ({x.Items.Count} items)"))
