@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
+using Dalrovan.Core.Maintenance;
 
 namespace Dalrovan.Tests;
 
@@ -205,7 +206,9 @@ public sealed class CliTests : IDisposable
     {
         var (code, text) = Run("maintenance");
         Assert.Equal(0, code);
-        Assert.Contains("[admin]", text);
+        var lines = text.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(MaintenanceTasks.All.Select(t => t.Id), lines.Select(l => l.Split(' ')[0]));
+        Assert.All(MaintenanceTasks.All.Zip(lines), t => Assert.Contains(t.First.Title, t.Second));
     }
 
     [Fact]
@@ -215,6 +218,7 @@ public sealed class CliTests : IDisposable
         Assert.Equal(0, code);
         var activity = Json(text);
         Assert.True(activity.GetProperty("c").GetProperty("MemoryTotal").GetInt64() > 0);
-        Assert.NotEmpty(activity.GetProperty("Apps").EnumerateArray());
+        Assert.Contains(activity.GetProperty("Apps").EnumerateArray(),
+            a => a.GetProperty("Pids").EnumerateArray().Any(p => p.GetInt32() == Environment.ProcessId));
     }
 }

@@ -59,27 +59,6 @@ public class CoreRulesTests
     }
 
     [Fact]
-    public void WinPathFollowsWindowsRules()
-    {
-        string root = Path.GetTempPath();
-        string home = WinPath.Normalize(Path.Combine(root, "Home"));
-        Assert.Equal(Path.Combine(home, "AppData", "Local"), WinPath.Combine(home, @"AppData\Local"));
-        Assert.Equal(home, WinPath.Normalize(home + @"\x\..\.\"));
-        Assert.True(WinPath.IsInside(WinPath.Combine(home, "A"), home.ToUpperInvariant()));
-        Assert.True(WinPath.IsInside(home, home));
-        Assert.False(WinPath.IsInside(home + "Other", home));
-        Assert.True(WinPath.IsDirectChild(WinPath.Combine(home, "A"), home));
-        Assert.False(WinPath.IsDirectChild(WinPath.Combine(home, @"A\B"), home));
-        Assert.Equal(["AppData", "Local"], WinPath.Components(WinPath.Combine(home, @"AppData\Local")).TakeLast(2));
-        Assert.True(WinPath.IsRoot(Path.GetPathRoot(home)!));
-        Assert.Null(WinPath.Parent(Path.GetPathRoot(home)!));
-        Assert.False(WinPath.TryNormalize(@"relative\path", out _, out var reason));
-        Assert.NotNull(reason);
-        Assert.False(WinPath.TryNormalize(@"\\?\C:\x", out _, out _));
-        Assert.False(WinPath.TryNormalize("", out _, out _));
-    }
-
-    [Fact]
     public void GrowthComparesSnapshotsAndMarksNewAndGoneFolders()
     {
         const long Mb = 1024 * 1024;

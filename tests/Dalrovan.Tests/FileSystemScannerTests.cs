@@ -18,7 +18,7 @@ public sealed class FileSystemScannerTests : IDisposable
     public void Dispose() => work.Delete(true);
 
     [Fact]
-    public void Fat32_FindsDeletedAndLiveFilesAndExtractsThemExactly()
+    public void Fat32FindsDeletedAndLiveFilesAndExtractsThemExactly()
     {
         byte[] data = Pattern(700, 3);
         string img = Write(Fat32(data, reused: false));
@@ -35,7 +35,7 @@ public sealed class FileSystemScannerTests : IDisposable
     }
 
     [Fact]
-    public void Fat32_DeletedFileWhoseClusterWasReused_IsOverwritten()
+    public void Fat32DeletedFileWhoseClusterWasReusedIsOverwritten()
     {
         string img = Write(Fat32(Pattern(700, 3), reused: true));
 
@@ -45,7 +45,7 @@ public sealed class FileSystemScannerTests : IDisposable
     }
 
     [Fact]
-    public void ExFat_FindsDeletedFileByLongNameAndExtractsItExactly()
+    public void ExFatFindsDeletedFileByLongNameAndExtractsItExactly()
     {
         byte[] data = Pattern(900, 11);
         string img = Write(ExFat(data));
@@ -60,7 +60,7 @@ public sealed class FileSystemScannerTests : IDisposable
     }
 
     [Fact]
-    public void Ntfs_FindsDeletedRecordFollowsItsRunsAndExtractsItExactly()
+    public void NtfsFindsDeletedRecordFollowsItsRunsAndExtractsItExactly()
     {
         byte[] data = Pattern(3000, 5);
         string img = Write(Ntfs(data));
