@@ -19,7 +19,7 @@ public sealed class FileSystemScannerTests : IDisposable
     public void Dispose() => work.Delete(true);
 
     [Fact]
-    public void Fat32_FindsDeletedAndLiveFilesAndExtractsThemExactly()
+    public void Fat32FindsDeletedAndLiveFilesAndExtractsThemExactly()
     {
         byte[] data = Pattern(700, 3);
         string img = Write(Fat32(data, reused: false));
@@ -36,7 +36,7 @@ public sealed class FileSystemScannerTests : IDisposable
     }
 
     [Fact]
-    public void Fat32_DeletedFileWhoseClusterWasReused_IsOverwritten()
+    public void Fat32DeletedFileWhoseClusterWasReusedIsOverwritten()
     {
         string img = Write(Fat32(Pattern(700, 3), reused: true));
 
@@ -46,7 +46,7 @@ public sealed class FileSystemScannerTests : IDisposable
     }
 
     [Fact]
-    public void ExFat_FindsDeletedFileByLongNameAndExtractsItExactly()
+    public void ExFatFindsDeletedFileByLongNameAndExtractsItExactly()
     {
         byte[] data = Pattern(900, 11);
         string img = Write(ExFat(data));
@@ -61,7 +61,7 @@ public sealed class FileSystemScannerTests : IDisposable
     }
 
     [Fact]
-    public void Ntfs_FindsDeletedRecordFollowsItsRunsAndExtractsItExactly()
+    public void NtfsFindsDeletedRecordFollowsItsRunsAndExtractsItExactly()
     {
         byte[] data = Pattern(3000, 5);
         string img = Write(Ntfs(data));
