@@ -47,8 +47,8 @@ internal static class ExternalTool
     }
 
     /// <summary>The same, waited for on the calling thread.</summary>
-    public static (int Code, string Output) Run(string file, IEnumerable<string> args, TimeSpan timeout, CancellationToken ct = default)
-        => RunAsync(file, args, timeout, ct).GetAwaiter().GetResult();
+    public static (int Code, string Output) Run(string file, IEnumerable<string> args, TimeSpan timeout)
+        => RunAsync(file, args, timeout, default).GetAwaiter().GetResult();
 
     /// <summary>A program in System32, by full path so a same-named file elsewhere on PATH isn't run.</summary>
     public static string System32(string exe) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), exe);

@@ -8,7 +8,6 @@
  * transcript is empty.
  */
 using System.Runtime.InteropServices;
-using System.Text;
 using Microsoft.Win32.SafeHandles;
 
 namespace Dalrovan.Platform.Windows;

@@ -9,8 +9,6 @@ public enum ContentSource
 {
     /// <summary>A report Dalrovan built itself; it still carries file names and paths from the PC.</summary>
     Tool,
-    /// <summary>Text read out of a document or file on this PC.</summary>
-    File,
     /// <summary>Text fetched from the internet.</summary>
     Web,
 }
