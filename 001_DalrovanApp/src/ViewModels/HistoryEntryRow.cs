@@ -29,9 +29,10 @@ public sealed class HistoryEntryRow(AuditEntry entry)
 		Entry.Items.Where(_ => Entry.Kind != CleanupKind.StartupChange).ToList();
 
 	/// <summary>
-	/// Built from Items, so startup entries never offer to put items back; nor do Put Back
-	/// entries, whose items are already back, nor runs none of whose items is still in the bin
-	/// (put back already, or emptied).
+	/// Like Items, startup entries never offer to put items back; nor do Put Back entries, whose
+	/// items are already back, nor runs none of whose items is still in the bin (put back already,
+	/// or emptied). Looked up once, when the row is made, not on every check of the command.
 	/// </summary>
-	public bool CanPutBack => Entry.Kind != CleanupKind.Restore && Items.Any(i => i.RecycledPath is not null && Path.Exists(i.RecycledPath));
+	public bool CanPutBack { get; } = entry.Kind is not (CleanupKind.Restore or CleanupKind.StartupChange)
+		&& entry.Items.Any(i => i.RecycledPath is not null && Path.Exists(i.RecycledPath));
 }
