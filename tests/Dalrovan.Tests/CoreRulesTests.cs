@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
 using Dalrovan.Core.Activity;
+using Dalrovan.Core.Health;
 using Dalrovan.Core.Plans;
 using Dalrovan.Core.Safety;
 using Dalrovan.Core.Storage;
@@ -65,6 +66,22 @@ public class CoreRulesTests
         var facts = new BriefFacts { FreeNow = 400L << 30, Capacity = 500L << 30, RecycleBinBytes = 3L << 30, DriveWarning = "Drive C is wearing out." };
         var brief = DailyBriefBuilder.Build(facts, new DateTime(2026, 1, 1, 9, 0, 0));
         Assert.Equal(["drive", "bin", "space"], brief.Items.Select(i => i.Id));
+    }
+
+    [Fact]
+    public void DriveDescriptorKeepsItsBusAndOnlyUsbIsExternal()
+    {
+        static byte[] Descriptor(int bus)
+        {
+            var d = new byte[48];
+            BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(16), 36);
+            BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(28), (uint)bus);
+            Encoding.ASCII.GetBytes("Disk 1", d.AsSpan(36));
+            return d;
+        }
+        var sata = DeviceDescriptor.Parse(Descriptor(11))!;
+        Assert.Equal((StorageBus.Sata, "Disk 1", false), (sata.Bus, sata.Model, sata.IsExternalMedia));
+        Assert.True(DeviceDescriptor.Parse(Descriptor(7))!.IsExternalMedia);
     }
 
     [Fact]
