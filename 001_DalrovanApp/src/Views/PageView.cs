@@ -6,11 +6,13 @@
  * as a sparkline, storage entries also as a treemap) with an empty state, or a skeleton while the
  * page loads, in their place, and a nested view model (a plan, the daily brief, the agent) as an
  * expander holding another PageView. A page button passes the item last picked in any of the
- * page's lists as its parameter, or, for a command that reads a value no list holds, the values
- * in Values, one button each; a list whose items fit a settable property of the page binds its
- * selection to it. RowView shows one list item: its tick boxes and editors, its text and flags
- * (its own and two levels into its parts), its own commands, a Reveal passing its path where the
- * page's Reveal takes one, and, one level down, its own lists, selectable like the page's.
+ * page's lists as its parameter, until that item leaves its list; a command that takes text gets
+ * only the pick of the list it reads (TextFrom), and a command that reads a value no list holds
+ * gets the values in Values, one button each. A list whose items fit a settable property of the
+ * page binds its selection to it. RowView shows one list item: its tick boxes and choices, its
+ * text and flags (its own and two levels into its parts), its own commands, a Reveal passing its
+ * path where the page's Reveal takes one, and, one level down, its own lists, selectable like the
+ * page's.
  * Bindings keep everything live; a view is rebuilt only when its DataContext changes type.
  */
 using System.Collections;
@@ -94,17 +96,30 @@ internal static class Reflect
             ?.GetGenericArguments()[0];
 
     /// <summary>A type's members, then those one and two levels into its parts (a Selectable's
-    /// Value, a row's record, that record's file), each with its binding path.</summary>
+    /// Value, a row's record, that record's file), each with its binding path and its shape in a row.</summary>
     public static IEnumerable<(string Path, Member Member)> Deep(Type type, string prefix = "", int depth = 2) =>
-        Of(type).Select(m => (prefix + m.Name, m)).Concat(depth == 0 ? [] : Of(type)
-            .Where(m => m.Shape is MemberShape.Part or MemberShape.Selection or MemberShape.Nested)
+        InRow(type, prefix.Length == 0).Select(m => (prefix + m.Name, m)).Concat(depth == 0 ? [] : Of(type)
+            .Where(m => m.Shape is MemberShape.Part or MemberShape.Selection)
             .SelectMany(m => Deep(Nullable.GetUnderlyingType(m.Property.PropertyType) ?? m.Property.PropertyType, prefix + m.Name + ".", depth - 1)));
+
+    /// <summary>A row's members as the row shows them. It edits only what a page's job changes in
+    /// it: its own tick boxes and the choices its own lists offer (Settings' agent mode), on a row
+    /// that reports their changes. Measured values (a folder's size, an app's) and its parts'
+    /// values are shown, as text and flags.</summary>
+    public static List<Member> InRow(Type type, bool own = true) => Of(type).Select(m =>
+        own && typeof(INotifyPropertyChanged).IsAssignableFrom(type)
+            && (m.Shape == MemberShape.Toggle || m.Shape == MemberShape.Choice && ListFor(Of(type), m) is not null) ? m
+            : m with { Shape = m.Shape switch
+            {
+                MemberShape.Toggle => MemberShape.Flag,
+                MemberShape.Edit or MemberShape.Choice => MemberShape.Text,
+                var shape => shape,
+            } }).ToList();
 
     /// <summary>The texts a row shows, at most eight: its own, then its parts', its title first.
     /// Ids and glyphs are left out, and so are the values it edits itself.</summary>
     public static List<(string Path, Member Member)> Texts(Type type) => Deep(type)
-        .Where(x => x.Member.Name is not ("Id" or "Glyph") && (x.Member.Shape == MemberShape.Text
-                    || x.Member.Shape is MemberShape.Edit or MemberShape.Choice && x.Path.Contains('.')))
+        .Where(x => x.Member.Shape == MemberShape.Text && x.Member.Name != "Glyph" && !x.Member.Name.EndsWith("Id", StringComparison.Ordinal))
         .OrderBy(x => x.Member.Name == "Title" ? 0 : 1).Take(8).ToList();
 
     /// <summary>A settable property whose type the list's items have takes the list's selection.
@@ -119,13 +134,17 @@ internal static class Reflect
     public static Member? ListFor(IReadOnlyList<Member> members, Member selection) =>
         members.FirstOrDefault(m => m.Shape == MemberShape.List && SelectionFor(members, m) == selection);
 
-    /// <summary>An editor bound two-way: a box for text and numbers, or a drop-down offering a
-    /// choice the values of its list, or without one every value of its enum.</summary>
+    /// <summary>An editor bound two-way: a box for text and numbers, or, for a choice, a drop-down
+    /// offering the values of its list.</summary>
     public static Control Editor(Member m, Member? list)
     {
         if (m.Shape == MemberShape.Edit)
         {
-            var box = new TextBox { Padding = new Thickness(6, 4, 6, 4), TextWrapping = TextWrapping.Wrap, MaxWidth = 560, HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 240 };
+            var box = new TextBox
+            {
+                Padding = new Thickness(6, 4, 6, 4), TextWrapping = TextWrapping.Wrap, MaxWidth = 560,
+                HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 240,
+            };
             // Text updates as it is typed, so commands that check it follow at once; numbers and
             // dates wait until the box is left, so a half-typed value isn't refused on each key.
             box.SetBinding(TextBox.TextProperty, new Binding(m.Name)
@@ -136,9 +155,8 @@ internal static class Reflect
             AutomationProperties.SetName(box, m.Label);
             return box;
         }
-        var kind = Nullable.GetUnderlyingType(m.Property.PropertyType) ?? m.Property.PropertyType;
-        var combo = new ComboBox { ItemsSource = list is null ? Enum.GetValues(kind) : null, MinWidth = 240, HorizontalAlignment = HorizontalAlignment.Left };
-        if (list is not null) combo.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(list.Name) { Mode = BindingMode.OneWay });
+        var combo = new ComboBox { MinWidth = 240, HorizontalAlignment = HorizontalAlignment.Left };
+        combo.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(list!.Name) { Mode = BindingMode.OneWay });
         combo.SetBinding(Selector.SelectedItemProperty, new Binding(m.Name) { Mode = BindingMode.TwoWay });
         AutomationProperties.SetName(combo, m.Label);
         return combo;
@@ -146,7 +164,9 @@ internal static class Reflect
 
     /// <summary>A selectable list of rows. Its selection binds to the property its items fit; a
     /// pick, also of the row already selected, becomes the parameter of the buttons of the page view
-    /// around it, and a pick in a list of text sets the field named for one item (Models sets Model).</summary>
+    /// around it until it leaves the list or the list's selection is cleared, and a pick in a list of
+    /// text sets the field named for one item (Models sets Model, Presets sets SelectedPreset). A
+    /// plain value picked in a row's own list (a process id, a volume) leaves the row as the pick.</summary>
     public static ListBox List(IReadOnlyList<Member> members, Member m, bool leaf, bool grouped = false)
     {
         var list = new ListBox { ItemTemplate = RowTemplate(leaf, grouped), HorizontalContentAlignment = HorizontalAlignment.Stretch };
@@ -155,16 +175,38 @@ internal static class Reflect
         list.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(m.Name) { Mode = BindingMode.OneWay });
         if (SelectionFor(members, m) is { } selected)
             list.SetBinding(Selector.SelectedItemProperty, new Binding(selected.Name) { Mode = BindingMode.TwoWay });
-        var field = members.FirstOrDefault(f => f.Shape == MemberShape.Edit && f.Name + "s" == m.Name && f.Property.PropertyType == ElementOf(m.Property.PropertyType));
+        var field = members.FirstOrDefault(f => f.Shape == MemberShape.Edit && f.Property.PropertyType == ElementOf(m.Property.PropertyType)
+            && (f.Name + "s" == m.Name || f.Name + "s" == "Selected" + m.Name));
+        // The page and the pick this list gave it, so that the pick goes with the list's selection,
+        // even once the list has left the page along with its row.
+        PageView? page = null;
+        object? given = null;
         void Pick()
         {
             if (list.SelectedItem is not { } item) return;
             field?.Property.SetValue(list.DataContext, item);
             for (DependencyObject? d = list; d is not null; d = VisualTreeHelper.GetParent(d))
-                if (d is PageView page) { page.Selection = item; return; }
+                if (d is PageView view)
+                {
+                    page = view;
+                    page.Selection = given = leaf && IsScalar(item.GetType()) ? list.DataContext : item;
+                    return;
+                }
         }
-        list.SelectionChanged += (_, _) => Pick();
+        void Drop()
+        {
+            if (page is not null && Equals(page.Selection, given)) page.Selection = given = null;
+        }
+        // A nested list's selection changes bubble up to the list around it, which takes only its own.
+        list.SelectionChanged += (_, e) =>
+        {
+            if (e.OriginalSource != list) return;
+            if (list.SelectedItem is null) Drop();
+            else Pick();
+        };
         list.PreviewMouseLeftButtonUp += (_, _) => Pick();
+        // A row's own list leaves the page with its row, keeping its selection.
+        if (leaf) list.Unloaded += (_, _) => Drop();
         return list;
     }
 
@@ -210,13 +252,13 @@ internal static class Reflect
         return t;
     }
 
-    public static Button Button(Member m, object? parameter = null)
+    public static Button Button(Member m, BindingBase? parameter = null)
     {
         var b = new Button { Content = m.Label, Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(12, 5, 12, 5) };
         b.SetBinding(ButtonBase.CommandProperty, new Binding(m.Name) { Mode = BindingMode.OneWay });
         // An optional command left unset hides its button instead of showing one that does nothing.
         b.SetBinding(UIElement.VisibilityProperty, ShownWhen(m.Name));
-        if (parameter is BindingBase p) b.SetBinding(ButtonBase.CommandParameterProperty, p);
+        if (parameter is not null) b.SetBinding(ButtonBase.CommandParameterProperty, parameter);
         return b;
     }
 }
@@ -250,17 +292,32 @@ public sealed class PageView : ContentControl
         "Busy", typeof(bool), typeof(PageView), new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.Inherits));
 
     /// <summary>Pages whose RevealCommand takes a path, which no list selection gives: it is on each row with a Path instead.</summary>
-    private static readonly HashSet<Type> RowPaths = [typeof(LargeFilesViewModel), typeof(DownloadsViewModel), typeof(DuplicatesViewModel),
-        typeof(GrowthViewModel), typeof(SpaceSaversViewModel), typeof(SimilarPhotosViewModel), typeof(HealthViewModel)];
+    private static readonly HashSet<Type> RowPaths =
+    [
+        typeof(LargeFilesViewModel), typeof(DownloadsViewModel), typeof(DuplicatesViewModel),
+        typeof(GrowthViewModel), typeof(SpaceSaversViewModel), typeof(SimilarPhotosViewModel), typeof(HealthViewModel),
+    ];
+
+    /// <summary>Commands that take text, by page and command, with the one list of their page whose
+    /// pick they read, or none (workflows send Ask its prompt): any other pick is text they would
+    /// send or store as it is.</summary>
+    private static readonly Dictionary<(Type, string), string?> TextFrom = new()
+    {
+        [(typeof(AssistantViewModel), nameof(AssistantViewModel.AskCommand))] = null,
+        [(typeof(SettingsViewModel), nameof(SettingsViewModel.UnmuteCommand))] = nameof(SettingsViewModel.AgentMuted),
+    };
 
     /// <summary>Values a command reads that no list of its page holds, by page and command: each gets
     /// a button of its own in place of the one passing the selection. A type is a control the user
     /// fills in, shown before its button and passed itself (the password box the sign-in reads).</summary>
     private static readonly Dictionary<(Type, string), (string Label, object? Value)[]> Values = new()
     {
-        [(typeof(GrowthViewModel), nameof(GrowthViewModel.PeriodCommand))] = [("Since Yesterday", "0"), ("This Week", "1"), ("This Month", "2")],
-        [(typeof(AudioRulesViewModel), nameof(AudioRulesViewModel.TemplateCommand))] = [("Bedtime", "bedtime"), ("Headphones", "headphones"), ("Desk Speakers", "desk"), ("Blank", null)],
-        [(typeof(SpeakerCareViewModel), nameof(SpeakerCareViewModel.TestCommand))] = [("Test Both", "Both"), ("Test Left", "Left"), ("Test Right", "Right")],
+        [(typeof(GrowthViewModel), nameof(GrowthViewModel.PeriodCommand))] =
+            [("Since Yesterday", "0"), ("This Week", "1"), ("This Month", "2")],
+        [(typeof(AudioRulesViewModel), nameof(AudioRulesViewModel.TemplateCommand))] =
+            [("Bedtime", "bedtime"), ("Headphones", "headphones"), ("Desk Speakers", "desk"), ("Blank", null)],
+        [(typeof(SpeakerCareViewModel), nameof(SpeakerCareViewModel.TestCommand))] =
+            [("Test Both", "Both"), ("Test Left", "Left"), ("Test Right", "Right")],
         [(typeof(PlanViewModel), nameof(PlanViewModel.BuyCommand))] = [("Buy Monthly", "monthly"), ("Buy Yearly", "yearly")],
         [(typeof(PlanViewModel), nameof(PlanViewModel.SignInCommand))] = [("Sign In", typeof(PasswordBox))],
         [(typeof(OnboardingViewModel), nameof(OnboardingViewModel.FinishCommand))] = [("Finish", null), ("Finish and Scan Now", "scan")],
@@ -269,6 +326,8 @@ public sealed class PageView : ContentControl
     private static readonly ListStateConverter States = new();
 
     private readonly bool _nested;
+    /// <summary>The buttons of the commands in TextFrom, by the list whose pick they pass.</summary>
+    private readonly Dictionary<string, Button> _readers = [];
     private Type? _built;
 
     public object? Selection { get => GetValue(SelectionProperty); set => SetValue(SelectionProperty, value); }
@@ -307,8 +366,16 @@ public sealed class PageView : ContentControl
         var selection = new Binding { Source = this, Path = new PropertyPath(SelectionProperty) };
         var reveal = RowPaths.Contains(type) ? members.First(m => m.Name == "RevealCommand") : null;
         RowCommand = reveal?.Property.GetValue(DataContext) as ICommand;
+        _readers.Clear();
         foreach (var m in members.Where(m => m.Shape == MemberShape.Command && m != reveal))
         {
+            if (TextFrom.TryGetValue((type, m.Name), out var from))
+            {
+                var reader = Reflect.Button(m);
+                if (from is not null) _readers[from] = reader;
+                commands.Children.Add(reader);
+                continue;
+            }
             if (!Values.TryGetValue((type, m.Name), out var values))
             {
                 commands.Children.Add(Reflect.Button(m, selection));
@@ -342,8 +409,6 @@ public sealed class PageView : ContentControl
                     root.Children.Add(Captioned(m, text, m.Name));
                     break;
                 case MemberShape.Edit:
-                case MemberShape.Choice when Reflect.ListFor(members, m) is null:
-                    // An enum choice without a list of its values offers every value.
                     root.Children.Add(Captioned(m, Reflect.Editor(m, null), null));
                     break;
                 case MemberShape.Toggle:
@@ -387,10 +452,13 @@ public sealed class PageView : ContentControl
         var grouped = element is not null && CollectionViewSource.GetDefaultView(m.Property.GetValue(DataContext)) is { GroupDescriptions.Count: > 0 };
         var list = Reflect.List(members, m, leaf: false, grouped);
         list.MaxHeight = 380;
+        if (_readers.TryGetValue(m.Name, out var reader))
+            reader.SetBinding(ButtonBase.CommandParameterProperty, new Binding(nameof(ListBox.SelectedItem)) { Source = list });
         if (grouped)
         {
             var header = new FrameworkElementFactory(typeof(TextBlock));
-            header.SetBinding(TextBlock.TextProperty, new Binding("Items[0]." + Reflect.Texts(element!).FirstOrDefault().Path) { Mode = BindingMode.OneWay });
+            var first = Reflect.Texts(element!).FirstOrDefault().Path;
+            header.SetBinding(TextBlock.TextProperty, new Binding("Items[0]." + first) { Mode = BindingMode.OneWay });
             header.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
             header.SetValue(MarginProperty, new Thickness(4, 10, 0, 2));
             list.GroupStyle.Add(new GroupStyle { HeaderTemplate = new DataTemplate { VisualTree = header } });
@@ -484,12 +552,16 @@ public sealed class RowView : ContentControl
             return;
         }
 
-        var members = Reflect.Of(type);
+        var members = Reflect.InRow(type);
         var line = new WrapPanel { Margin = new Thickness(0, 3, 0, 3) };
         foreach (var m in members.Where(m => m.Shape == MemberShape.Toggle))
         {
             // A Selectable's tick needs no words: the row beside it says what it selects.
-            var check = new CheckBox { Content = m.Name == nameof(Selectable<int>.IsSelected) ? null : m.Label, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center };
+            var check = new CheckBox
+            {
+                Content = m.Name == nameof(Selectable<int>.IsSelected) ? null : m.Label,
+                Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center,
+            };
             check.SetBinding(ToggleButton.IsCheckedProperty, new Binding(m.Name) { Mode = BindingMode.TwoWay });
             AutomationProperties.SetName(check, m.Label);
             line.Children.Add(check);
@@ -499,7 +571,11 @@ public sealed class RowView : ContentControl
         for (var i = 0; i < texts.Count; i++)
         {
             var (path, member) = texts[i];
-            var t = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center, ToolTip = member.Label };
+            var t = new TextBlock
+            {
+                TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 14, 0),
+                VerticalAlignment = VerticalAlignment.Center, ToolTip = member.Label,
+            };
             // The first text names the row; the rest are its details.
             if (i == 0) t.FontWeight = FontWeights.SemiBold;
             else t.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
@@ -507,24 +583,25 @@ public sealed class RowView : ContentControl
             t.SetBinding(VisibilityProperty, Reflect.ShownWhen(path));
             line.Children.Add(t);
         }
-        var lists = Leaf ? new List<Member>() : members.Where(m => m.Shape == MemberShape.List && Reflect.SelectionFor(members, m)?.Shape != MemberShape.Choice).ToList();
-        if (texts.Count == 0 && lists.Count == 0 && members.All(m => m.Shape is not (MemberShape.Toggle or MemberShape.Edit or MemberShape.Choice)))
+        var lists = Leaf ? new List<Member>() : members
+            .Where(m => m.Shape == MemberShape.List && Reflect.SelectionFor(members, m)?.Shape != MemberShape.Choice).ToList();
+        if (texts.Count == 0 && lists.Count == 0 && members.All(m => m.Shape is not (MemberShape.Toggle or MemberShape.Choice)))
         {
             var whole = new TextBlock { TextWrapping = TextWrapping.Wrap };
             whole.SetBinding(TextBlock.TextProperty, new Binding { Mode = BindingMode.OneWay });
             line.Children.Add(whole);
         }
-        // Its own settable values are edited in place; a choice offers the row's list that fits it
-        // (Settings' agent mode its modes), which is then not listed as well.
-        foreach (var m in members.Where(m => m.Shape is MemberShape.Edit or MemberShape.Choice))
+        // A choice it edits offers the row's list that fits it (Settings' agent mode offers its
+        // modes), which is then not listed as well.
+        foreach (var m in members.Where(m => m.Shape == MemberShape.Choice))
         {
             var editor = Reflect.Editor(m, Reflect.ListFor(members, m));
             editor.MinWidth = 160;
             editor.Margin = new Thickness(0, 0, 14, 0);
             line.Children.Add(editor);
         }
-        // A read-only flag, its own or its part's, shows its name only while it is true, like a
-        // tag: "Keep", "Needs Admin".
+        // A flag it doesn't edit, its own or its part's, shows its name only while it is true, like
+        // a tag: "Keep", "Needs Admin", "Unreadable".
         foreach (var (path, m) in Reflect.Deep(type).Where(x => x.Member.Shape == MemberShape.Flag))
         {
             var tag = Reflect.Secondary(m.Name.StartsWith("Is", StringComparison.Ordinal) && m.Name.Length > 2 && char.IsUpper(m.Name[2]) ? m.Label[3..] : m.Label);
@@ -539,7 +616,8 @@ public sealed class RowView : ContentControl
             line.Children.Add(Small(Reflect.Button(m, new Binding { Mode = BindingMode.OneWay })));
         // Where the page's Reveal takes a path (Large Files, Growth, Drive Health…), each row with
         // one, its own or its part's, passes it.
-        if (Reflect.Deep(type).FirstOrDefault(x => x.Member.Name == "Path" && x.Member.Property.PropertyType == typeof(string)).Path is { } file)
+        if (Reflect.Deep(type).FirstOrDefault(x => x.Member.Name == "Path" && x.Member.Property.PropertyType == typeof(string)).Path
+            is { } file)
         {
             var page = new RelativeSource(RelativeSourceMode.FindAncestor, typeof(PageView), 1);
             var reveal = Small(new Button { Content = "Reveal" });
