@@ -59,6 +59,10 @@ public sealed class AppModel : ObservableObject
     /// Stays null when the tracker cannot be created, and then WalkAsync always does a full walk.
     /// </summary>
     private readonly ChangeTracker? _tracker;
+    /// <summary>
+    /// Set when a scan did not complete, so the next scan walks every root instead of patching.
+    /// </summary>
+    private bool _fullWalkNeeded;
 
     public AppModel(DalrovanServices services)
     {
@@ -245,7 +249,7 @@ public sealed class AppModel : ObservableObject
         if (_walk == null | refresh || _walk.IsFaulted || _walk.IsCanceled)
         {
             // Captured before the new run, so patching builds on the last successful result.
-            var previous = LastWalk;
+            var previous = _fullWalkNeeded ? null : LastWalk;
             _walk = RunAsync("Scanning your files", (p, ct) =>
             {
                 var options = new WalkOptions
@@ -278,7 +282,7 @@ public sealed class AppModel : ObservableObject
             // Runs on the UI context, so LastWalk is written on the UI thread, and only after a
             // successful scan.
             _walk.ContinueWith(
-                t => { if (t.IsCompletedSuccessfully) LastWalk = t.Result; },
+                t => { if (t.IsCompletedSuccessfully) { LastWalk = t.Result; _fullWalkNeeded = false; } else _fullWalkNeeded = true; },
                 TaskScheduler.FromCurrentSynchronizationContext());
         }
         return _walk;
