@@ -190,16 +190,19 @@ public sealed class ChangesViewModel : PageViewModel
         await CompareAsync();
     }
 
+    private int _compareRun;
+
     /// <summary>
     /// Everything about the running PC is read here.
     /// </summary>
     private async Task CompareAsync()
     {
+        var run = ++_compareRun;
         Rows.Clear();
         // A local copy keeps this run on one snapshot even if the selection changes during the
         // awaits.
         var selected = _selected;
-        if (selected == null) { Summary = ""; return; }
+        if (selected == null) { Summary = ""; Loading = false; return; }
 
         Loading = true;
         Summary = "Reading apps, startup items and settings…";
@@ -207,13 +210,15 @@ public sealed class ChangesViewModel : PageViewModel
         {
         var folders = _app.Services.Folders;
         var now = await Task.Run(() => ChangeSnapshot.Items(folders));
+        // A newer comparison has started meanwhile, so this run's result is dropped.
+        if (run != _compareRun) return;
         // Old items come from the stored snapshot and new ones from the reading just taken.
         var changes = ChangeDiff.Compare(selected.Snapshot.Items, now);
         foreach (var c in changes)
             Rows.Add(new ChangeRowViewModel(c, Undo));
         Summary = ChangeDiff.Summary(changes);
         }
-        finally { Loading = false; }
+        finally { if (run == _compareRun) Loading = false; }
     }
 
     private async Task MarkAsync()
