@@ -640,7 +640,7 @@ try
             try { found = WindowsDrivers.SearchUpdates(); }
             catch (System.Runtime.InteropServices.COMException e) { Console.Error.WriteLine("Windows Update didn't answer: " + e.Message); found = []; }
             var installed = WindowsDrivers.Read(found);
-            var check = DriverCheck.Check(installed, DateTime.Now.ToString("yyyy-MM-dd"));
+            var check = DriverCheck.Check(installed, DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
             Console.WriteLine($"{check.Headline} ({check.Checked} checked)");
             foreach (var item in check.Findings)
                 Console.WriteLine($"- [{item.Severity}] {item.Title}: {item.Detail} → {item.FixLabel}");

@@ -195,7 +195,7 @@ public sealed class HealthViewModel : PageViewModel
 				// Offline, or WUA busy: a report without versions that says so, not a failure.
 				catch (Exception e) when (e is COMException or InvalidOperationException)
 				{ offered = []; }
-				return DriverCheck.Check(WindowsDrivers.Read(offered), DateTime.Now.ToString("yyyy-MM-dd"));
+				return DriverCheck.Check(WindowsDrivers.Read(offered), DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
 			});
 			_drivers = result;
 			ShowDriverRows();
