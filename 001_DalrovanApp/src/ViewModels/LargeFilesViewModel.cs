@@ -137,6 +137,7 @@ public sealed class LargeFilesViewModel : FileListViewModel<FileRecord>
     private Choice<long> _minimum;
     private Choice<int> _age;
     private IReadOnlyList<FileRecord> _records = Array.Empty<FileRecord>();
+    private IReadOnlyList<FileRecord> _shown = Array.Empty<FileRecord>();
 
     public override string Title => "Large Files";
     public override string Glyph => "\uE8B7";
@@ -235,11 +236,20 @@ public sealed class LargeFilesViewModel : FileListViewModel<FileRecord>
         .Where(r => App.Services.Validator.IsRemovable(r.Path))
         .ToList();
 
+        _shown = found;
         Fill(found);
         // Nothing is pre-selected: a large file might be exactly what someone wants.
         Summary = found.Count == 0
             ? "No files match."
             : $"{Formatting.Count(found.Count, "file")} · {Formatting.Bytes(found.Sum(f => f.Size))}";
+    }
+
+    protected override void AfterRemove()
+    {
+        var kept = Rows.Select(r => r.Value).ToHashSet();
+        var gone = _shown.Where(r => !kept.Contains(r)).ToHashSet();
+        _records = _records.Where(r => !gone.Contains(r)).ToList();
+        _shown = kept.ToList();
     }
 
     protected override string PathOf(FileRecord item) => item.Path;
