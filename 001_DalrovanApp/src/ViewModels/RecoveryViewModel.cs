@@ -4,8 +4,9 @@
  * allowance. It also lists previous versions from shadow snapshots and images external drives to
  * recover deleted files from the copy. Most commands run only while _app.IsBusy is false and do
  * their slow work through _app.RunAsync or RunTaskAsync. Imaging starts an elevated copy and polls
- * its status every second, then carves the finished image. _imagePath ties imaging, carving and
- * both recover commands to one image, and FillNamed filters the carve's named results into Named.
+ * its status every second, then carves the finished image. _imagingPath names the copy being
+ * polled, _imagePath ties carving and both recover commands to one image, and FillNamed filters
+ * the carve's named results into Named.
  */
 using System.Collections.ObjectModel;
 using System.IO;
@@ -299,6 +300,7 @@ public sealed class RecoveryViewModel : PageViewModel
 
     private System.Windows.Threading.DispatcherTimer _imagingTimer;
     private string _imagePath;
+    private string _imagingPath;
 
     private void StartImaging(DriveReport drive)
     {
@@ -332,9 +334,10 @@ public sealed class RecoveryViewModel : PageViewModel
         catch (FileNotFoundException ex) { Dialogs.Error(ex.Message); return; }
         if (!started) { ImageStatus = "The administrator prompt was cancelled. Nothing was copied."; return; }
 
-        // Set before the timer starts, because PollImaging reads status by this path and the
-        // recover commands use it later.
+        // Set before the timer starts, because PollImaging reads status by the copy's own path and
+        // the recover commands use the image path later.
         _imagePath = destination;
+        _imagingPath = destination;
         ImageStatus = "Starting…";
         // Ticks run on the current dispatcher at background priority, so PollImaging can set bound
         // properties directly.
@@ -345,8 +348,8 @@ public sealed class RecoveryViewModel : PageViewModel
 
     private void PollImaging()
     {
-        if (_imagePath is null) return;
-        var status = DiskImager.ReadStatus(_imagePath);
+        if (_imagingPath is null) return;
+        var status = DiskImager.ReadStatus(_imagingPath);
         // No status yet means the copy has not reported, so this tick does nothing and the next
         // one tries again.
         if (status is null) return;
@@ -364,7 +367,7 @@ public sealed class RecoveryViewModel : PageViewModel
         System.Windows.Input.CommandManager.InvalidateRequerySuggested();
         // Carving starts only after an error-free copy and is not awaited, so the timer tick
         // returns at once.
-        if (status.Error is null) _ = CarveAsync(_imagePath);
+        if (status.Error is null) _ = CarveAsync(_imagingPath);
     }
 
     private async Task OpenImageAsync()
