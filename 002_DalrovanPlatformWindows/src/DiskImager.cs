@@ -59,6 +59,18 @@ public static class DiskImager
     /// <summary>Images the disk; opening it needs administrator rights.</summary>
     public static ImagingStatus Run(int disk, string output, CancellationToken ct)
     {
+        try
+        {
+            return RunCore(disk, output, ct);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return Write(output, new ImagingStatus(0, 0, 0, true, null, e.Message));
+        }
+    }
+
+    static ImagingStatus RunCore(int disk, string output, CancellationToken ct)
+    {
         // Even a refusal goes to the status file, so a watcher sees Done with the reason instead
         // of finding no file.
         if (Refusal(disk, output) is { } why)
