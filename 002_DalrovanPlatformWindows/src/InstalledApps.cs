@@ -340,10 +340,18 @@ public static class InstalledApps
 
     private static IEnumerable<InstalledApp> WithLaunchHistory(List<InstalledApp> apps, UserFolders f)
     {
-        var records = File.Exists(f.LaunchHistory)
-            ? JsonSerializer.Deserialize<List<LaunchRecord>>(File.ReadAllText(f.LaunchHistory))
-              ?? new List<LaunchRecord>()
-            : new List<LaunchRecord>();
+        List<LaunchRecord> records;
+        try
+        {
+            records = File.Exists(f.LaunchHistory)
+                ? JsonSerializer.Deserialize<List<LaunchRecord>>(File.ReadAllText(f.LaunchHistory))
+                  ?? new List<LaunchRecord>()
+                : new List<LaunchRecord>();
+        }
+        catch (JsonException)
+        {
+            records = new List<LaunchRecord>();
+        }
         var map = UserAssist.KnownFolderMap(f.ProgramFiles, f.ProgramFilesX86, f.WindowsDir, Path.Combine(f.WindowsDir, "System32"));
         var read = new List<LaunchRecord>();
         try
