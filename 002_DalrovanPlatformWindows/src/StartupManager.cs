@@ -49,8 +49,8 @@ public static class StartupManager
 
         ReadRun(items, RegistryHive.CurrentUser, RegistryView.Default, StartupSource.UserRun, "Run", folders);
         ReadRun(items, RegistryHive.LocalMachine, RegistryView.Registry64, StartupSource.MachineRun, "Run", folders);
-        // The 32-bit view reaches the redirected machine Run key on 64-bit Windows, and the Run32
-        // approval key is opened through that same view.
+        // The 32-bit view reaches the redirected machine Run key on 64-bit Windows, while the Run32
+        // approval key is opened through the 64-bit view.
         ReadRun(items, RegistryHive.LocalMachine, RegistryView.Registry32, StartupSource.MachineRun32, "Run32", folders);
 
         ReadFolder(items, Environment.GetFolderPath(Environment.SpecialFolder.Startup),
@@ -203,9 +203,10 @@ public static class StartupManager
         {
             using var root = RegistryKey.OpenBaseKey(hive, view);
             using var run = root.OpenSubKey(Run);
-            // approvedName picks the approval subkey, "Run" or "Run32", under the same hive and
-            // view as the Run key.
-            using var approved = root.OpenSubKey(Approved + approvedName);
+            // approvedName picks the approval subkey, "Run" or "Run32", under the same hive as the
+            // Run key but always in the 64-bit view, where Windows keeps both.
+            using var approvedRoot = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
+            using var approved = approvedRoot.OpenSubKey(Approved + approvedName);
 
             // A missing Run key yields an empty loop instead of an exception, which is also why
             // run! below cannot be null.
