@@ -29,12 +29,15 @@ public static class AgentProposalParser
         // that Extract takes.
         var root = Extract(Think.Replace(raw, "").Trim());
         // The lookup of list keys runs before the title check, so any object holding one of these
-        // keys as an array is read as a list. An object with only a title or name becomes a
+        // keys as an array is read as a list, except that "actions" is left to One as a step list
+        // when the object has a title or name. An object with only a title or name becomes a
         // one-item list, and anything else yields no items.
         var items = root switch
         {
             JsonArray a => a,
-            JsonObject o => new[] { "proposals", "suggestions", "items", "actions" }.Select(k => o[k] as JsonArray).FirstOrDefault(a => a is not null)
+            JsonObject o => new[] { "proposals", "suggestions", "items", "actions" }
+                .Where(k => k != "actions" || !(o.ContainsKey("title") || o.ContainsKey("name")))
+                .Select(k => o[k] as JsonArray).FirstOrDefault(a => a is not null)
                 ?? (o.ContainsKey("title") || o.ContainsKey("name") ? new JsonArray(o) : new JsonArray()),
             _ => new JsonArray(),
         };
