@@ -185,8 +185,8 @@ public static class FileHistoryCheck
             return (Outcome.NotTested, "No recent backed-up file was unchanged since, so there's nothing to compare.");
         }
 
-        // readable keeps the first version that matched and unverified the last that didn't. Each
-        // pass sets one of them or returns, so after a non-empty loop at least one is set.
+        // readable keeps the first version that matched and unverified the last that didn't. A pass
+        // whose original can't be read sets neither, so both may still be null after the loop.
         string? unverified = null, readable = null;
 
         // A copy that can't be read counts the same as one that doesn't match.
@@ -198,7 +198,20 @@ public static class FileHistoryCheck
 
             try
             {
-                if (Hash(original.Path).SequenceEqual(Hash(version)))
+                byte[] copy = Hash(original.Path);
+                byte[] source;
+
+                try
+                {
+                    source = Hash(version);
+                }
+                catch (IOException)
+                {
+                    // An original held open elsewhere says nothing about its copy.
+                    continue;
+                }
+
+                if (copy.SequenceEqual(source))
                 {
                     readable ??= version;
                 }
@@ -217,6 +230,11 @@ public static class FileHistoryCheck
             {
                 unverified = version;
             }
+        }
+
+        if (unverified is null && readable is null)
+        {
+            return (Outcome.NotTested, "None of the original files could be opened, so there's nothing to compare.");
         }
 
         // Ok needs every picked file to match; one mismatch or read error anywhere gives Failed,
