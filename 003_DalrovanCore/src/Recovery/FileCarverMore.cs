@@ -313,6 +313,22 @@ public static partial class FileCarver
 
                 long ss = 1L << (int)shift;
                 byte[] fat = r.Read(start + 76, (int)Math.Min(dir, 109) * 4);
+                // The rest are listed in chained DIFAT sectors, named at offsets 68 and 72; the last
+                // entry of each points to the next one.
+                for (long next = Le(h, 68, 4), k = 0; fat.Length >= 109 * 4 && fat.Length / 4 < dir &&
+                    next < 0xFFFFFFFA && k < Le(h, 72, 4); k++)
+                {
+                    byte[] d = r.Read(start + ((next + 1) * ss), (int)ss);
+                    if (d.Length < ss)
+                    {
+                        break;
+                    }
+
+                    int take = (int)Math.Min(dir - (fat.Length / 4), (ss / 4) - 1) * 4;
+                    fat = [.. fat, .. d[..take]];
+                    next = Le(d, (int)ss - 4, 4);
+                }
+
                 long last = -1;
                 for (int i = 0; i < fat.Length / 4; i++)
                 {
