@@ -6,6 +6,7 @@
  * folder does not fit is skipped.
  */
 using System.Globalization;
+using System.IO.Enumeration;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Dalrovan.Core.Safety;
@@ -122,6 +123,7 @@ public static partial class FileHistory
             ct.ThrowIfCancellationRequested();
             var parsed = ParseName(Path.GetFileName(file));
             if (parsed is not var (name, backedUp)) continue;
+            if (!FileSystemName.MatchesSimpleExpression("*" + query + "*", name, ignoreCase: true)) continue;
 
             var original = OriginalPath(dataRoot, file, name);
             if (original is null) continue;
