@@ -59,6 +59,8 @@ public sealed class SafetyTests : IDisposable
         Assert.Equal(ViolationKind.ProtectedUserData, Refusal(v, Make(Path.Combine(home, ".ssh/id_rsa"))));
         Assert.Equal(ViolationKind.ProtectedUserData, Refusal(v, Make(Path.Combine(_folders.RoamingAppData, "Microsoft/Protect/key"))));
         Assert.Equal(ViolationKind.ProtectedUserData, Refusal(v, Make(Path.Combine(home, "NTUSER.DAT"))));
+        Make(Path.Combine(home, ".config/gcloud/credentials.db"));
+        Assert.Equal(ViolationKind.ProtectedUserData, Refusal(v, Path.Combine(home, ".config")));
         Assert.Equal(ViolationKind.ProtectedUserData, Refusal(v, Make(Path.Combine(_folders.Temp, "profile/Login Data"))));
         Assert.Equal(ViolationKind.ContainerFolder, Refusal(v, _folders.Downloads));
         Assert.Equal(ViolationKind.ContainerFolder, Refusal(v, _folders.Temp));

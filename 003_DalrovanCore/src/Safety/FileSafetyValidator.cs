@@ -4,9 +4,9 @@
  * roots, protected system and user subtrees, exact container folders, folders whose direct
  * children are containers, and exclusions, resolving each through the probe so links don't hide
  * the real location. Validate canonicalizes a path through its resolved parent, then runs its
- * checks in a fixed order: protected names, containers, approved roots, exclusions, and finally
- * the item's own link, system and cloud attributes. IsRemovable wraps Validate as a bool, and
- * ShouldScan is a lighter pre-filter for scanners.
+ * checks in a fixed order: protected names, containers, approved roots, folders that hold a
+ * protected location, exclusions, and finally the item's own link, system and cloud attributes.
+ * IsRemovable wraps Validate as a bool, and ShouldScan is a lighter pre-filter for scanners.
  */
 namespace Dalrovan.Core.Safety;
 
@@ -285,6 +285,17 @@ public sealed class FileSafetyValidator
             // Checked after the container test, so an approved root itself reports ContainerFolder
             // rather than this kind.
             throw new SafetyViolationException(ViolationKind.OutsideApprovedLocations, canonical);
+        }
+
+        // A folder that holds a protected location is refused as that location is, since deleting
+        // the folder would take the location with it.
+        if (_protectedSystem.Any(p => WinPath.IsInside(p, canonical)))
+        {
+            throw new SafetyViolationException(ViolationKind.ProtectedSystemLocation, canonical);
+        }
+        if (_protectedUser.Any(p => WinPath.IsInside(p, canonical)))
+        {
+            throw new SafetyViolationException(ViolationKind.ProtectedUserData, canonical);
         }
 
         // Tested both ways round, so a folder holding an excluded path is refused as well as
