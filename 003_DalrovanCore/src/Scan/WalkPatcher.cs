@@ -101,7 +101,7 @@ public static class WalkPatcher
             var sub = DirectoryWalker.Walk(node.Path,
                 options with { TreeDepth = Math.Max(0, options.TreeDepth - walkedDepth) }, progress, ct);
             // Every old record under this node is superseded by sub.Records.
-            touched.Add(node.Path.TrimEnd(sep));
+            touched.Add(Path.TrimEndingDirectorySeparator(node.Path));
             added.AddRange(sub.Records);
             // The fresh contents are copied into the existing node rather than swapping the node
             // out, so the parent's child list is left as it is.
@@ -206,7 +206,7 @@ public static class WalkPatcher
         // drops every old record beneath it.
         if (!Directory.Exists(node.Path))
         {
-            removeUnder.Add(node.Path.TrimEnd(Path.DirectorySeparatorChar));
+            removeUnder.Add(Path.TrimEndingDirectorySeparator(node.Path));
             node.Children.Clear();
             node.SmallFilesSize = 0;
             node.SmallFileCount = 0;
@@ -227,7 +227,7 @@ public static class WalkPatcher
 
         // Marks only node's own files as stale; its subfolders keep their records unless they are
         // removed below.
-        removeDirect.Add(node.Path.TrimEnd(Path.DirectorySeparatorChar));
+        removeDirect.Add(Path.TrimEndingDirectorySeparator(node.Path));
         records.AddRange(sub.Records);
         // File children are swapped out wholesale while directory children stay, so unchanged
         // subfolders keep their subtrees.
