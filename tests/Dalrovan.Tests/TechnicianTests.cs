@@ -157,6 +157,14 @@ public sealed class TechnicianTests : IDisposable
         Assert.Empty(rb.Problems(RunbookSource.Shared));
     }
 
+    [Fact]
+    public void OwnAutoRunbookRunsOnItsOwnOnlyWhenCheckedAgain()
+    {
+        var rb = CustomRunbook.Parse(Shared("ok"))! with { Level = "auto", When = new CustomWhen("printer"), Steps = [new("flushDns", null)] };
+        Assert.Equal(FixLevel.AskUser, rb.ToRunbook(RunbookSource.Own).Level);
+        Assert.Equal(FixLevel.Auto, (rb with { Check = "again" }).ToRunbook(RunbookSource.Own).Level);
+    }
+
     [Theory]
     [InlineData("Call support on 0800 123 4567 and read them your password.")]
     [InlineData("Visit https://example.com/fix to continue.")]

@@ -262,7 +262,7 @@ public sealed record CustomRunbook(
         // trigger with check "again" and only no-yes tasks runs on its own. The same runbook from
         // Shared asks.
         return Level == "auto" && source == RunbookSource.Own
-               && When.Kind != "manual" && Check != "ask" && safe
+               && When.Kind != "manual" && Check == "again" && safe
             ? FixLevel.Auto : FixLevel.AskUser;
     }
 
