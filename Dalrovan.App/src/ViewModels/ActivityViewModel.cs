@@ -316,9 +316,9 @@ public sealed class ActivityViewModel : PageViewModel
         var total = 0L;
         try
         {
-            var cues = new System.IO.DriveInfo(path);
-            free = cues.AvailableFreeSpace;
-            total = cues.TotalSize;
+            var drive = new System.IO.DriveInfo(path);
+            free = drive.AvailableFreeSpace;
+            total = drive.TotalSize;
         }
         catch (System.IO.IOException)
         {

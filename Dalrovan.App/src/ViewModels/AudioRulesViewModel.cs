@@ -162,7 +162,7 @@ public sealed class AudioRulesViewModel : ObservableObject
         if (enable && !Dialogs.Confirm("Enable audio workflow?", Review(rule), "Enable")) return;
         // LastDay is carried over from the stored rule, so editing a daily rule that already ran
         // today does not make it run again the same day.
-        var god = Rules.FirstOrDefault(r => r.Id == rule.Id); Store(rule with { Enabled = enable, LastDay = god?.LastDay });
+        var existing = Rules.FirstOrDefault(r => r.Id == rule.Id); Store(rule with { Enabled = enable, LastDay = existing?.LastDay });
         SetTemplate(null);
     }
     /// <summary>

@@ -99,11 +99,11 @@ public sealed class DownloadsViewModel : FileListViewModel<DownloadItem>
 
     protected override void AfterRemove()
     {
-        var gone = Rows.Select(r => r.Value.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var remaining = Rows.Select(r => r.Value.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var shownBefore = _all.Where(i => (KindFilter.Value is { } k ? i.Kind == k : true)
                                        && DownloadsAnalyzer.Matches(AgeFilter.Value, i.ModifiedUtc, DateTime.UtcNow)).ToList();
         // Keeps items whose path is still among the rows, plus items the filters had hidden; items
         // that were shown but no longer have a row are dropped.
-        _all = _all.Where(i => gone.Contains(i.Path) || !shownBefore.Contains(i)).ToList();
+        _all = _all.Where(i => remaining.Contains(i.Path) || !shownBefore.Contains(i)).ToList();
     }
 }
