@@ -256,7 +256,7 @@ public sealed class ActivityViewModel : PageViewModel
     private double[] _temperature = [];
     private double[] _cpu = [];
     private double[] _memory = [];
-    private double[] _netIn = [];
+    private double[] _net = [];
     private double[] _disk = [];
     private string _headline = "";
     private string _moreText = "";
@@ -477,7 +477,7 @@ public sealed class ActivityViewModel : PageViewModel
 
     public double[] CpuHistory { get => _cpu; private set => Set(ref _cpu, value); }
     public double[] MemoryHistory { get => _memory; private set => Set(ref _memory, value); }
-    public double[] NetHistory { get => _netIn; private set => Set(ref _netIn, value); }
+    public double[] NetHistory { get => _net; private set => Set(ref _net, value); }
     public double[] DiskHistory { get => _disk; private set => Set(ref _disk, value); }
 
     public string Note => "Sampled every 2 seconds while Dalrovan is open or in the tray; the last 30 minutes are kept. " +
