@@ -75,9 +75,9 @@ public sealed class DownloadsViewModel : FileListViewModel<DownloadItem>
 
     private async Task ScanAsync()
     {
-        var s = App.Services;
+        var services = App.Services;
         _all = await App.RunAsync("Reading Downloads",
-            (p, ct) => DownloadsAnalyzer.Analyze(s.Folders.Downloads, s.Validator.IsRemovable, WindowsSystem.DownloadSource, DateTime.UtcNow, p, ct));
+            (p, ct) => DownloadsAnalyzer.Analyze(services.Folders.Downloads, services.Validator.IsRemovable, WindowsSystem.DownloadSource, DateTime.UtcNow, p, ct));
         Apply();
 
         var copies = _all.Where(i => i.IsDuplicate).Sum(i => i.Size);

@@ -48,9 +48,9 @@ public sealed class HistoryViewModel : PageViewModel
 
     private async Task RefreshAsync()
     {
-        var s = _app.Services;
+        var services = _app.Services;
         // The log file and every drive's bin are read on the thread pool.
-        var (entries, bin) = await Task.Run(() => (s.Log.Entries(), s.RecycleBin.ListItems()));
+        var (entries, bin) = await Task.Run(() => (services.Log.Entries(), services.RecycleBin.ListItems()));
         Entries.Clear();
         foreach (var entry in entries) Entries.Add(new HistoryEntryRow(entry));
         BinItems.Clear();
