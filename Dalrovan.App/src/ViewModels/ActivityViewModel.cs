@@ -659,8 +659,7 @@ public sealed class ActivityViewModel : PageViewModel
             return;
         }
 
-        var result = await _activity.QuitAsync(app.App, force);
-        LastAction = result;
+        LastAction = await _activity.QuitAsync(app.App, force);
     }
 
     /// <summary>

@@ -188,7 +188,7 @@ public sealed class HealthViewModel : PageViewModel
 		{
 			// Both the Windows Update search and the Device Manager read run off the UI thread.
 			// Today's date is passed to Check formatted as yyyy-MM-dd.
-			var result = await Task.Run(() =>
+			_drivers = await Task.Run(() =>
 			{
 				IReadOnlyList<WuDriver> offered;
 				try { offered = WindowsDrivers.SearchUpdates(); }
@@ -197,7 +197,6 @@ public sealed class HealthViewModel : PageViewModel
 				{ offered = []; }
 				return DriverCheck.Check(WindowsDrivers.Read(offered), DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
 			});
-			_drivers = result;
 			ShowDriverRows();
 		}
 		// Device Manager being locked down is a reason, not a crash.
@@ -467,10 +466,9 @@ public sealed class HealthViewModel : PageViewModel
 			return;
 		try
 		{
-			var sata = await _app.RunTaskAsync("Reading SATA counters", (_, ct) =>
-				ElevatedReport.RequestAsync<List<SataReading>>(ElevatedReportKind.ReadSata, [], ct), keepOnError: true);
 			// Stored before reloading, because LoadAsync reads _sata to attach the counters.
-			_sata = sata;
+			_sata = await _app.RunTaskAsync("Reading SATA counters", (_, ct) =>
+				ElevatedReport.RequestAsync<List<SataReading>>(ElevatedReportKind.ReadSata, [], ct), keepOnError: true);
 			await LoadAsync();
 			// Shown when the read succeeded but no counter matched any drive's number and serial.
 			if (Drives.All(d => d.Drive.Sata is null))
