@@ -213,9 +213,9 @@ public sealed class OnboardingViewModel : ObservableObject
             systemDrive.Free < systemDrive.Total / 10;
         // Battery presence is read from the latest monitor sample, and there is none when no
         // sample exists yet.
-        var onBattery = _activity.Monitor.Latest?.Battery is not null;
+        var hasBattery = _activity.Monitor.Latest?.Battery is not null;
         Suggestions.Clear();
-        foreach (var suggestion in Onboarding.Suggestions(Use, diskLow, onBattery))
+        foreach (var suggestion in Onboarding.Suggestions(Use, diskLow, hasBattery))
             Suggestions.Add(suggestion);
     }
 }

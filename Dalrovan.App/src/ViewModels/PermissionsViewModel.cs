@@ -57,7 +57,7 @@ public sealed class PermissionsViewModel : PageViewModel
 {
 	private readonly AppModel _app;
 	private readonly PermissionSeenStore _seen;
-	private readonly DispatcherTimer _daily;
+	private readonly DispatcherTimer _checkTimer;
 
 	public ObservableCollection<PermissionRowViewModel> Rows { get; } = [];
 	public AsyncCommand RefreshCommand { get; }
@@ -119,8 +119,8 @@ public sealed class PermissionsViewModel : PageViewModel
 		RefreshCommand = new AsyncCommand(LoadAsync, () => !Loading);
 
 		// The first scan runs five minutes after start, then once an hour.
-		_daily = new DispatcherTimer(TimeSpan.FromMinutes(5), DispatcherPriority.Background, async (_, _) => await CheckAsync(), Dispatcher.CurrentDispatcher);
-		_daily.Start();
+		_checkTimer = new DispatcherTimer(TimeSpan.FromMinutes(5), DispatcherPriority.Background, async (_, _) => await CheckAsync(), Dispatcher.CurrentDispatcher);
+		_checkTimer.Start();
 	}
 
 	public override void OnShown()
@@ -164,7 +164,7 @@ public sealed class PermissionsViewModel : PageViewModel
 	{
 		// Set before the account check, so even a skipped tick moves the timer from its
 		// five-minute start to hourly.
-		_daily.Interval = TimeSpan.FromHours(1);
+		_checkTimer.Interval = TimeSpan.FromHours(1);
 
 		// Without account access the scan doesn't run.
 		if (!_app.AccountAccess) return;
