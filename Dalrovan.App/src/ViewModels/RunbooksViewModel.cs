@@ -229,7 +229,7 @@ public sealed class RunbooksViewModel : PageViewModel
         {
             // Files over 32 × 1024 = 32,768 bytes are refused without being read. Otherwise Import
             // returns a problem text, or null on success.
-            var problem = new FileInfo(dialog.FileName).Length > 32 * 1024
+            var problem = new FileInfo(dialog.FileName).Length > CustomRunbook.MaxBytes
                 ? CustomRunbook.Explain("file")
                 : _app.CustomRunbooks.Import(File.ReadAllText(dialog.FileName), null);
             if (problem is not null) Dialogs.Error(problem);
