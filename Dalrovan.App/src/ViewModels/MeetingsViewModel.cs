@@ -115,9 +115,8 @@ public sealed class MeetingsViewModel : PageViewModel
         // pending.
         _changingRecording = true;
         var capture = new MediaCapture();
-        var id = Guid.NewGuid();
         // The title shows local time, while Created stores UTC for sorting.
-        var entry = new MeetingEntry(id, $"Meeting {DateTime.Now:g}", DateTime.UtcNow, "");
+        var entry = new MeetingEntry(Guid.NewGuid(), $"Meeting {DateTime.Now:g}", DateTime.UtcNow, "");
         try
         {
             var folder = await StorageFolder.GetFolderFromPathAsync(Directory.CreateDirectory(_directory).FullName);
