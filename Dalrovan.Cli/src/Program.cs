@@ -369,10 +369,9 @@ try
             }
             Console.WriteLine($"CPU {now.Cpu:P0} (apps {now.CpuUser:P0}, Windows {now.CpuSystem:P0}) · Memory {Formatting.Bytes(now.MemoryUsed)} of {Formatting.Bytes(now.MemoryTotal)} · committed {now.CommitFraction:P0}");
             Console.WriteLine($"Network ↓ {Formatting.Bytes((long)now.NetInPerSec)}/s ↑ {Formatting.Bytes((long)now.NetOutPerSec)}/s · Disk (your apps) {Formatting.Bytes((long)(now.DiskReadPerSec + now.DiskWritePerSec))}/s");
-            var cw = now.CpuWatts;
             // Package power is shown only when the sample reports it; otherwise the line says the
             // counters are missing.
-            Console.WriteLine(cw is { } pw2 ? $"CPU package power {pw2:0.0} W (measured)" : "CPU package power: not reported by this PC (no Energy Meter counters)");
+            Console.WriteLine(now.CpuWatts is { } pw2 ? $"CPU package power {pw2:0.0} W (measured)" : "CPU package power: not reported by this PC (no Energy Meter counters)");
             if (now.SystemWatts is { } sw)
                 Console.WriteLine($"Whole-PC power on battery {sw:0.0} W");
             if (monitor.Latest.Temperatures.Count > 0)
@@ -393,8 +392,7 @@ try
             var helperPipe = Flag("--pipe");
             if (helperPipe is not null)
             {
-                var parentText = Flag("--parent");
-                int parentPid = int.TryParse(parentText, out var p) ? p : -1;
+                int parentPid = int.TryParse(Flag("--parent"), out var p) ? p : -1;
                 return Thermal.RunHelper(helperPipe, parentPid, cts.Token);
             }
             var counters = Thermal.ReadCounters();
@@ -501,10 +499,9 @@ try
 
         case "growth snapshot":
         {
-            var growthProgress = new ScanProgress();
             // Records current folder sizes through GrowthRecorder; the date printed is the local
             // date of TakenUtc.
-            var snapshot = GrowthRecorder.Record(services, growthProgress, cts.Token);
+            var snapshot = GrowthRecorder.Record(services, new ScanProgress(), cts.Token);
             Console.WriteLine($"Recorded {snapshot.Folders.Count:N0} folder sizes ({Formatting.Bytes(snapshot.RootTotal)}) for {snapshot.TakenUtc.ToLocalTime():d}.");
             break;
         }
