@@ -371,7 +371,7 @@ try
             Console.WriteLine($"Network ↓ {Formatting.Bytes((long)now.NetInPerSec)}/s ↑ {Formatting.Bytes((long)now.NetOutPerSec)}/s · Disk (your apps) {Formatting.Bytes((long)(now.DiskReadPerSec + now.DiskWritePerSec))}/s");
             // Package power is shown only when the sample reports it; otherwise the line says the
             // counters are missing.
-            Console.WriteLine(now.CpuWatts is { } pw2 ? $"CPU package power {pw2:0.0} W (measured)" : "CPU package power: not reported by this PC (no Energy Meter counters)");
+            Console.WriteLine(now.CpuWatts is { } cpuWatts ? $"CPU package power {cpuWatts:0.0} W (measured)" : "CPU package power: not reported by this PC (no Energy Meter counters)");
             if (now.SystemWatts is { } sw)
                 Console.WriteLine($"Whole-PC power on battery {sw:0.0} W");
             if (monitor.Latest.Temperatures.Count > 0)
