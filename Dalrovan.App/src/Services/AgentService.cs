@@ -229,11 +229,11 @@ public sealed partial class AgentService : ObservableObject
     private List<Runbook> Catalogue()
     {
         // Built-in runbooks come first; the person's own are appended only for a subscriber.
-        var b = new List<Runbook>(Runbooks.All);
-        b.AddRange(_app.Plan.IsPro
+        var runbooks = new List<Runbook>(Runbooks.All);
+        runbooks.AddRange(_app.Plan.IsPro
             ? CustomRunbookStore.Catalogue(_app.CustomRunbooks.All)
             : Array.Empty<Runbook>());
-        return b;
+        return runbooks;
     }
 
     /// <summary>
@@ -273,11 +273,11 @@ public sealed partial class AgentService : ObservableObject
         // Invalidated after every attempt so the host's next reading reflects what the fix
         // changed.
         _techHost.Invalidate();
-        var runbookId = pf.Runbook.MaintenanceTask;
+        var taskId = pf.Runbook.MaintenanceTask;
         // A maintenance task counts as ran only when the fix was Fixed or DidntHelp; failures
         // and practice runs leave it due.
-        if (runbookId != null && result.Record.Result is FixResultKind.Fixed or FixResultKind.DidntHelp)
-            _app.CustomRunbooks.Ran(runbookId);
+        if (taskId != null && result.Record.Result is FixResultKind.Fixed or FixResultKind.DidntHelp)
+            _app.CustomRunbooks.Ran(taskId);
         return result;
     }
 
