@@ -170,7 +170,7 @@ internal static class RunbookWindows
         add.SelectionChanged += (_, _) =>
         {
             if (add.SelectedItem is not Choice c || (c.Id ?? "").Length == 0) return;
-            if (steps.Count < 10)
+            if (steps.Count < CustomRunbook.MaxSteps)
                 steps.Add(c.Id == "say" ? new CustomStep(null, "") : new CustomStep(c.Id["task:".Length..], null));
             // Going back to "Choose…" fires this handler again, and the empty Id makes that second
             // call return at once.
