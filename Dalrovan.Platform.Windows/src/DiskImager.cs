@@ -102,7 +102,7 @@ public static class DiskImager
         const int chunk = 1 << 20;
         var buf = new byte[chunk];
         long done = 0, bad = 0;
-        var bad0 = new List<long>();
+        var badRegions = new List<long>();
         var lastPublish = DateTime.UtcNow;
 
         while (done < total)
@@ -124,7 +124,7 @@ public static class DiskImager
                 // A whole bad region: record it and keep going.
                 got = want;
                 Array.Clear(buf, 0, want);
-                bad0.Add(done);
+                badRegions.Add(done);
             }
             // Zero bytes without an error means the stream ended early; the loop stops and the
             // final status reports done below total.
@@ -142,7 +142,7 @@ public static class DiskImager
         }
 
         // Damaged regions, reread one sector at a time with zeros where they fail.
-        foreach (var region in bad0)
+        foreach (var region in badRegions)
         {
             // Cancelling here leaves the regions not yet visited zero-filled in the image.
             if (ct.IsCancellationRequested) return Write(output, new ImagingStatus(done, total, bad, true, null, "Cancelled."));
@@ -177,7 +177,7 @@ public static class DiskImager
 
         var sha = hash.GetHashAndReset();
         // The file is opened with FileShare.ReadWrite because dst still holds it open for writing.
-        if (bad0.Count > 0)
+        if (badRegions.Count > 0)
         {
             // A rewritten region invalidates the streamed hash.
             using var written = new FileStream(output, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
