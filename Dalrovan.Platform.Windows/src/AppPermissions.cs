@@ -71,12 +71,12 @@ public static class AppPermissions
                         if (string.Equals(sub.GetValue("Value") as string, "Deny", StringComparison.OrdinalIgnoreCase)) continue;
                         foreach (var app in sub.GetSubKeyNames())
                         {
-                            using var app0 = sub.OpenSubKey(app);
+                            using var appKey = sub.OpenSubKey(app);
                             // The sub-key name is the executable path with '\' escaped to '#'.
                             var desktop = app.Replace('#', '\\');
-                            // app0 is null when its sub-key cannot be opened. LastUsed then yields
+                            // appKey is null when its sub-key cannot be opened. LastUsed then yields
                             // null, but the entry is still listed.
-                            granted.Add(new(desktop, DesktopName(desktop), permission, LastUsed(app0), IsWindowsPath(desktop)));
+                            granted.Add(new(desktop, DesktopName(desktop), permission, LastUsed(appKey), IsWindowsPath(desktop)));
                         }
                         continue;
                     }
