@@ -221,7 +221,7 @@ public sealed partial class SpeakerHardware : IMMNotificationClient, IDisposable
 public sealed class SpeakerPlayback : IDisposable
 {
     private readonly MMDevice _device;
-    private readonly WasapiOut _reader;
+    private readonly WasapiOut _output;
     private readonly RawSourceWaveStream _stream;
     private readonly EventHandler<StoppedEventArgs> _onStopped;
 
@@ -231,7 +231,7 @@ public sealed class SpeakerPlayback : IDisposable
         // The PCM bytes are read as 48 kHz, 16-bit stereo, so one second of tone is 48000 × 2
         // bytes × 2 channels = 192000 bytes.
         _stream = new RawSourceWaveStream(new MemoryStream(SpeakerSignal.Pcm(channel, water, boost), writable: false), new WaveFormat(48000, 16, 2));
-        _reader = new WasapiOut(device, AudioClientShareMode.Shared, useEventSync: true, latency: 80);
+        _output = new WasapiOut(device, AudioClientShareMode.Shared, useEventSync: true, latency: 80);
         // The handler is kept in a field so Dispose can remove this same delegate.
         _onStopped = (_, _) => ended();
         try
@@ -239,12 +239,12 @@ public sealed class SpeakerPlayback : IDisposable
             // Subscribing only after Init means a failed Init leaves no handler; the catch
             // disposes the output and stream but not the device, which the caller still owns at
             // that point.
-            _reader.Init(_stream);
-            _reader.PlaybackStopped += _onStopped;
+            _output.Init(_stream);
+            _output.PlaybackStopped += _onStopped;
         }
         catch
         {
-            _reader.Dispose();
+            _output.Dispose();
             _stream.Dispose();
             throw;
         }
@@ -253,14 +253,14 @@ public sealed class SpeakerPlayback : IDisposable
     /// <summary>
     /// Start returns the playback without playing it; sound begins only when Play is called.
     /// </summary>
-    public void Play() => _reader.Play();
+    public void Play() => _output.Play();
 
     public void Dispose()
     {
         // Removing the handler before Stop keeps a stop caused by Dispose from calling ended.
-        _reader.PlaybackStopped -= _onStopped;
-        _reader.Stop();
-        _reader.Dispose();
+        _output.PlaybackStopped -= _onStopped;
+        _output.Stop();
+        _output.Dispose();
         _stream.Dispose();
         // The device is disposed last, after the output that plays through it.
         _device.Dispose();
