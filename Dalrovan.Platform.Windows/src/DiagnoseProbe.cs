@@ -107,15 +107,15 @@ public static class DiagnoseProbe
     {
         var standard = Number(@"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\StandardProfile",
                               "EnableFirewall");
-        var open = Number(@"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\PublicProfile",
+        var publicProfile = Number(@"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\PublicProfile",
                           "EnableFirewall");
-        if (standard is null && open is null)
+        if (standard is null && publicProfile is null)
         {
             return null;
         }
         // Traced: standard 1 with public unset gives 1, because null == 0 is false, and either one
         // set to 0 gives 0.
-        return standard == 0 || open == 0 ? 0 : 1;
+        return standard == 0 || publicProfile == 0 ? 0 : 1;
     }
 
     // Counts the products Security Center lists as enabled in productState; null when it lists
