@@ -322,7 +322,7 @@ public static class StartupManager
             throw new InvalidOperationException(
                 "Dalrovan only changes your own startup items. Use Task Manager › Startup apps for this one.");
 
-        // Only CurrentUserRun maps to "Run"; every other changeable item is written under
+        // Only UserRun maps to "Run"; every other changeable item is written under
         // StartupFolder, the key ReadFolder reads for the per-user folder.
         var subkey = item.Source == StartupSource.UserRun ? "Run" : "StartupFolder";
 
