@@ -30,14 +30,12 @@ public static partial class AgentProbe
         // start stamp is positive. A missing value, or one that is not a QWORD, gives false.
         static bool InUse(RegistryKey p)
         {
-            var stop = p.GetValue("LastUsedTimeStop");
-            if (stop is long stopAt)
+            if (p.GetValue("LastUsedTimeStop") is long stopAt)
             {
                 // Any non-zero stop stamp means the last session ended, whatever the start stamp
                 // says.
                 if (stopAt != 0) return false;
-                var start = p.GetValue("LastUsedTimeStart");
-                if (start is long startAt) return startAt > 0;
+                if (p.GetValue("LastUsedTimeStart") is long startAt) return startAt > 0;
             }
             return false;
         }
@@ -85,7 +83,7 @@ public static partial class AgentProbe
         // DaysSinceScan truncates, so a scan 2.9 days ago reads as 2, and no recorded scan gives
         // null. DueWorkflows keeps only workflows that both ask before running and are due now.
         // With no apps left running, LeftRunning is 0 and the memory sum is 0.
-        var state = new PcState
+        return new PcState
         {
             NowUtc = now,
             Free = f.FreeNow,
@@ -106,6 +104,5 @@ public static partial class AgentProbe
                 .Where(w => w.AskBeforeRunning && w.IsDue(now))
                 .Select(w => (w.Id, w.Title))],
         };
-        return state;
     }
 }
