@@ -83,11 +83,10 @@ public static class Drives
     static NvmeHealth? NvmeLog(SafeFileHandle h)
     {
         // A protocol-specific property query for one 512-byte NVMe health log.
-        var cmd = 40 + 512;
         // Layout: an 8-byte property header, a 40-byte protocol block at offset 8, then room for
         // the 512-byte log, 560 bytes in all; the data offset written at 24 counts from the
         // protocol block, not from the buffer start.
-        var request = new byte[8 + cmd];
+        var request = new byte[8 + 40 + 512];
         BinaryPrimitives.WriteInt32LittleEndian(request.AsSpan(0), 50); // StorageDeviceProtocolSpecificProperty
         BinaryPrimitives.WriteInt32LittleEndian(request.AsSpan(4), 0); // PropertyStandardQuery
         BinaryPrimitives.WriteInt32LittleEndian(request.AsSpan(8), 3); // ProtocolTypeNvme
