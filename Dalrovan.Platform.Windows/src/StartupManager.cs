@@ -296,8 +296,7 @@ public static class StartupManager
             if (exe is null || !File.Exists(exe)) return null;
 
             // Version information is what Task Manager shows, and what has no publisher at all shows nothing here
-            var v = FileVersionInfo.GetVersionInfo(exe);
-            var company = v.CompanyName?.Trim();
+            var company = FileVersionInfo.GetVersionInfo(exe).CompanyName?.Trim();
             // A company name made only of spaces becomes empty after Trim and is reported as null.
             return string.IsNullOrEmpty(company) ? null : company;
         }
