@@ -8,8 +8,7 @@ namespace Dalrovan.Core.Agent;
 /// <summary>
 /// When the thinking agent wakes up at all. Opening Dalrovan always looks; this
 /// is the rest of the time. Four switches, each with a reason, so nobody ever
-/// has to guess why the machine did (or never did) something (docs/agent.md,
-/// 10).
+/// has to guess why the machine did (or never did) something.
 /// </summary>
 public static class AgentWake
 {

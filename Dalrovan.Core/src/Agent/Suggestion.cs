@@ -12,7 +12,7 @@ namespace Dalrovan.Core.Agent;
 
 /// <summary>What actually happens when the user taps a suggestion. Typed, not a prompt
 /// string — so the agent's attack surface is "pick a suggestion", a finite list, not
-/// "free text" — closing the quickstart-routines-and-briefing.md §4 U11 prompt-injection
+/// "free text" — closing the prompt-injection
 /// gap. `RunWorkflow` is deliberately narrow: it never carries a prompt string.</summary>
 public abstract record SuggestionAction
 {
@@ -48,13 +48,13 @@ public abstract record SuggestionAction
     public sealed record ShowFixLog : SuggestionAction;
 }
 
-/// <summary>A concrete "Act next" card (requirements order #10), distinct from a generic
+/// <summary>A concrete "Act next" card, distinct from a generic
 /// "Ask about this": the thread's own diagnosis -> a specific test/change to make ->
 /// per-backlayer pros/cons. Built deterministically from a Debugger analysis (Kind
 /// "analysis") and persisted as a real, tappable inbox entry — reusing InboxStore rather
 /// than a parallel "analysis line" record, so dismissal/completion/reconciliation all
 /// stay the inbox's job. Kind is a display-only chip label (mirrors InboxEntry.StatusKind);
-/// explicitly NOT a new classification taxonomy — does not reopen Phase 8c.</summary>
+/// explicitly NOT a new classification taxonomy.</summary>
 public sealed record Suggestion(
     string Id,
     string Title,

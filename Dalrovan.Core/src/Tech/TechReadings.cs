@@ -25,7 +25,6 @@ namespace Dalrovan.Core.Tech
         public bool? InternetReachable { get; init; }
         public DateTime? LastTimeSyncUtc { get; init; }
 
-        // --- Stage 2 fields ---------------------------------------------------
         public bool? DefenderActive { get; init; }
         public int? DefenderSignatureAgeDays { get; init; }
         public bool? SpoolerRunning { get; init; }
