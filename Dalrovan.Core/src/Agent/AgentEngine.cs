@@ -105,7 +105,7 @@ public sealed class AgentEngine(AgentStore store)
             // Keeps only shown signals whose fingerprint has none of the four prefixes, so routine
             // offers, threads, model ideas and any signal fingerprinted with "fixed|" are left out
             // of RuleSignals.
-            var rule = decisions.Where(d => d.Channels != 0
+            var rule = decisions.Where(d => d.Channels != AgentChannels.None
                 && !d.Signal.Fingerprint.StartsWith("agent|", StringComparison.Ordinal)
                 && !d.Signal.Fingerprint.StartsWith("routine|", StringComparison.Ordinal)
                 && !d.Signal.Fingerprint.StartsWith("thread|", StringComparison.Ordinal)
@@ -133,7 +133,7 @@ public sealed class AgentEngine(AgentStore store)
             // Any decision with at least one channel becomes a card; Wake is always null from this
             // method.
             var pass = new Pass(
-                decisions.Where(d => d.Channels != 0).Select(d => new Card(d.Signal)).ToList(),
+                decisions.Where(d => d.Channels != AgentChannels.None).Select(d => new Card(d.Signal)).ToList(),
                 notify, held, auto, null, rule);
             return pass;
         }

@@ -102,7 +102,7 @@ public static class AgentPolicy
             // An unseen kind behaves as a fresh record, but the record is not added to the state
             // here.
             var rec = st.Kinds.GetValueOrDefault(sig.Kind) ?? new KindRecord();
-            if (rec.Muted) { decisions.Add(new(sig, 0, "muted")); continue; }
+            if (rec.Muted) { decisions.Add(new(sig, AgentChannels.None, "muted")); continue; }
             // Cooling applies unless the signal has priority 3 or more and a fingerprint that
             // differs from the dismissed one. The same critical condition, or any lower-priority
             // signal, stays quiet until the time passes.
@@ -110,7 +110,7 @@ public static class AgentPolicy
             // A new critical of a recently dismissed kind may return right away - else cool it.
             if (until is { } u && u > ctx.NowUtc
                 && !(sig.Priority >= 3 && rec.DismissedFingerprint is not null && rec.DismissedFingerprint != sig.Fingerprint))
-            { decisions.Add(new(sig, 0, "cooling down")); continue; }
+            { decisions.Add(new(sig, AgentChannels.None, "cooling down")); continue; }
 
             // Bit 1 is set for every signal that reaches this point.
             var want = 1;
@@ -128,7 +128,7 @@ public static class AgentPolicy
                     why = $"not notified: daily limit of {c.DailyBudget} reached";
                 else
                 {
-                    want |= 2;
+                    want |= AgentChannels.Notify;
                     // The state is updated inside the loop, so later signals in the same tick
                     // count this interruption toward the budget. Because signals are sorted by
                     // priority, higher-priority ones claim the budget first.

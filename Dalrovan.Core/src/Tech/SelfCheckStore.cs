@@ -32,5 +32,5 @@ public sealed class SelfCheckStore
     /// With 100 runs stored, adding one drops the oldest. A damaged file reads as empty, so Add
     /// replaces it with only the new run.
     /// </summary>
-    public void Add(TrackRecord.Run r) => File.WriteAllText(_path, JsonSerializer.Serialize(All().Append(r).TakeLast(100)));
+    public void Add(TrackRecord.Run r) => File.WriteAllText(_path, JsonSerializer.Serialize(All().Append(r).TakeLast(TrackRecord.Keep)));
 }
