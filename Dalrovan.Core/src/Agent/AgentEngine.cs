@@ -132,10 +132,9 @@ public sealed class AgentEngine(AgentStore store)
 
             // Any decision with at least one channel becomes a card; Wake is always null from this
             // method.
-            var pass = new Pass(
+            return new Pass(
                 decisions.Where(d => d.Channels != AgentChannels.None).Select(d => new Card(d.Signal)).ToList(),
                 notify, held, auto, null, rule);
-            return pass;
         }
         finally { _gate.Release(); }
     }
