@@ -384,7 +384,7 @@ public static class AgentGate
         // Fingerprints are sorted, so the same set of signals always gives the same fingerprint.
         var fp = "agent|" + string.Join('+', used.Select(s => s.Fingerprint).Order(StringComparer.Ordinal));
         var why = p.Why.Length > 0 ? p.Why : string.Join(" · ", p.Steps.Take(2));
-        var promise = new SuggestionAction.FollowPlan(p.Id);
+        var action = new SuggestionAction.FollowPlan(p.Id);
         // A plan forced to Never is labelled "Review" instead of "Start". The last argument joins
         // the reasons of the cited signals.
         return new(
@@ -392,7 +392,7 @@ public static class AgentGate
                 p.Title,
                 why,
                 2,
-                promise,
+                action,
                 p.Tier == ProposalTier.Never ? "Review" : "Start",
                 "agent-" + p.Kind),
             fp,
