@@ -303,19 +303,19 @@ public static partial class FileCarver
             {
                 // The sector shift must be 9 or 12; the last sector the FAT marks in use gives the
                 // end of the file.
-                long shift = Le(h, 30, 2), dir = Le(h, 44, 4);
-                // dir is the count of FAT sectors; the header lists at most 109 of them, at offset
+                long shift = Le(h, 30, 2), fatSectors = Le(h, 44, 4);
+                // fatSectors is the count of FAT sectors; the header lists at most 109 of them, at offset
                 // 76.
-                if (shift is not (9 or 12) || dir is <= 0 or > 109 * 64)
+                if (shift is not (9 or 12) || fatSectors is <= 0 or > 109 * 64)
                 {
                     return null;
                 }
 
                 long ss = 1L << (int)shift;
-                byte[] fat = r.Read(start + 76, (int)Math.Min(dir, 109) * 4);
+                byte[] fat = r.Read(start + 76, (int)Math.Min(fatSectors, 109) * 4);
                 // The rest are listed in chained DIFAT sectors, named at offsets 68 and 72; the last
                 // entry of each points to the next one.
-                for (long next = Le(h, 68, 4), k = 0; fat.Length >= 109 * 4 && fat.Length / 4 < dir &&
+                for (long next = Le(h, 68, 4), k = 0; fat.Length >= 109 * 4 && fat.Length / 4 < fatSectors &&
                     next < 0xFFFFFFFA && k < Le(h, 72, 4); k++)
                 {
                     byte[] d = r.Read(start + ((next + 1) * ss), (int)ss);
@@ -324,7 +324,7 @@ public static partial class FileCarver
                         break;
                     }
 
-                    int take = (int)Math.Min(dir - (fat.Length / 4), (ss / 4) - 1) * 4;
+                    int take = (int)Math.Min(fatSectors - (fat.Length / 4), (ss / 4) - 1) * 4;
                     fat = [.. fat, .. d[..take]];
                     next = Le(d, (int)ss - 4, 4);
                 }
