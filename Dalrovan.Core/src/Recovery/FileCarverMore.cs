@@ -245,11 +245,11 @@ public static partial class FileCarver
 
                     int[] ks = ver == 3 ? [0, 32, 40, 48, 56, 64, 80, 96, 112, 128, 160, 192, 224, 256, 320]
                                         : [0, 8, 16, 24, 32, 40, 48, 56, 64, 80, 96, 112, 128, 144, 160];
-                    int khz = new[] { 44100, 48000, 32000 }[sr] / (ver == 3 ? 1 : ver == 2 ? 2 : 4);
+                    int sampleRate = new[] { 44100, 48000, 32000 }[sr] / (ver == 3 ? 1 : ver == 2 ? 2 : 4);
                     // Frame length is factor × bitrate ÷ sample rate, plus one padding byte when
                     // set. At 128 kbps and 44,100 Hz with ver 3, that gives 144000 × 128 ÷ 44100 =
                     // 417 bytes.
-                    pos += (ver == 3 ? 144000 : 72000) * ks[bi] / khz + (f[2] >> 1 & 1);
+                    pos += (ver == 3 ? 144000 : 72000) * ks[bi] / sampleRate + (f[2] >> 1 & 1);
                     frames++;
                 }
 
@@ -278,13 +278,13 @@ public static partial class FileCarver
                         return null;
                     }
 
-                    long dir = Le(end, 12, 4), dirAt = Le(end, 16, 4);
+                    long dirSize = Le(end, 12, 4), dirAt = Le(end, 16, 4);
                     // For example, a 500-byte directory at offset 9,500 matches only a record
                     // found at start + 10,000.
-                    if (start + dirAt + dir == at)
+                    if (start + dirAt + dirSize == at)
                     {
                         // At most 1 MiB of the directory is read to look for the names.
-                        string names = Encoding.Latin1.GetString(r.Read(start + dirAt, (int)Math.Min(dir, 1 << 20)));
+                        string names = Encoding.Latin1.GetString(r.Read(start + dirAt, (int)Math.Min(dirSize, 1 << 20)));
                         var t = names.Contains("word/document") ? CarvedType.Docx
                               : names.Contains("xl/workbook") ? CarvedType.Xlsx
                               : names.Contains("ppt/presentation") ? CarvedType.Pptx : CarvedType.Zip;
@@ -354,7 +354,7 @@ public static partial class FileCarver
             case CarvedType.Mkv:
             {
                 // The EBML header comes first; the Segment after it names its own length.
-                if (EMl(4) is not ({ } hl, { } hw) || hl >= 64)
+                if (EbmlSize(4) is not ({ } hl, { } hw) || hl >= 64)
                 {
                     return null;
                 }
@@ -363,7 +363,7 @@ public static partial class FileCarver
                 // The 4-byte ID right after the header must be the Segment's, and its length must
                 // be a known one.
                 if (at + 12 <= h.Length && Be(h, at, 4) == 0x18538067 &&
-                    EMl(at + 4) is ({ } sl, { } sw))
+                    EbmlSize(at + 4) is ({ } sl, { } sw))
                 {
                     return Tail(at + 4 + sw + sl);
                 }
@@ -372,7 +372,7 @@ public static partial class FileCarver
 
                 // Returns the length (null where the element is the unknown-size all-ones one) and
                 // how many bytes the number itself took.
-                (long Length, int Width)? EMl(int i)
+                (long Length, int Width)? EbmlSize(int i)
                 {
                     if (i >= h.Length || h[i] == 0)
                     {
@@ -381,13 +381,13 @@ public static partial class FileCarver
 
                     // The byte is promoted to a 32-bit int, so its leading zeros minus 23 give the
                     // width: 0x81 gives width 1 with 7 value bits, and 0x40 gives width 2 with 14.
-                    int w = BitOperations.LeadingZeroCount(h[i]) - 23, length = 7 * w;
+                    int w = BitOperations.LeadingZeroCount(h[i]) - 23, bits = 7 * w;
                     if (i + w > h.Length)
                     {
                         return null;
                     }
 
-                    long mask = (1L << length) - 1;
+                    long mask = (1L << bits) - 1;
                     long v = Be(h, i, w) & mask;
                     // An all-ones value means unknown size, which yields null.
                     return v != mask ? (v, w) : null;
@@ -473,8 +473,8 @@ public static partial class FileCarver
                     // under 1 GiB extends the end and marks the structure as worked.
                     for (int span = 0; span < spans.Length; span++)
                     {
-                        var (oA, lA) = spans[span];
-                        foreach (var (o, l) in Of(oA).Zip(Of(lA)))
+                        var (offsetTag, lengthTag) = spans[span];
+                        foreach (var (o, l) in Of(offsetTag).Zip(Of(lengthTag)))
                         {
                             if (l < 1 << 30)
                             {
@@ -486,11 +486,11 @@ public static partial class FileCarver
 
                     // Sub-directory pointers and the next-directory pointer are queued, and a zero
                     // pointer is dropped.
-                    foreach (long tag in Of(330).Concat(Of(34665)).Append(Uint(raw, (count * 12), 4, little)))
+                    foreach (long pointer in Of(330).Concat(Of(34665)).Append(Uint(raw, (count * 12), 4, little)))
                     {
-                        if (tag > 0)
+                        if (pointer > 0)
                         {
-                            pending.Push(tag);
+                            pending.Push(pointer);
                         }
                     }
                 }
