@@ -87,12 +87,12 @@ public sealed class ActivityMonitor
                 // 0.2 and a system share of (800−600)/1000 = 0.2.
                 var dkern = s.KernelTicks - prev.KernelTicks;
                 var duser = s.UserTicks - prev.UserTicks;
-                var dsys = dkern + duser;
-                if (dsys > 0)
+                var dtotal = dkern + duser;
+                if (dtotal > 0)
                 {
-                    userFrac = Math.Clamp((double)duser / dsys, 0, 1);
+                    userFrac = Math.Clamp((double)duser / dtotal, 0, 1);
                     // The upper bound of 1 − userFrac keeps user plus system from going above 1.
-                    sysFrac = Math.Clamp((double)(dkern - didle) / dsys, 0, 1 - userFrac);
+                    sysFrac = Math.Clamp((double)(dkern - didle) / dtotal, 0, 1 - userFrac);
                 }
             }
 
@@ -144,12 +144,12 @@ public sealed class ActivityMonitor
             // Rebuilt on every call and ordered by CPU share, then by memory.
             Apps = byName.Select(kv =>
             {
-                var (name, cpu, mem, disk, count, pids, bin, description) = (kv.Key, kv.Value.cpu, kv.Value.mem, kv.Value.disk, kv.Value.pids.Count, kv.Value.pids, kv.Value.own, kv.Value.description);
+                var (name, cpu, mem, disk, count, pids, isOwn, description) = (kv.Key, kv.Value.cpu, kv.Value.mem, kv.Value.disk, kv.Value.pids.Count, kv.Value.pids, kv.Value.own, kv.Value.description);
                 var isIdle = IsIdle(kv.Key);
                 // the idle process is all of the machine doing nothing —
                 // crediting it with draw just turns it into a second total
                 var watts = isIdle ? (double?)null : Power.AppWatts(cpuWatts, kv.Value.cpu, busy);
-                return new AppActivity(name, description, cpu, mem, disk, count, pids, bin, watts);
+                return new AppActivity(name, description, cpu, mem, disk, count, pids, isOwn, watts);
             }).OrderByDescending(a => a.Cpu).ThenByDescending(a => a.Memory).ToList();
 
             // accumulated per app: how much CPU, energy, and disk it has cost over the run

@@ -40,12 +40,12 @@ public static class DailyBriefBuilder
         if (f.LeftRunning.Count > 0)
         {
             int n = f.LeftRunning.Count;
-            long rb = f.LeftRunning.Sum(i => i.Memory);
+            long totalMemory = f.LeftRunning.Sum(i => i.Memory);
             // A tool with no start time, or one started over 12 hours ago, makes the whole item
             // Attention.
             bool stranded = f.LeftRunning.Any(i => i.StartedUtc is not { } t || (nowLocal.ToUniversalTime() - t).TotalHours > 12);
             var names = string.Join(", ", f.LeftRunning.Take(2).Select(i => i.Title)) + (n > 2 ? "…" : "");
-            string mem = rb > 0 ? ", using " + Formatting.Bytes(rb) + "." : ".";
+            string mem = totalMemory > 0 ? ", using " + Formatting.Bytes(totalMemory) + "." : ".";
             items.Add(new("running", "\uE968", $"{n} dev tool{(n == 1 ? "" : "s")} still running ({names})" + mem,
                 stranded ? BriefTone.Attention : BriefTone.Info, "Left Running"));
         }
