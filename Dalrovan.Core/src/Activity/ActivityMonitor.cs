@@ -148,7 +148,7 @@ public sealed class ActivityMonitor
                 var isIdle = IsIdle(kv.Key);
                 // the idle process is all of the machine doing nothing —
                 // crediting it with draw just turns it into a second total
-                var watts = isIdle ? (double?)null : Power.AppWatts(cpuWatts, kv.Value.cpu, busy);
+                var watts = isIdle ? null : Power.AppWatts(cpuWatts, kv.Value.cpu, busy);
                 return new AppActivity(name, description, cpu, mem, disk, count, pids, isOwn, watts);
             }).OrderByDescending(a => a.Cpu).ThenByDescending(a => a.Memory).ToList();
 

@@ -65,7 +65,7 @@ public static partial class FileCarver
             case 0xD0 when At(0, "\xD0\xCF\x11\xE0\xA1\xB1"): return CarvedType.Ole;
             case (byte)'S' when At(0, "SQLite format 3"): return CarvedType.Sqlite;
             case (byte)'7' when At(0, "7z\xBC\xAF\x27\x1C"): return CarvedType.SevenZip;
-            case (byte)0x1A when At(0, "\u001AE\xDF\xA3"): return CarvedType.Mkv;
+            case 0x1A when At(0, "\u001AE\xDF\xA3"): return CarvedType.Mkv;
         }
 
         return null;
