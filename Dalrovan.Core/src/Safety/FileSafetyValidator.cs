@@ -84,14 +84,14 @@ public sealed class FileSafetyValidator
             WinPath.Combine(_systemDrive, "Windows.old"),
             WinPath.Combine(_systemDrive, "Documents and Settings"),
             // AppData subtrees that hold installed apps and shell state.
-            Ace(@"Microsoft\WindowsApps"),
-            Ace("Packages"),
-            Ace(@"Microsoft\Windows\UsrClass.dat"),
-            Ace(@"Microsoft\Windows\Shell"),
-            Ace(@"Microsoft\Windows\WinX"),
-            Ace(@"Package Cache"),
-            Ace(@"Microsoft\WinGet\Packages"),
-            Ace("Programs"),
+            L(@"Microsoft\WindowsApps"),
+            L("Packages"),
+            L(@"Microsoft\Windows\UsrClass.dat"),
+            L(@"Microsoft\Windows\Shell"),
+            L(@"Microsoft\Windows\WinX"),
+            L(@"Package Cache"),
+            L(@"Microsoft\WinGet\Packages"),
+            L("Programs"),
         ];
 
         // Never removable: credentials, keys, saved logons, certificates, and day-to-day
@@ -101,29 +101,29 @@ public sealed class FileSafetyValidator
             H(".ssh"), H(".gnupg"), H(".aws"), H(".azure"), H(".kube"), H(".docker"),
             H(@".config\gcloud"),
             H(".git-credentials"), H(".netrc"), H(".password-store"),
-            Acf(@"Microsoft\Protect"),
-            Acf(@"Microsoft\Credentials"),
-            Acf(@"Microsoft\Crypto"),
-            Acf(@"Microsoft\SystemCertificates"),
-            Acf(@"Microsoft\Vault"),
-            Acf(@"Microsoft\Windows\Start Menu"),
-            Acf(@"Microsoft\Windows\Recent"),
+            R(@"Microsoft\Protect"),
+            R(@"Microsoft\Credentials"),
+            R(@"Microsoft\Crypto"),
+            R(@"Microsoft\SystemCertificates"),
+            R(@"Microsoft\Vault"),
+            R(@"Microsoft\Windows\Start Menu"),
+            R(@"Microsoft\Windows\Recent"),
             // Account broker, sign-in state, sync state and notifications.
-            Ace(@"Microsoft\Credentials"),
-            Ace(@"Microsoft\Vault"),
-            Ace(@"Microsoft\Crypto"),
-            Ace(@"Microsoft\Protect"),
-            Ace(@"Microsoft\Outlook"),
-            Ace(@"Microsoft\Windows\INetCookies"),
-            Ace(@"Microsoft\IdentityCache"),
-            Ace(@"Microsoft\TokenBroker"),
-            Ace(@"Microsoft\OneAuth"),
-            Ace(@"Microsoft\Windows\CloudStore"),
-            Ace(@"Microsoft\Windows\Notifications"),
-            Ace(@"ConnectedDevicesPlatform"),
+            L(@"Microsoft\Credentials"),
+            L(@"Microsoft\Vault"),
+            L(@"Microsoft\Crypto"),
+            L(@"Microsoft\Protect"),
+            L(@"Microsoft\Outlook"),
+            L(@"Microsoft\Windows\INetCookies"),
+            L(@"Microsoft\IdentityCache"),
+            L(@"Microsoft\TokenBroker"),
+            L(@"Microsoft\OneAuth"),
+            L(@"Microsoft\Windows\CloudStore"),
+            L(@"Microsoft\Windows\Notifications"),
+            L(@"ConnectedDevicesPlatform"),
             // Mail and browser profiles.
-            Acf(@"Thunderbird\Profiles"),
-            Acf(@"Mozilla\Firefox\Profiles"),
+            R(@"Thunderbird\Profiles"),
+            R(@"Mozilla\Firefox\Profiles"),
         ];
 
         // Exact-match set: only the folder itself is refused, not anything inside it, so the temp
@@ -132,7 +132,7 @@ public sealed class FileSafetyValidator
         {
             _home, _systemDrive, local, roaming, localLow, temp,
         };
-        string[] luRelative =
+        string[] homeContainers =
         [
             "AppData",
             "Desktop", "Documents", "Downloads", "Pictures", "Music", "Videos",
@@ -142,7 +142,7 @@ public sealed class FileSafetyValidator
             @".cargo\registry", ".bun", @".bun\install", ".cache", ".local", ".vscode",
             "go", @"go\pkg", @"Documents\GitHub",
         ];
-        foreach (var rel in luRelative)
+        foreach (var rel in homeContainers)
         {
             _containers.Add(H(rel));
         }
@@ -156,7 +156,7 @@ public sealed class FileSafetyValidator
         }
         // Grouping folders inside caches/AppData that themselves must never be removed,
         // even when a catalog regex matches one of their direct children.
-        string[] luGroupings =
+        string[] localGroupings =
         [
             "Microsoft", @"Microsoft\Windows", @"Microsoft\Windows\Explorer",
             @"Microsoft\Windows\WER", @"Microsoft\Windows\INetCache", "CrashDumps",
@@ -164,13 +164,13 @@ public sealed class FileSafetyValidator
             @"pip\cache", "NuGet", @"NuGet\v3-cache", "go-build", "D3DSCache", "SquirrelTemp",
             "uv", @"uv\cache", "Docker", "JetBrains", @"Microsoft\VisualStudio",
         ];
-        foreach (var rel in luGroupings)
+        foreach (var rel in localGroupings)
         {
-            _containers.Add(Ace(rel));
+            _containers.Add(L(rel));
         }
         foreach (var rel in new[] { "Microsoft", @"Microsoft\Windows", "Code", "npm" })
         {
-            _containers.Add(Acf(rel));
+            _containers.Add(R(rel));
         }
         // Approved roots are containers too, so cleanup may empty a root but never delete the root
         // folder itself.
@@ -208,12 +208,12 @@ public sealed class FileSafetyValidator
 
         // Path helpers used while building the lists above.
         string N(string p) => Resolve(WinPath.Normalize(p));
-        // H, Ace and Acf only join text onto bases that are already resolved; unlike N, they don't
+        // H, L and R only join text onto bases that are already resolved; unlike N, they don't
         // resolve the combined path through the probe.
         string H(string rel) => WinPath.Combine(_home, rel);
         // AppData\Local / Roaming prefixes for the protected lists.
-        string Ace(string rel) => WinPath.Combine(local, rel);
-        string Acf(string rel) => WinPath.Combine(roaming, rel);
+        string L(string rel) => WinPath.Combine(local, rel);
+        string R(string rel) => WinPath.Combine(roaming, rel);
     }
 
     /// <summary>The normalized roots scanners are allowed to remove from.</summary>
