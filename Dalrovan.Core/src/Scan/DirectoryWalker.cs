@@ -172,7 +172,7 @@ public static class DirectoryWalker
             else
             {
                 // A file link adds zero bytes but still adds one to the file count.
-                bool place = e.Attributes.HasFlag(FileAttributes.ReparsePoint) &&
+                bool isLink = e.Attributes.HasFlag(FileAttributes.ReparsePoint) &&
                              IsLink(new FileInfo(full));
 
                 // The separator is appended so a sibling folder whose name merely starts with the
@@ -186,7 +186,7 @@ public static class DirectoryWalker
                 // A placeholder's Length is the real file size. Counting it would invent hundreds
                 // of gigabytes of local data, so it carries its true size as metadata and counts
                 // zero toward the disk total. Read-only reads never hydrate a file.
-                long counted = (rec.IsCloudOnly || place) ? 0 : e.Length;
+                long counted = (rec.IsCloudOnly || isLink) ? 0 : e.Length;
 
                 node.Size += counted;
                 node.FileCount++;
@@ -195,7 +195,7 @@ public static class DirectoryWalker
 
                 // Links stay out of the records too: they are the same physical data as their
                 // target, so keeping one would list it twice.
-                if (records is not null && !place) records.Add(rec);
+                if (records is not null && !isLink) records.Add(rec);
 
                 // Example: with KeepFilesOver at 100 MB, a 200 MB file becomes its own child node,
                 // while a 1 MB file only adds to this folder's small-file totals. Folders below
