@@ -87,8 +87,7 @@ public static class VirtualDisks
         var file = WinPath.FileName(full);
         // Only the final file name counts and case is ignored, so D:\anywhere\EXT4.VHDX passes
         // while ext4.vhdx.bak or a .vhd file does not.
-        var hit = KnownFileNames.Contains(file);
-        if (!hit)
+        if (!KnownFileNames.Contains(file))
             return "Only WSL and Docker Desktop disks (ext4.vhdx, docker_data.vhdx) are compacted.";
         return null;
     }
