@@ -216,12 +216,11 @@ public static class WalkPatcher
         }
 
         // Never entering a subfolder makes the walk list only the files directly in node.
-        var shouldEnter = (string _) => false;
         // TreeDepth is 1 whenever node lies inside the limit, which Patch ensures for every
         // re-list.
         var sub = DirectoryWalker.Walk(node.Path, options with
         {
-            ShouldEnter = shouldEnter,
+            ShouldEnter = (string _) => false,
             TreeDepth = depth < options.TreeDepth ? 1 : 0
         }, progress, ct);
 
