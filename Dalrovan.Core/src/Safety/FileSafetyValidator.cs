@@ -302,9 +302,8 @@ public sealed class FileSafetyValidator
         // anything under it, since deleting the parent would take the excluded path with it.
         foreach (var excludedPath in _excluded)
         {
-            bool related = WinPath.IsInside(canonical, excludedPath)
-                           || WinPath.IsInside(excludedPath, canonical);
-            if (related)
+            if (WinPath.IsInside(canonical, excludedPath)
+                || WinPath.IsInside(excludedPath, canonical))
             {
                 throw new SafetyViolationException(ViolationKind.UserExcluded, canonical);
             }
