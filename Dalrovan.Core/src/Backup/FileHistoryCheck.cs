@@ -185,25 +185,25 @@ public static class FileHistoryCheck
             return (Outcome.NotTested, "No recent backed-up file was unchanged since, so there's nothing to compare.");
         }
 
-        // readable keeps the first version that matched and unverified the last that didn't. A pass
+        // readable keeps the first original that matched and unverified the last that didn't. A pass
         // whose original can't be read sets neither, so both may still be null after the loop.
         string? unverified = null, readable = null;
 
         // A copy that can't be read counts the same as one that doesn't match.
-        foreach (BackupHealth.File original in picked)
+        foreach (BackupHealth.File version in picked)
         {
-            // original here holds the version file's record, so the lookup yields the original
+            // version here holds the version file's record, so the lookup yields the original
             // file's path; the hash comparison gives the same answer in either order.
-            string version = newest[original.Path];
+            string original = newest[version.Path];
 
             try
             {
-                byte[] copy = Hash(original.Path);
+                byte[] copy = Hash(version.Path);
                 byte[] source;
 
                 try
                 {
-                    source = Hash(version);
+                    source = Hash(original);
                 }
                 catch (IOException)
                 {
@@ -213,11 +213,11 @@ public static class FileHistoryCheck
 
                 if (copy.SequenceEqual(source))
                 {
-                    readable ??= version;
+                    readable ??= original;
                 }
                 else
                 {
-                    unverified = version;
+                    unverified = original;
                 }
             }
             catch (UnauthorizedAccessException)
@@ -228,7 +228,7 @@ public static class FileHistoryCheck
             }
             catch (IOException)
             {
-                unverified = version;
+                unverified = original;
             }
         }
 
