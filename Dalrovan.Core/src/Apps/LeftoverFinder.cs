@@ -123,8 +123,7 @@ public static partial class LeftoverFinder
         // Trailing separators are trimmed first, so "C:\Program Files\Foo\" gives "Foo" rather
         // than an empty segment. A path made only of separators gives an empty string, which Add
         // rejects.
-        var parts = path.TrimEnd('\\', '/').Split('\\', '/');
-        return parts[^1];
+        return path.TrimEnd('\\', '/').Split('\\', '/')[^1];
     }
 
     /// <summary>

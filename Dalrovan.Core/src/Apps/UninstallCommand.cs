@@ -183,10 +183,9 @@ public static partial class CommandLine
         if (code is not null && (app.WindowsInstaller || isMsiexec))
         {
             // Run the System32 msiexec by Product Code rather than the recorded command.
-            var msi = new UninstallPlan(UninstallKind.WindowsInstaller,
+            return new UninstallPlan(UninstallKind.WindowsInstaller,
                 new ParsedCommand(Path.Combine(system32, "msiexec.exe"), $"/x {code}"),
                 $"Windows Installer removes {app.Name}.");
-            return msi;
         }
 
         // msiexec without a findable Product Code is never run as recorded; it gets the None plan,

@@ -75,8 +75,7 @@ public static class BatteryCoach
         for (int k = samples.Count - 1; k >= 1; k--)
         {
             var a = samples[k - 1]; var b = samples[k];
-            var span = b.AtUtc - a.AtUtc;
-            double hours = span.TotalHours;
+            double hours = (b.AtUtc - a.AtUtc).TotalHours;
             // A pair is skipped if either end was on power, the gap is under four hours, or the
             // charge rose. This also means hours is never zero below.
             if (a.Plugged || b.Plugged || hours < 4 || a.Percent < b.Percent) continue;

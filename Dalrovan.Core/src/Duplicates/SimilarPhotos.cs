@@ -141,7 +141,7 @@ public static class SimilarPhotos
         }
 
         // Each item is labeled with its final root, and roots with one member are dropped.
-        var groups = items.Select((h, i) => (h.File, Root: Find(i)))
+        return items.Select((h, i) => (h.File, Root: Find(i)))
             .GroupBy(x => x.Root)
             .Where(g => g.Count() > 1)
             .Select(g =>
@@ -153,7 +153,5 @@ public static class SimilarPhotos
             })
             .OrderByDescending(g => g.Reclaimable)
             .ToList();
-
-        return groups;
     }
 }

@@ -22,8 +22,7 @@ public sealed record DeviceDescriptor(
             // A set removable flag decides on its own; only otherwise does the bus matter, so a
             // USB disk that reports itself as fixed still counts as external.
             if (Removable) return true;
-            var bus = Bus;
-            return bus is StorageBus.Usb or StorageBus.Sd or StorageBus.Mmc;
+            return Bus is StorageBus.Usb or StorageBus.Sd or StorageBus.Mmc;
         }
     }
 
