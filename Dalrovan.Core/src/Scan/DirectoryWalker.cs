@@ -173,7 +173,7 @@ public static class DirectoryWalker
             {
                 // A file link adds zero bytes but still adds one to the file count.
                 bool isLink = e.Attributes.HasFlag(FileAttributes.ReparsePoint) &&
-                             IsLink(new FileInfo(full));
+                              IsLink(new FileInfo(full));
 
                 // The separator is appended so a sibling folder whose name merely starts with the
                 // same text does not match; the comparison ignores case.
