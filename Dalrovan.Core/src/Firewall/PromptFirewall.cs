@@ -1,6 +1,6 @@
 namespace Dalrovan.Core.Firewall;
 
-/// <summary>One thing the <see cref="PromptFirewall"/> found objectionable in a
+/// <summary>One thing the <see cref="Firewall"/> found objectionable in a
 /// piece of text.</summary>
 /// <param name="Category">What kind of finding this is.</param>
 /// <param name="Start">Where in the input the match starts.</param>
