@@ -551,7 +551,7 @@ public sealed class ActivityViewModel : PageViewModel
             var remaining = battery.OnAC
                 ? battery.Charging ? "charging" : "plugged in"
                 : battery.Remaining is { } left
-                    ? $"{left.TotalHours:0}h {left.Minutes:00}m left"
+                    ? $"{(int)left.TotalHours}h {left.Minutes:00}m left"
                     : "on battery";
             // Health and cycle count are added only when reported. A health of 0.87 shows as 87%
             // of design capacity.

@@ -87,9 +87,9 @@ public sealed class DeletionJournal
 
     public void Prune(DateTime nowUtc)
     {
-        var kept = Entries(nowUtc);
         lock (_lock)
         {
+            var kept = Entries(nowUtc);
             if (!File.Exists(_file)) return;
             // The records are written oldest first, the same order Append adds lines in. The file
             // is then moved over the journal in one step, so the old journal stays whole until the
